@@ -3,23 +3,13 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
 using System.Net;
-using Obdalia.Pub.PubUtils.HttpHelper;
 using System.Security.Cryptography;
 using System.Xml.Linq;
-using Obdalia.Pub.Utils.Plugin;
-using Obdalia.Int.Model;
-using Obdalia.Int.Model.Document;
-using Obdalia.Int.Plugin;
-using BSPErrorStatus = Obdalia.Int.Model.ErrorStatus;
-using BSPLog = Obdalia.Int.Pub.Log.Log;
-using BSPLogLevel = Obdalia.Int.Pub.Log.LogLevel;
-using BSPLogger = Obdalia.Int.Pub.Log.Logger;
 using System.Xml;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.IO;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Int.Pub.Log;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {

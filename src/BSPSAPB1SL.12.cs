@@ -6,7 +6,6 @@ using System.Net;
 using System.Xml;
 using System.Xml.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Int.Pub.Log;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Linq;

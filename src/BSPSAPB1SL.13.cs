@@ -9,6 +9,30 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 {
     public partial class BSPSAPB1SL : BSPPlugin.BSPBasePlugin
     {
+        #region ContactFilterArr
+        private string ContactFilterArr(string key, string[] values)
+        {
+            string sMethodName = "ContactFilterArr()";
+            LogMethodStarted(_sCLASS_NAME, sMethodName);
+            string query = "";
+            bool bFirstWord = true;
+            foreach (string val in values)
+            {
+                if (!bFirstWord)
+                {
+                    query += " or ";
+                }
+                else
+                {
+                    bFirstWord = false;
+                }
+                query += String.Format("{0} eq '{1}'", key, val);
+            }
+            LogMethodEnded(_sCLASS_NAME, sMethodName);
+            return query;
+        }
+        #endregion
+
 		private void GetItemUDF(ref XElement xLines)
 		{
 			string sMETHOD_NAME = "GetItemUDF()";

@@ -6,7 +6,6 @@ using System.Xml;
 using System.Xml.XPath;
 using System.Xml.Linq;
 
-using Obdalia.Int.Pub.Log;
 using Obdalia.Int.Platform.BSPPlugin;
 
 using System.Collections;
@@ -357,6 +356,49 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         #endregion
 
         #region Doc Settings
+        private bool CheckAsnType(string sType, ref string sTransactionType)
+        {
+            bool bReturn = true;
+            // This uses the same names as the overload above, but gives the transaction type name.
+            // On false, sTransactionType is left unchanged.
+            switch (sType.ToUpper())
+            {
+                case "STANDARD":
+                case "SOIP":
+                    sTransactionType = "Advance Ship Notice SOIP";
+                    break;
+
+                case "PICK AND PACK":
+                case "SOPI":
+                    sTransactionType = "Advance Ship Notice SOPI";
+                    break;
+
+                case "NO PACK":
+                case "SOI":
+                    sTransactionType = "Advance Ship Notice SOI";
+                    break;
+
+                case "PALLET STANDARD":
+                case "SOITP":
+                    sTransactionType = "Advance Ship Notice SOITP";
+                    break;
+
+                case "PALLET PICK AND PACK":
+                case "SOTPI":
+                    sTransactionType = "Advance Ship Notice SOTPI";
+                    break;
+
+                case "NO ASN":
+                    sTransactionType = "Advance Ship Notice NoASN";
+                    break;
+
+                default:
+                    bReturn = false;
+                    break;
+            }
+            return bReturn;
+        }
+
         /// <summary>
         /// Builds one TxnHeader per header element and fills the import settings that match the
         /// transaction type. ASN types and warehouse shipping orders have their own routines. All
@@ -367,7 +409,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             string sMETHOD_NAME = "GetImportTxnsSettings()";
             LogMethodStarted(_sCLASS_NAME, sMETHOD_NAME);
 
-            var lstHeadrs = xHeader.Elements().Select(hdr => new TxnHeader
+            var lstHeadrs = xHeader.Elements().Select(hdr => new TxnHeader(hdr)
             {
                 DocEntry = hdr.Element("DocEntry").Value,
                 TxnId = hdr.Element("DocNum").Value,

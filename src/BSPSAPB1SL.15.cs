@@ -10,7 +10,6 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
     using System.Xml;
     using System.Net;
     using System.Xml.XPath;
-    using Obdalia.Int.Pub.Log;
 
     public partial class BSPSAPB1SL : BSPBasePlugin
     {

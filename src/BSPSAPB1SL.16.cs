@@ -7,13 +7,7 @@ using System.Linq;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Obdalia.Int.Platform.Utils.Json;
-using Obdalia.Int.Pub.XMLUtils;
-using Obdalia.Int.Pub.Log;
-using Obdalia.Pub.Utils;
-using Obdalia.Pub.Utils.DataProc;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Int.Platform.BSPPlugin.XMLMessage;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {

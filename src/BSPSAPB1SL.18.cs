@@ -8,8 +8,6 @@ using System.Xml.XPath;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
-using Obdalia.Int.Pub.Log.ExceptionHelper;
-using Obdalia.Pub.Utils2;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {

@@ -5,12 +5,9 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Serialization;
-using Obdalia.Pub.Logging;
-using Obdalia.Int.Pub.Utils;
 
 using Obdalia.Int.Platform.BSPPlugin;
 using Newtonsoft.Json;
-using Obdalia.Pub.Log;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {

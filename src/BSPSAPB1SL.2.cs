@@ -16,7 +16,6 @@ using System.Security.Cryptography;
 
 // Custom Integration DLL
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Pub.Log;
 using Obdalia.Pub.Utils;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
@@ -73,6 +72,49 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         #endregion
 
         #region Helper Functions
+
+        #region Match Criteria
+        /// <summary>
+        /// Quotes a value for an OData filter; an empty value stays empty, so that no condition
+        /// is built from it.
+        /// </summary>
+        private string AddQuote(string sValue)
+        {
+            return string.IsNullOrEmpty(sValue) ? string.Empty : "'" + sValue + "'";
+        }
+
+        /// <summary>
+        /// Appends the match condition on sField to the filter in sql, joined by sConnector when
+        /// one is given. STARTSWITH, CONTAINS and ENDSWITH use sValue; RANGE uses either bound
+        /// or both. An empty value, or any other criteria, adds nothing.
+        /// </summary>
+        private void BuildSqlBasedOnMatchCriterial(ref string sql, string sCriteria, string sField, string sValue, string sRangeFrom, string sRangeTo, string sConnector)
+        {
+            string sCondition = string.Empty;
+            switch (sCriteria)
+            {
+                case "STARTSWITH":
+                    if (!string.IsNullOrEmpty(sValue)) sCondition = string.Format("startswith({0}, {1})", sField, sValue);
+                    break;
+                case "CONTAINS":
+                    if (!string.IsNullOrEmpty(sValue)) sCondition = string.Format("contains({0}, {1})", sField, sValue);
+                    break;
+                case "ENDSWITH":
+                    if (!string.IsNullOrEmpty(sValue)) sCondition = string.Format("endswith({0}, {1})", sField, sValue);
+                    break;
+                case "RANGE":
+                    var lstBounds = new List<string>();
+                    if (!string.IsNullOrEmpty(sRangeFrom)) lstBounds.Add(string.Format("{0} ge {1}", sField, sRangeFrom));
+                    if (!string.IsNullOrEmpty(sRangeTo)) lstBounds.Add(string.Format("{0} le {1}", sField, sRangeTo));
+                    sCondition = string.Join(" and ", lstBounds);
+                    break;
+            }
+            if (!string.IsNullOrEmpty(sCondition))
+            {
+                sql += string.IsNullOrEmpty(sConnector) ? sCondition : string.Format(" {0} {1}", sConnector, sCondition);
+            }
+        }
+        #endregion
 
         #region GetTransactionList
 

@@ -8,8 +8,6 @@ using System.Data;
 using System.Data.SqlClient;
 
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Int.Pub.Log;
-using Obdalia.Pub.Utils;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -664,6 +662,25 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             LogMethodEnded(_sCLASS_NAME, strMethodName);
 
             return resArr;
+        }
+
+        /// <summary>
+        /// Builds the search URL of one document type: the entity set named by sHeaderTable (the
+        /// draft format names Drafts itself and is narrowed by the object type), the document
+        /// status, the document date range and the partner match criteria of the request.
+        /// </summary>
+        private string BuildTransactionSearchString(string sQueryURLFormat, string sHeaderTable, int iObjectType, string sCookies, string sDocumentStatus, string sTransactionType, string sSuffix = "")
+        {
+            var lstConditions = new List<string>();
+            if (!string.IsNullOrEmpty(sSuffix)) lstConditions.Add(string.Format("DocObjectCode eq '{0}'", iObjectType));
+            if (sDocumentStatus == "OPEN") lstConditions.Add("DocumentStatus eq 'bost_Open'");
+            if (sDocumentStatus == "CLOSED") lstConditions.Add("DocumentStatus eq 'bost_Close'");
+            if (!string.IsNullOrEmpty(_sDocumentStartDate)) lstConditions.Add(string.Format("DocDate ge '{0:yyyy-MM-dd}'", DateTime.Parse(_sDocumentStartDate)));
+            if (!string.IsNullOrEmpty(_sDocumentEndDate)) lstConditions.Add(string.Format("DocDate le '{0:yyyy-MM-dd}'", DateTime.Parse(_sDocumentEndDate)));
+            string sFilter = string.Join(" and ", lstConditions);
+            BuildSqlBasedOnMatchCriterial(ref sFilter, _MatchCriteria, "CardCode", AddQuote(_sMatchSearchString), AddQuote(_sMatchRangeFromName), AddQuote(_sMatchRangeToName), lstConditions.Count > 0 ? "and" : string.Empty);
+            string sUrl = string.Format(sQueryURLFormat, sHeaderTable);
+            return string.IsNullOrEmpty(sFilter) ? sUrl : sUrl + "&$filter=" + sFilter;
         }
 
         /// <summary>

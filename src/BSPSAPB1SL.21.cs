@@ -500,6 +500,30 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             return bExistBomParent;
         }
 
+        /// <summary>
+        /// Takes the BOM components out of the package details. When lstCompPackDetail is given,
+        /// each removed row is kept there with its package and quantity, so that the father can
+        /// be placed in those packages later.
+        /// </summary>
+        private void DeleteComponentsFromPackageDetial(XElement xBom, List<XElement> lstPackageDetail, List<ComponentPackDetial> lstCompPackDetail)
+        {
+            foreach (XElement component in xBom.Elements())
+            {
+                string sCmpItemCode = component.Element("ItemCode").Value;
+                foreach (XElement packageDetail in lstPackageDetail.Where(p => p.Element("ItemCode")?.Value == sCmpItemCode).ToList())
+                {
+                    lstCompPackDetail?.Add(new ComponentPackDetial
+                    {
+                        fatherCode = component.Element("Father").Value,
+                        componentCode = sCmpItemCode,
+                        packNum = packageDetail.Element("PackageNumber")?.Value,
+                        dcomponentQty = decimal.Parse(packageDetail.Element("Quantity").Value)
+                    });
+                    lstPackageDetail.Remove(packageDetail);
+                }
+            }
+        }
+
         private void AssignLineNumForCompPackDetail(List<ItemDetail> lstItems, List<ComponentPackDetial> lstCompPackDetail, XElement xBom, bool isSOPI, List<XElement> lstPackageDetail, bool bAddBOMPackagestoFatherForSalesKit)
         {
             string sMthd = "AssignLineNumForCompPackDetail()";

@@ -7,7 +7,6 @@ using System.Xml;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Pub;
 using System.Xml.Linq;
 using XmlNode = System.Xml.XmlNode;
 using System.Runtime.Remoting.Channels;
@@ -223,7 +222,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
 
                 CreateUDTandUDF_8_5_1_112();
                 
-                CreateTRCConfigValuesReocord("8.5.1.112");
+                CreatePRIVARAConfigValuesReocord("8.5.1.112");
             }else {
                 LogTrace("Upgrade");
                 System.Version dbv = System.Version.Parse(GetDBVersion());

@@ -1,19 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Obdalia.Int.Platform.BusinessObject;
-using Top.Int.BSP.ExtFunc;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using System.Reflection;
-using Obdalia.Int.Pub.Log;
-using Top.Int.BSP.Config;
-using Obdalia.Int.Pub.Utils.XPath;
 using System.Web;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Pub.Utils.Runtime.FileAccess;
-using Obdalia.Pub.Utils.Format;
-using Obdalia.Pub.Utils.Helper;
 
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
@@ -22,9 +14,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
     {
 
         #region UtilityClass
-        internal class ItemDetail
+        internal partial class ItemDetail
         {
-            public string Quantity { get; set; }
 
             public string NumInSale { get; set; }
 

@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Pub.Utils;
-using Obdalia.Int.Pub.Log;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;

@@ -7,11 +7,9 @@ using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using System.Xml.Linq;
 
-using Obdalia.Int.Pub.Log;
 using Obdalia.Int.Platform.BSPPlugin;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using TransactionMode = Obdalia.Int.Platform.BSPPlugin.TransactionMode;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {

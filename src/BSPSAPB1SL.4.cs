@@ -229,13 +229,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     {
                         if (_bFilterByCalculationView)
                         {
-                            if (_bAvailableForPrivara)
+                            if (_bAvailableForTrc)
                             {
-                                xChangedPricesSL = GetInventoryReportDetailBySQLForCatalog("PRIVARAGetInventoryReportUDF", _bAvailableForPrivara);
+                                xChangedPricesSL = GetInventoryReportDetailBySQLForCatalog("PRIVARAGetInventoryReportUDF", _bAvailableForTrc);
                             }
                             else
                             {
-                                xChangedPricesSL = GetInventoryReportDetailBySQLForCatalog("PRIVARAGetInventoryReport", _bAvailableForPrivara);
+                                xChangedPricesSL = GetInventoryReportDetailBySQLForCatalog("PRIVARAGetInventoryReport", _bAvailableForTrc);
                             }
                         }
                         else
@@ -333,7 +333,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                 }
                             }
                             // The flag is sent as the text "1" or "0" in the report call.
-                            string strbPRIVARAItemTemp = (_bAvailableForPrivara) ? "1" : "0";
+                            string strbPRIVARAItemTemp = (_bAvailableForTrc) ? "1" : "0";
                             #region XS
                             if (!_useSemantic)
                             {
@@ -584,7 +584,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     }
 
                     var lstTransformedItemCodes = new List<XElement>();
-                    if (_bAvailableForPrivara)
+                    if (_bAvailableForTrc)
                     {
                         // Only items whose ItemMasterUDF element equals "Y" are kept. An item that
                         // lacks the element throws NullReferenceException.

@@ -6,7 +6,6 @@ using System.Xml.Linq;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using System.Net.Sockets;
-using Obdalia.Int.Pub.Log;
 using Obdalia.Int.Platform.BSPPlugin;
 using Newtonsoft.Json.Linq;
 
@@ -162,14 +161,14 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             // logged.
             if (xItem.Element("U_PRIVARA_ItemMasterUDF") != null && xItem.Element("U_PRIVARA_ItemMasterUDF").Value != null)
             {
-                if (_bAvailableForPrivara && (xItem.Element("U_PRIVARA_ItemMasterUDF").Value == null || xItem.Element("U_PRIVARA_ItemMasterUDF").Value == "N"))
+                if (_bAvailableForTrc && (xItem.Element("U_PRIVARA_ItemMasterUDF").Value == null || xItem.Element("U_PRIVARA_ItemMasterUDF").Value == "N"))
                 {
                     return;
                 }
             }
             else
             {
-                if (_bAvailableForPrivara)
+                if (_bAvailableForTrc)
                 {
                     LogTrace("Database does not have the field named 'Available for AllaDex', filter 'Available for AllaDex' will be ignored at this time.");
                 }

@@ -11,7 +11,6 @@ using Newtonsoft.Json.Linq;
 using System.Xml;
 using System.IO;
 using System.Threading.Tasks;
-using Obdalia.Int.Pub.Log;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {
@@ -453,7 +452,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             XElement xResult = new XElement(root); // Returns an XElement initialized with the specified name.
             string url = @"https://" + _sSLServer + sRequest;
             HttpWebRequest myRequest = (HttpWebRequest)WebRequest.Create(new Uri(EscapeUrl(url)));
-            JObject o = SendRequest(myRequest, httpVerb: "GET");
+            JObject o = SendRequest(myRequest, null, "GET");
 
             XElement xReturn = null;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Int.LogEngine;
 using Newtonsoft.Json.Linq;
 
 

@@ -6,9 +6,7 @@ using System.Xml.Linq;
 using System.Web;
 using System.Security;
 
-using Obdalia.Int.Pub.Log;
 using Obdalia.Int.Platform.BSPPlugin;
-using Gep = Obdalia.Pub.Utils.GeneralOperationPool;
 using Jsn = Newtonsoft.Json;
 
 #endregion

@@ -83,6 +83,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         private bool _bFilterByCalculationView;
         private int _iInterval;
         private bool _bAdditionalItemAndPricingData;
+        private bool _bPullPriceByWarehouse;
+        private bool _bPullStockPriceByWarehouse;
+        private bool _useValue;
 
         private bool _bPullSpecialPrice;
         private string _sSpecialPriceBP;
@@ -224,7 +227,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 // failed primary login is rethrown instead of retried.
                 bHasSecondSAPLogin = !string.IsNullOrEmpty(_sUsernameSecondary) && !string.IsNullOrEmpty(_sPasswordSecondary);
 
-                OpenConnection();
+                OpenConnection(false);
 
                 xmlResponse = xmlRequest;
 

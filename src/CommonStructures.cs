@@ -15,6 +15,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
         public string Index; //this is for multiple orders one xml, one order one transaction
 
+        public string Code { get { return TransactionStatusMode == TransactionMode.List ? "1" : "0"; } }
+        public string ReferenceType { get { return TransactionType; } }
+        public string ReferenceKey { get { return TransactionKey; } }
+
 
         /// <summary>
         /// Leaves type, key and ID empty, for statuses not tied to a particular transaction.

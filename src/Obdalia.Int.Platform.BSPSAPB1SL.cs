@@ -6,11 +6,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using Obdalia.Int.Pub.Log;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using BSP = Obdalia.Int.Platform.BSPPlugin;
-using TCUtils = Obdalia.Pub.Utils;
 using Obdalia.Int.Platform.BSPPlugin;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
@@ -220,6 +217,25 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         }
         #endregion WriteFrameworkResponseXml
 
+        /// <summary>
+        /// Tells the host to leave the transaction configuration alone: the plug-in writes back
+        /// the settings it changed itself, through UpdateTransactionConfiguration.
+        /// </summary>
+        private void WriteSkipUpdateConfigurationNode(XmlTextWriter xmlWriter)
+        {
+            xmlWriter.WriteElementString("SkipUpdateConfiguration", "true");
+        }
+
+        /// <summary>
+        /// Parses an XML fragment under a root element named sRootName.
+        /// </summary>
+        private XmlNode StringToXmlNode(string sXml, string sRootName)
+        {
+            XmlDocument xDoc = new XmlDocument();
+            xDoc.LoadXml(string.Format("<{0}>{1}</{0}>", sRootName, sXml));
+            return xDoc.DocumentElement;
+        }
+
         #region WriteResponseStatusXml, WriteResponseDataXml and WriteInvoicesElement Methods
 
         /// <summary>
@@ -238,7 +254,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 LogTrace(responseStatus.Index);
                 LogTrace(responseStatus.Message);
                 xmlWriter.WriteStartElement("Status");
-                // List mode reports StatusCode 1 without transaction details. Single and Multiple
+                // List mode reports StatusCode 1 without transaction details. Import and Export
                 // modes report 0 with type, key and ID. Any other mode writes an empty Status
                 // element.
                 switch (responseStatus.TransactionStatusMode)
@@ -248,8 +264,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         xmlWriter.WriteAttributeString("StatusSeverity", responseStatus.Severity.ToString());
                         xmlWriter.WriteAttributeString("StatusMessage", responseStatus.Message);
                         break;
-                    case TransactionMode.Single:
-                    case TransactionMode.Multiple:
+                    case TransactionMode.Import:
+                    case TransactionMode.Export:
                         xmlWriter.WriteAttributeString("StatusCode", "0");
                         xmlWriter.WriteAttributeString("StatusSeverity", responseStatus.Severity.ToString());
                         xmlWriter.WriteAttributeString("StatusMessage", responseStatus.Message);

@@ -6,8 +6,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Xml.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Int.Pub.Log;
-using Obdalia.Pub.Utils;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {

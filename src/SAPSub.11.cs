@@ -10,7 +10,6 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using Newtonsoft.Json.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Pub.Utils;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {

@@ -8,7 +8,6 @@ using System.Globalization;
 using System.Xml;
 using System.Xml.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Pub.Utils;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {

@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
-using Obdalia.Int.Platform.BSPPlugin.MessageBroker.Receive;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Int.Pub.Log;
 using System.Security.Cryptography;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL

@@ -5,7 +5,6 @@ using System.Xml;
 using System.Xml.XPath;
 using System.Xml.Linq;
 
-using Obdalia.Int.Pub.Log;
 
 using Newtonsoft.Json.Linq;
 

@@ -6,9 +6,10 @@ using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Obdalia.Int.Pub.Log;
 using Obdalia.Int.Platform.BSPPlugin;
 
+
+using static Obdalia.Int.Platform.BSPSAPB1SL.SAPConst;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {

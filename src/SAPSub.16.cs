@@ -6,12 +6,8 @@ using System.Xml.Linq;
 //Newtonsoft.Json
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Obdalia.Int.Pub.Log;
 
 using System.Linq;
-using Obdalia.Int.Platform.BSPPlugin.SAP;
-using static Obdalia.Int.Platform.BSPPlugin.UtilityService;
-using static Obdalia.Int.Platform.BSPPlugin.GeneralService;
 using Obdalia.Int.Platform.BSPPlugin;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL

@@ -148,7 +148,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     var ParamList = new JProperty("ParamList", string.Format("ObjectCode='{0}'&sSeriesName='{1}'", iObjectCode, EscapeCharacter(series)));
                     param.Add(ParamList);
 
-                    var getSeriesResultsArr = GetQueryArrayByJO(ExecuteSQLQuery("TRCGetSeries", param.ToString()));
+                    var getSeriesResultsArr = GetSQLQueryJArrayByJO(ExecuteSQLQuery("TRCGetSeries", param.ToString()));
                     if (getSeriesResultsArr != null && getSeriesResultsArr.Count > 0)
                     {
                         SetJObjectValue(oDocument, "Series", getSeriesResultsArr.First["Series"].ToString());
@@ -324,7 +324,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     url = EscapeUrl(url) + strSelect;
                     var req = WebRequest.Create(new Uri(url)) as HttpWebRequest;
 
-                    JObject oRet = this.SendRequest(req);
+                    JObject oRet = this.SendRequest(req, null, "GET");
 
                     // Any returned row counts as a duplicate. The exception stops the document
                     // from being processed further.
@@ -389,7 +389,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     
                     url = EscapeUrl(url) + sSelect;
                     var req = WebRequest.Create(new Uri(url)) as HttpWebRequest;
-                    JObject oRet = this.SendRequest(req);
+                    JObject oRet = this.SendRequest(req, null, "GET");
 
                     if (oRet["value"].First != null)
                     {

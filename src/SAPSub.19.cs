@@ -9,7 +9,6 @@ using System.Linq;
 using SCG = System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Obdalia.Int.Pub.Log;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {

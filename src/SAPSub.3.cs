@@ -7,8 +7,6 @@ using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Pub.Log;
-using Obdalia.Pub.Utils;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {

@@ -11,16 +11,11 @@ using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-using Obdalia.Pub.Utils;
-using Obdalia.ErrorMessages;
-using Obdalia.EDI;
-using Obdalia.Int.Pub.Log;
-using Obdalia.Int.Pub.Utils;
 
-using Obdalia.Pub.Utils.JsonExtension;
-using Obdalia.Int.Pub.InterfaceConfig;
 using Obdalia.Int.Platform.BSPPlugin;
 
+
+using static Obdalia.Int.Platform.BSPSAPB1SL.SAPConst;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {
@@ -254,7 +249,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             else if (sDocumentType.StartsWith("WAREHOUSE SHIPPING ADVICE"))
             {
                 CheckAllItemsCode(lstLineNode, "Warehouse Shipping Advice",
-                    GetElementValue(xmlHeaderNode, "ShipmentID", String.Empty));
+                    GetElementValue(xmlHeaderNode, "ShipmentID", String.Empty), bUsePartnerLevelSettings);
                 // For warehouse shipping advice the over-ship check is called with both flags
                 // true. Its result is not used here.
                 CheckOverShip(lstLineNode, sOverShipOption, sBaseEntry, true, true, sDocNumForOverShipCheck);
@@ -317,7 +312,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             }
             else if (sDocumentType.StartsWith("ADVANCE SHIP NOTICE"))
             {
-                CheckAllItemsCode(lstLineNode, "Warehouse Shipping Advice", GetElementValue(xmlHeaderNode, "ShipmentID", String.Empty));
+                CheckAllItemsCode(lstLineNode, "Warehouse Shipping Advice", GetElementValue(xmlHeaderNode, "ShipmentID", String.Empty), bUsePartnerLevelSettings);
                 // The third argument makes this setting resolve at partner level regardless of
                 // UsePartnerLevelSettings.
                 bool bErroronOverShipmentsIR = _oConfigSettings.GetBoolValue("ErroronOverShipmentsIR", false, true);

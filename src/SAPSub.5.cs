@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
-using Obdalia.Int.Pub.Log;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {

@@ -9,6 +9,8 @@ using Obdalia.Int.Platform.BSPPlugin;
 
 
 
+using static Obdalia.Int.Platform.BSPSAPB1SL.SAPConst;
+
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {
     public partial class SAPSub
@@ -245,7 +247,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 // A missing ASN element is checked as an empty string, but the assignment below
                 // still needs the element to exist.
                 string InvalidAsnType = xRoot["U_TRC_ASNT"] != null ? xRoot["U_TRC_ASNT"].InnerText : string.Empty;
-                if (!CheckAsnType(InvalidAsnType, out feedbackAsnType))
+                if (!CheckAsnType(InvalidAsnType, ref feedbackAsnType))
                     throw new Exception(string.Format("Invalid ASN Type: '{0}'", InvalidAsnType));
 
                 //map the enterprise type to the SAP type if it has been remapped in the Sync Type config

@@ -13,7 +13,6 @@ using System.Linq;
 using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Obdalia.Int.Pub.Log;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {

@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Obdalia.Pub.Log;
-using Obdalia.Pub.Cart;
 using System.Xml;
 using System.Xml.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
+using Obdalia.Int.Pub.Log;
 using System.Configuration;
 using System.Collections.Concurrent;
 using Newtonsoft.Json;
@@ -49,6 +48,23 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
         public GetPartnerLevelConfigSettingsDel GetPartnerLevelConfigSettings { get; set; }
 
+        public UpdateTransactionConfigurationDel UpdateTransactionConfiguration { get; set; }
+
+        public RequestNextDocumentNumberDel RequestNextDocumentNumber { get; set; }
+
+        public LogMgr _LogMgr { get; set; }
+
+        public string ThreadName { get; set; }
+
+        public string LogStr { get; set; }
+
+        public bool _IntegrationCloudLogging { get; set; }
+
+        public event LogTraceHandler LogTraceThread;
+        public event LogExceptionHandler LogExceptionThread;
+        public event LogMethodStartedHandler LogMethodStartedThread;
+        public event LogMethodEndedHandler LogMethodEndedThread;
+
         public string Index { get; set; }
 
         #endregion
@@ -58,6 +74,34 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         public string _sXSURL { get; set; }
         public string _sSemURL { get; set; }
         public object QueryLock { get; set; }
+        public object UpdateLoc { get; set; }
+        public object ResponseWriteLoc { get; set; }
+        public string _sCurrentSessionGUID;
+        public string _sDatabaseServer;
+        public string _sDatabaseUser;
+        public string _sDatabasePassword;
+        public string _sCompanyCode;
+        public string _sUsername;
+        public string _sPassword;
+        public string _sDBInsatnceNo;
+        public bool _doubleEscapeQuoteForSem;
+        private string _sCurrentRouteID;
+        private string _sCalcSeparator;
+        private bool _bOverrideSeparator;
+        private string _sCustName;
+        private string _sCustSeries;
+        private string _sOldCardCode;
+        private string _sPsw;
+        private bool _bCustNodeExist;
+        private bool _bSeriesAssigned;
+        private bool _bDropShip;
+        private XElement _ItemInfoDataTable;
+        private Dictionary<string, JArray> _dicITRLotsUpdate;
+        private List<string> _addressFieldArr;
+        private List<string> _packFieldArr;
+        private List<string> _packDetailFieldArr;
+        private List<string> BAFieldList;
+        private List<string> BAHFieldList;
         #endregion
 
         #region Private method
@@ -430,25 +474,25 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         {
                             case "SOTPI":
                                 ProcessPackage(xmlRequest, lstPackNode, oDelivery, "WAREHOUSE SHIPPING ADVICE", sTransactionType, xmlProductTree, true,
-                                    isExclubeSales: isInclubeComponents || _oConfigSettings.GetBoolValue("ExcludeSales", false, isUPLS));
+                                    bIncludeComponents: isInclubeComponents || _oConfigSettings.GetBoolValue("ExcludeSales", false, isUPLS));
                                 break;
                             case "SOITP":
                                 List<XmlNode> addOvershipPack = xOrderOri.SelectNodes("descendant::OverItem[not(@haveMerged)]").Cast<XmlNode>().ToList<XmlNode>();
                                 lstItemNode.AddRange(addOvershipPack);
                                 ProcessPackage(xmlRequest, lstItemNode, oDelivery, "WAREHOUSE SHIPPING ADVICE", sTransactionType,
                                     xmlProductTree, true,
-                                    isExclubeSales: isInclubeComponents || _oConfigSettings.GetBoolValue("ExcludeSales", false, isUPLS));
+                                    bIncludeComponents: isInclubeComponents || _oConfigSettings.GetBoolValue("ExcludeSales", false, isUPLS));
                                 break;
                             case "SOPI":
                                 ProcessPackage(xmlRequest, lstPackNode, oDelivery, "WAREHOUSE SHIPPING ADVICE", sTransactionType, xmlProductTree, false,
-                                    isExclubeSales: isInclubeComponents || _oConfigSettings.GetBoolValue("ExcludeSales", false, isUPLS));
+                                    bIncludeComponents: isInclubeComponents || _oConfigSettings.GetBoolValue("ExcludeSales", false, isUPLS));
                                 break;
                             case "SOIP":
                                 List<XmlNode> addOvershipPackOri = xOrder.SelectNodes("descendant::OverItem[not(@haveMerged)]").Cast<XmlNode>().ToList<XmlNode>();
                                 lstItemNode.AddRange(addOvershipPackOri);
                                 ProcessPackage(xmlRequest, lstItemNode, oDelivery, "WAREHOUSE SHIPPING ADVICE", sTransactionType,
                                     xmlProductTree, false,
-                                    isExclubeSales: isInclubeComponents || _oConfigSettings.GetBoolValue("ExcludeSales", false, isUPLS));
+                                    bIncludeComponents: isInclubeComponents || _oConfigSettings.GetBoolValue("ExcludeSales", false, isUPLS));
                                 break;
                         }
 
@@ -488,31 +532,32 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                 // The conversion reply gives no new DocEntry, so the newest
                                 // receipt or delivery is queried and row 0 is taken as the
                                 // document just created; this relies on the lock above.
+                                JArray jLastDocs;
                                 if (_useSLForSAPSQL)
                                 {
                                     string sSqlCode = isASN ? "TRCGetLastReceipt" : "TRCGetLastDelivery";
                                     string sSqlppstrs = String.Empty;
                                     JObject oRetJson = ExecuteSQLQuery(sSqlCode, sSqlppstrs);
-                                    jResponseD = GetSQLQueryJArrayByJO(oRetJson, "value");
+                                    jLastDocs = GetSQLQueryJArrayByJO(oRetJson, "value");
                                 }
                                 else if (!_useSemantic)
                                 {
                                     string sXSLink = _sXSURL + "GetLastDeliveryParm(tempParam='Primary')/Results?$format=json";
                                     string sXSLinkForGR = _sXSURL + "GetLastReceiptParm(tempParam='Primary')/Results?$format=json";
 
-                                    jResponseD = GetJArrayByXS(isASN ? sXSLinkForGR : sXSLink);
+                                    jLastDocs = GetJArrayByXS(isASN ? sXSLinkForGR : sXSLink);
                                 }
                                 else
                                 {
                                     string sSLLink = string.Format(_sSemURL, _sSLServer, "GetLastDelivery", string.Format($@"tempParam='Primary'"));
                                     string sSLLinkForGR = string.Format(_sSemURL, _sSLServer, "GetLastReceipt", string.Format($@"tempParam='Primary'"));
 
-                                    jResponseD = GetJArrayBySL(isASN ? sSLLinkForGR : sSLLink, "value");
+                                    jLastDocs = GetJArrayBySL(isASN ? sSLLinkForGR : sSLLink, "value");
                                 }
-                                iDocEntry = int.Parse(jResponseD[0]["DocEntry"].ToString());
+                                iDocEntry = int.Parse(jLastDocs[0]["DocEntry"].ToString());
                                 #endregion
 
-                                sDocNum = jResponseD[0]["DocNum"].ToString();
+                                sDocNum = jLastDocs[0]["DocNum"].ToString();
                             }
 
                             sLink = string.Format("https://" + _sSLServer + "/b1s/v1/Drafts({0})", iDraftDocEntry);
@@ -534,7 +579,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     {
                         if (isASN)
                         {
-                            CheckPartialShipment(docEntry);
+                            CheckPartialShipment(docEntry, false);
                             documentName = "Goods Receipt PO";
                         }
                         else

@@ -6,8 +6,8 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Int.Pub.Log;
-using Obdalia.Pub.Utils;
+
+using static Obdalia.Int.Platform.BSPSAPB1SL.SAPConst;
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO.Compression;
 using System.Xml.Linq;
-using Obdalia.Pub.Utils;
-using Obdalia.Int.Pub.Log;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -77,7 +75,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 }
                 else
                 {
-                    bins = PartitionGetXElementBySL(SnBArrSL, "GETNEWSERIALBINALLOCATION", string.Format("BaseLine={0},Item='{1}',WhsCode='{2}',SnBArr='{3}'", baseLine, EscapeCharacter(sItemCode, true), sWhsCodeSL, "{0}"));
+                    bins = PartitionGetXElementBySL(SnBArrSL, "GETNEWSERIALBINALLOCATION", string.Format("BaseLine={0},Item='{1}',WhsCode='{2}',SnBArr='{3}'", baseLine, EscapeCharacter(sItemCode, true), sWhsCodeSL, "{0}"), "", false);
                 }
                 foreach (var sn in lstSnB.Keys)
                 {
@@ -170,7 +168,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 }
                 else
                 {
-                    bins = PartitionGetXElementBySL(SnBArrSL, "GETNEWBATCHBINALLOCATION", string.Format("BaseLine={0},Item='{1}',WhsCode='{2}',SnBArr='{3}'", baseLine, EscapeCharacter(sItemCode, true), sWhsCodeSL, "{0}"));
+                    bins = PartitionGetXElementBySL(SnBArrSL, "GETNEWBATCHBINALLOCATION", string.Format("BaseLine={0},Item='{1}',WhsCode='{2}',SnBArr='{3}'", baseLine, EscapeCharacter(sItemCode, true), sWhsCodeSL, "{0}"), "", false);
                 }
 
                 foreach (var sn in lstSnB.Keys)

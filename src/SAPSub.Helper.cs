@@ -545,7 +545,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 JProperty oCriteriaList = new JProperty("ParamList", "sUserName='" + _sUsername + "'");
                 oCriteria.Add(oCriteriaList);
 
-                joArray = GetQueryArrayByJO(ExecuteSQLQuery("PRIVARAGetNextCustomNumByUser", oCriteria.ToString()));
+                joArray = GetSQLQueryJArrayByJO(ExecuteSQLQuery("PRIVARAGetNextCustomNumByUser", oCriteria.ToString()));
             }
             else if (!_useSemantic)
             {
@@ -563,7 +563,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             {
                 if (_useSLForSAPSQL)
                 {
-                    joArray = GetQueryArrayByJO(ExecuteSQLQuery("PRIVARAGetNextCustomerNumByCompany", string.Empty));
+                    joArray = GetSQLQueryJArrayByJO(ExecuteSQLQuery("PRIVARAGetNextCustomerNumByCompany", string.Empty));
                 }
                 else if (!_useSemantic)
                 {

@@ -13,8 +13,6 @@ using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Int.Pub;
-using Obdalia.Pub.Utils;
 
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
@@ -112,6 +110,52 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
             LogMethodEnded(_sCLASS_NAME, sMethodName);
             return jResults;
+        }
+
+        /// <summary>
+        /// Runs a Service Layer GET and turns the reply into XML under headerNode, each row of
+        /// "value" becoming a "value" element.
+        /// </summary>
+        private XElement GetXElementBySL(string cmd, string headerNode)
+        {
+            return GetSQLQueryXElementByJO(CallSLApiGetJObj(cmd, null, "GET"), headerNode);
+        }
+
+        /// <summary>
+        /// Runs an XS OData query; its rows come back as "results" elements under headerNode.
+        /// </summary>
+        private XElement GetXElementByXS(string cmd, string headerNode)
+        {
+            return GetQueryXElementByJO(DoODataQuery(cmd), headerNode);
+        }
+
+        private JArray GetJArrayByXS(string cmd)
+        {
+            return GetSQLQueryJArrayByJO(DoODataQuery(cmd)["d"] as JObject, "results");
+        }
+
+        private JObject DoODataQuery(string cmd)
+        {
+            return B1SLSupport.DoODataQuery(EscapeUrl(cmd), _sDatabaseUser, _sDatabasePassword);
+        }
+
+        private XElement GetQueryXElementByJO(JObject jo, string headerNode)
+        {
+            return GetSQLQueryXElementByJO(jo["d"] as JObject, headerNode);
+        }
+
+        private XElement GetSQLQueryXElementByJO(JObject jo, string headerNode)
+        {
+            return B1SLSupport.ToXElement(jo, headerNode);
+        }
+
+        /// <summary>
+        /// Returns an empty JArray, never null, when the object, the property or its contents are
+        /// missing.
+        /// </summary>
+        private JArray GetSQLQueryJArrayByJO(JObject jo, string arrName = "value")
+        {
+            return jo != null && jo[arrName] != null && jo[arrName].Count() > 0 ? jo[arrName] as JArray : new JArray();
         }
         
         #endregion
@@ -468,6 +512,58 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             LogMethodEnded(_sCLASS_NAME, sMethodName);
         }
 
+        private void LogMethodStarted(string sFullClassName, string sMethodName, params object[] args)
+        {
+            LogMethodStartedThread(sFullClassName, sMethodName, ThreadName, args);
+        }
+
+        private void LogMethodEnded(string sFullClassName, string sMethodName, params object[] args)
+        {
+            LogMethodEndedThread(sFullClassName, sMethodName, ThreadName, args);
+        }
+
+        /// <summary>
+        /// Reports the warnings gathered while the document was written as warning statuses of
+        /// that document, then empties the list.
+        /// </summary>
+        private void WriteDocWarningMessage(List<string> lstWarnings, string sTransactionType, string sDocEntry, string sDocNum)
+        {
+            foreach (string sWarning in lstWarnings)
+            {
+                _ResponseStatusList.Add(new ResponseStatus(StatusSeverity.Warning, sWarning, TransactionMode.Export, sTransactionType, sDocEntry, sDocNum, Index));
+            }
+            lstWarnings.Clear();
+        }
+
+        /// <summary>
+        /// Opens this worker's own Service Layer session with the connection settings held in
+        /// the global configuration.
+        /// </summary>
+        public void Connect(XmlNode xmlRequest)
+        {
+            string sMethodName = "Connect()";
+            LogMethodStarted(_sCLASS_NAME, sMethodName);
+            _sSLServer = _oConfigSettings.GetValue("SLSERVER");
+            _sCompanyCode = _oConfigSettings.GetValue("SAPDATABASE");
+            _sUsername = _oConfigSettings.GetValue("SAPUSERNAME");
+            _sPassword = _oConfigSettings.GetValue("SAPPASSWORD");
+            _sDatabaseServer = _oConfigSettings.GetValue("DatabaseURL");
+            _sDatabaseUser = _oConfigSettings.GetValue("DBUserName");
+            _sDatabasePassword = _oConfigSettings.GetValue("DBPassword");
+            _sDBInsatnceNo = _oConfigSettings.GetValue("DBInstanceNO");
+            _sXSURL = "https://" + _sDatabaseServer + ":43" + _sDBInsatnceNo + "/sap/sbo/TRC/odata/context.xsodata/";
+            JObject jLogin = new JObject(new JProperty("CompanyDB", _sCompanyCode), new JProperty("UserName", _sUsername), new JProperty("Password", _sPassword));
+            _sCurrentSessionGUID = CallSLApiGetJObj("https://" + _sSLServer + "/b1s/v1/Login", jLogin.ToString())["SessionId"].ToString();
+            LogMethodEnded(_sCLASS_NAME, sMethodName);
+        }
+
+        public void Disconnect()
+        {
+            CallSLApiGetJObj("https://" + _sSLServer + "/b1s/v1/Logout");
+            _sCurrentSessionGUID = null;
+            _sCurrentRouteID = null;
+        }
+
         private void LogTrace(string sMessage)
         {
             LogTraceThread(sMessage, ThreadName);
@@ -758,7 +854,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         /// Passing null as sDefault makes a missing element an error. Passing any non-null default,
         /// even empty, makes the element optional.
         /// </summary>
-        private string GetElementValue(XmlNode xmlRoot, string sElement, string sDefault)
+        private string GetElementValue(XmlNode xmlRoot, string sElement, string sDefault = null)
         {
             XmlNode xmlElement = xmlRoot[sElement];
             if(xmlElement == null)

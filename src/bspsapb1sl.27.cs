@@ -11,8 +11,6 @@ using System.Xml.XPath;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Obdalia.Int.Platform.BSPPlugin;
-using Obdalia.Int.Pub.Log;
-using Obdalia.Pub.Utils;
 
 
 namespace Obdalia.Int.Platform.BSPSAPB1SL
@@ -226,6 +224,67 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
             return result;
         }
+
+        /// <summary>
+        /// Runs a Service Layer GET and turns the reply into XML under headerNode, each row of
+        /// "value" becoming a "value" element.
+        /// </summary>
+        private XElement GetXElementBySL(string cmd, string headerNode)
+        {
+            return GetSQLQueryXElementByJO(CallSLApiGetJObj(cmd, null, "GET"), headerNode);
+        }
+
+        /// <summary>
+        /// Returns an empty JArray, never null, when the reply lacks arrName.
+        /// </summary>
+        private JArray GetJArrayBySL(string cmd, string arrName = "value")
+        {
+            return GetSQLQueryJArrayByJO(CallSLApiGetJObj(cmd, null, "GET"), arrName);
+        }
+
+        /// <summary>
+        /// Runs an XS OData query; its rows come back as "results" elements under headerNode.
+        /// </summary>
+        private XElement GetXElementByXS(string cmd, string headerNode)
+        {
+            return GetQueryXElementByJO(DoODataQuery(cmd), headerNode);
+        }
+
+        private JArray GetJArrayByXS(string cmd)
+        {
+            return GetSQLQueryJArrayByJO(DoODataQuery(cmd)["d"] as JObject, "results");
+        }
+
+        private JObject DoODataQuery(string cmd)
+        {
+            return B1SLSupport.DoODataQuery(EscapeUrl(cmd), _sDatabaseUser, _sDatabasePassword);
+        }
+
+        private XElement GetQueryXElementByJO(JObject jo, string headerNode)
+        {
+            return GetSQLQueryXElementByJO(jo["d"] as JObject, headerNode);
+        }
+
+        /// <summary>
+        /// Escapes the URL before use, then strips odata.metadata so callers see only the payload
+        /// properties.
+        /// </summary>
+        private JObject CallSLApiGetJObj(string sUrl, string sBody = null, string sHttpMethod = "POST")
+        {
+            var httpReq = WebRequest.Create(new Uri(EscapeUrl(sUrl))) as HttpWebRequest;
+            JObject jResult = SendRequest(httpReq, sBody, sHttpMethod);
+            jResult?.Remove("odata.metadata");
+            return jResult;
+        }
+
+        /// <summary>
+        /// Adds the key or overwrites it. Unlike JObject.Add, this does not throw on an existing
+        /// key.
+        /// </summary>
+        private void SetJObjectValue(JObject jo, string key, JToken value)
+        {
+            jo[key] = value;
+        }
         #endregion
 
         #region SQL Query Version
@@ -383,6 +442,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             }
             public string ConsolidatedDocEntry { get; set; }
             public string DocEntry { get; set; }
+            public string TxnId { get; set; }
+            public string DocDate { get; set; }
+            public List<string> DocEntries { get; set; } = new List<string>();
             public string DocNum { get; set; }
             public string InitialEntry { get; set; }
             public string PONum { get; set; }
@@ -444,6 +506,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             public Shipment(XElement xOrder)
             {                
                 FillObjectFromXElement<Shipment>(this, xOrder);
+                hDocEntry = xOrder.Element("DocEntry")?.Value;
 
                 // lstAsnOrder starts empty and is filled by the caller; it is never populated from
                 // the XML here.
@@ -460,6 +523,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             }
 
             public Dictionary<string,string> HeaderUDF { get; set; }
+            public string hDocEntry { get; set; }
             public string U_TRC_SCAC { get; set; }
             public string U_TRC_CrPr { get; set; }
             public string U_TRC_BOL { get; set; }
