@@ -416,7 +416,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 							var reqObj = new Newtonsoft.Json.Linq.JObject();
 							var reqParam = new Newtonsoft.Json.Linq.JProperty("ParamList", "docEntry='" + entry + "'");
 							reqObj.Add(reqParam);
-							var queryObj = this.ExecuteSQLQuery("PRIVARAGetBaseDocLine", reqObj.ToString());
+							var queryObj = this.ExecuteSQLQuery("TRCGetBaseDocLine", reqObj.ToString());
 							var baseLineXEle = this.GetSQLQueryXElementByJO(queryObj, "baseLine");
 							if (baseLineXEle != null && baseLineXEle.Elements().Count() > 0)
 							{
@@ -486,7 +486,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 					var reqObj = new Newtonsoft.Json.Linq.JObject();
 					var reqParam = new Newtonsoft.Json.Linq.JProperty("ParamList", "docEntry='" + entry + "'");
 					reqObj.Add(reqParam);
-					var queryObj = this.ExecuteSQLQuery("PRIVARAGetLotDelivery", reqObj.ToString());
+					var queryObj = this.ExecuteSQLQuery("TRCGetLotDelivery", reqObj.ToString());
 					var lotXEle = this.GetSQLQueryXElementByJO(queryObj, "Lot");
 					if (lotXEle != null && lotXEle.Elements().Count() > 0)
 					{
@@ -599,7 +599,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 					var reqObj = new Newtonsoft.Json.Linq.JObject();
 					var reqParam = new Newtonsoft.Json.Linq.JProperty("ParamList", "docEntry='" + entry + "'");
 					reqObj.Add(reqParam);
-					var queryObj = this.ExecuteSQLQuery("PRIVARAGetMaxITLEntry", reqObj.ToString());
+					var queryObj = this.ExecuteSQLQuery("TRCGetMaxITLEntry", reqObj.ToString());
 					var xMaxLogEntry = this.GetSQLQueryXElementByJO(queryObj, "OITL");
 					if (xMaxLogEntry != null && xMaxLogEntry.Elements().Count() > 0)
 					{
@@ -607,7 +607,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 						reqObj = new Newtonsoft.Json.Linq.JObject();
 						reqParam = new Newtonsoft.Json.Linq.JProperty("ParamList", "docEntry='" + entry + "'&logEntry='" + logEntry + "'");
 						reqObj.Add(reqParam);
-						queryObj = this.ExecuteSQLQuery("PRIVARAGetLot", reqObj.ToString());
+						queryObj = this.ExecuteSQLQuery("TRCGetLot", reqObj.ToString());
 						var lotXEle = this.GetSQLQueryXElementByJO(queryObj, "Lot");
 						if (lotXEle != null && lotXEle.Elements().Count() > 0)
 						{

@@ -105,7 +105,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 // branches insert the name unescaped.
                 JProperty jComName = new JProperty("ParamList", "comName='" + GetCompanyName()?.Replace("'", "''") + "'");
                 oParameter.Add(jComName);
-                var jResult = ExecuteSQLQuery("PRIVARAGetComAddr", oParameter.ToString());
+                var jResult = ExecuteSQLQuery("TRCGetComAddr", oParameter.ToString());
                 xResult = GetSQLQueryXElementByJO(jResult, "GetComAddr");
             }
             else
@@ -269,7 +269,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     JObject oParameter = new JObject();
                     JProperty jparam = new JProperty("ParamList", "docEntry='" + docEntry.Replace("'", "''") + "'");
                     oParameter.Add(jparam);
-                    var jResult = ExecuteSQLQuery("PRIVARAGetAddInv", oParameter.ToString());
+                    var jResult = ExecuteSQLQuery("TRCGetAddInv", oParameter.ToString());
 
                     xResult = GetSQLQueryXElementByJO(jResult, "GetAddInv");
                 }

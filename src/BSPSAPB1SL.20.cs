@@ -217,7 +217,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     // ship-type check.
                     if (_useSLForSAPSQL)
                     {
-                        var trnspArr = ExecuteSQLQuery("PRIVARAGetTrnspNameCodeList", "");
+                        var trnspArr = ExecuteSQLQuery("TRCGetTrnspNameCodeList", "");
                         tplist = GetSQLQueryJArrayByJO(trnspArr, "value");
                     }
                     else if (!_useSemantic)
@@ -547,7 +547,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
             if (_useSLForSAPSQL)
             {
-                var toArr = ExecuteSQLQuery("PRIVARAGetPickTicketList", "");
+                var toArr = ExecuteSQLQuery("TRCGetPickTicketList", "");
                 arr = GetSQLQueryJArrayByJO(toArr, "value");
             }
             else if (!_useSemantic)
@@ -621,7 +621,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
             if (_useSLForSAPSQL)
             {
-                var toArr = ExecuteSQLQuery("PRIVARAGetPickListForInventory", "");
+                var toArr = ExecuteSQLQuery("TRCGetPickListForInventory", "");
                 arr = GetSQLQueryJArrayByJO(toArr, "value");
             }
             else if (!_useSemantic)

@@ -221,8 +221,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
                 CreateUDTandUDF_8_4_1_43();
 
                 CreateUDTandUDF_8_5_1_112();
+                CreateUDTandUDF_8_12_0_19();
                 
-                CreatePRIVARAConfigValuesReocord("8.5.1.112");
+                CreatePRIVARAConfigValuesReocord("8.12.0.19");
             }else {
                 LogTrace("Upgrade");
                 System.Version dbv = System.Version.Parse(GetDBVersion());

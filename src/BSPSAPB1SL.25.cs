@@ -228,33 +228,33 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             List<ChildBatchRequest> batchRequest = new List<ChildBatchRequest>();
             // Code "1" holds the DBVersion. GetDBVersion reads this row by U_PrmName, and
             // UpdateDBVersion patches it by the key '1'.
-            ChildBatchRequest requestItem = new ChildBatchRequest(0, "{\"Code\":\"1\", \"Name\":\"1\", \"U_PrmName\":\"DBVersion\", \"U_PrmValue\":\"" + sDBVersion + "\"}", "/b1s/v1/U_PRIVARA_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
+            ChildBatchRequest requestItem = new ChildBatchRequest(0, "{\"Code\":\"1\", \"Name\":\"1\", \"U_PrmName\":\"DBVersion\", \"U_PrmValue\":\"" + sDBVersion + "\"}", "/b1s/v1/U_TRC_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
-            requestItem = new ChildBatchRequest(1, "{\"Code\":\"2\", \"Name\":\"2\", \"U_PrmName\":\"Path\", \"U_PrmValue\":\"\"}", "/b1s/v1/U_PRIVARA_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(1, "{\"Code\":\"2\", \"Name\":\"2\", \"U_PrmName\":\"Path\", \"U_PrmValue\":\"\"}", "/b1s/v1/U_TRC_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
-            requestItem = new ChildBatchRequest(2, "{\"Code\":\"3\", \"Name\":\"3\", \"U_PrmName\":\"PrivaraASN\", \"U_PrmValue\":\"Y\"}", "/b1s/v1/U_PRIVARA_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(2, "{\"Code\":\"3\", \"Name\":\"3\", \"U_PrmName\":\"PrivaraASN\", \"U_PrmValue\":\"Y\"}", "/b1s/v1/U_TRC_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
-            requestItem = new ChildBatchRequest(3, "{\"Code\":\"4\", \"Name\":\"4\", \"U_PrmName\":\"DPaneLID\", \"U_PrmValue\":\"16\"}", "/b1s/v1/U_PRIVARA_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(3, "{\"Code\":\"4\", \"Name\":\"4\", \"U_PrmName\":\"DPaneLID\", \"U_PrmValue\":\"16\"}", "/b1s/v1/U_TRC_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
-            requestItem = new ChildBatchRequest(4, "{\"Code\":\"5\", \"Name\":\"5\", \"U_PrmName\":\"IPaneLID\", \"U_PrmValue\":\"18\"}", "/b1s/v1/U_PRIVARA_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(4, "{\"Code\":\"5\", \"Name\":\"5\", \"U_PrmName\":\"IPaneLID\", \"U_PrmValue\":\"18\"}", "/b1s/v1/U_TRC_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
             // The doubled backslashes pass through two layers: C# reduces each "\\\\" to "\\", and
             // JSON then reduces that to a single backslash in the stored path.
-            requestItem = new ChildBatchRequest(5, "{\"Code\":\"6\", \"Name\":\"6\", \"U_PrmName\":\"LabelExportPath\", \"U_PrmValue\":\"C:\\\\AllaDex\\\\Transaction Manager\\\\Label_Export\"}", "/b1s/v1/U_PRIVARA_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(5, "{\"Code\":\"6\", \"Name\":\"6\", \"U_PrmName\":\"LabelExportPath\", \"U_PrmValue\":\"C:\\\\AllaDex\\\\Transaction Manager\\\\Label_Export\"}", "/b1s/v1/U_TRC_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
-            requestItem = new ChildBatchRequest(6, "{\"Code\":\"7\", \"Name\":\"7\", \"U_PrmName\":\"LabelUtilityPath\", \"U_PrmValue\":\"C:\\\\AllaDex\\\\Transaction Manager\\\\Labeling Utility\\\\PrivaraLabelingUtility.exe\"}", "/b1s/v1/U_PRIVARA_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(6, "{\"Code\":\"7\", \"Name\":\"7\", \"U_PrmName\":\"LabelUtilityPath\", \"U_PrmValue\":\"C:\\\\AllaDex\\\\Transaction Manager\\\\Labeling Utility\\\\PrivaraLabelingUtility.exe\"}", "/b1s/v1/U_TRC_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
-            requestItem = new ChildBatchRequest(7, "{\"Code\":\"8\", \"Name\":\"8\", \"U_PrmName\":\"Tracing\", \"U_PrmValue\":\"N\"}", "/b1s/v1/U_PRIVARA_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(7, "{\"Code\":\"8\", \"Name\":\"8\", \"U_PrmName\":\"Tracing\", \"U_PrmValue\":\"N\"}", "/b1s/v1/U_TRC_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
-            requestItem = new ChildBatchRequest(8, "{\"Code\":\"9\", \"Name\":\"9\", \"U_PrmName\":\"APMUrl\", \"U_PrmValue\":\"http://localhost:30000\"}", "/b1s/v1/U_PRIVARA_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(8, "{\"Code\":\"9\", \"Name\":\"9\", \"U_PrmName\":\"APMUrl\", \"U_PrmValue\":\"http://localhost:30000\"}", "/b1s/v1/U_TRC_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
             // The Codes jump from "9" to "11"; no row with Code "10" is created here. The batch
             // Ids stay contiguous (9, 10, 11), as GenerateBatchRequestBody requires.
-            requestItem = new ChildBatchRequest(9, "{\"Code\":\"11\", \"Name\":\"11\", \"U_PrmName\":\"PdfFilePath\", \"U_PrmValue\":\"C:\\\\AllaDex\\\\Transaction Manager\\\\PDF\"}", "/b1s/v1/U_PRIVARA_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(9, "{\"Code\":\"11\", \"Name\":\"11\", \"U_PrmName\":\"PdfFilePath\", \"U_PrmValue\":\"C:\\\\AllaDex\\\\Transaction Manager\\\\PDF\"}", "/b1s/v1/U_TRC_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
-            requestItem = new ChildBatchRequest(10, "{\"Code\":\"12\", \"Name\":\"12\", \"U_PrmName\":\"RequestTimeout(s)\", \"U_PrmValue\":\"60\"}", "/b1s/v1/U_PRIVARA_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(10, "{\"Code\":\"12\", \"Name\":\"12\", \"U_PrmName\":\"RequestTimeout(s)\", \"U_PrmValue\":\"60\"}", "/b1s/v1/U_TRC_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
-            requestItem = new ChildBatchRequest(11, "{\"Code\":\"13\", \"Name\":\"13\", \"U_PrmName\":\"GroupName\", \"U_PrmValue\":\"AllaDex\"}", "/b1s/v1/U_PRIVARA_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(11, "{\"Code\":\"13\", \"Name\":\"13\", \"U_PrmName\":\"GroupName\", \"U_PrmValue\":\"AllaDex\"}", "/b1s/v1/U_TRC_CONFIGVALUES", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
 
             string body = GenerateBatchRequestBody(batchRequest);
@@ -367,7 +367,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             // The row is looked up by parameter name rather than by Code, whereas UpdateDBVersion
             // writes by Code '1'. Both refer to the row that the configuration seeding method
             // creates.
-            string sUrl = "https://" + _sSLServer + "/b1s/v1/U_PRIVARA_CONFIGVALUES?$filter=U_PrmName eq 'DBVersion'";
+            string sUrl = "https://" + _sSLServer + "/b1s/v1/U_TRC_CONFIGVALUES?$filter=U_PrmName eq 'DBVersion'";
             XElement xeConfigValue = GetXElementBySL(sUrl, "ConfigValue");
             string sDBVersion = xeConfigValue.Element("value")?.Element("U_PrmValue")?.Value;
             LogTrace("Current DB v." + sDBVersion);
@@ -386,7 +386,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             string sac_CONSTNAME = "UpdateDBVersion()";
             LogMethodStarted(_sCLASS_NAME, sac_CONSTNAME);
 
-            string sUrl = "https://" + _sSLServer + "/b1s/v1/U_PRIVARA_CONFIGVALUES('1')";
+            string sUrl = "https://" + _sSLServer + "/b1s/v1/U_TRC_CONFIGVALUES('1')";
             JObject jsonObj = JsonConvert.DeserializeObject<JObject>("{\"U_PrmValue\":\"" + sDBVersion + "\"}");
             SendDocumentRequest(sUrl, jsonObj, "PATCH");
 

@@ -231,17 +231,17 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         {
                             if (_bAvailableForTrc)
                             {
-                                xChangedPricesSL = GetInventoryReportDetailBySQLForCatalog("PRIVARAGetInventoryReportUDF", _bAvailableForTrc);
+                                xChangedPricesSL = GetInventoryReportDetailBySQLForCatalog("TRCGetInventoryReportUDF", _bAvailableForTrc);
                             }
                             else
                             {
-                                xChangedPricesSL = GetInventoryReportDetailBySQLForCatalog("PRIVARAGetInventoryReport", _bAvailableForTrc);
+                                xChangedPricesSL = GetInventoryReportDetailBySQLForCatalog("TRCGetInventoryReport", _bAvailableForTrc);
                             }
                         }
                         else
                         {
 
-                            JObject jo = ExecuteSQLQuery("PRIVARAGetInventoryReport", string.Empty);
+                            JObject jo = ExecuteSQLQuery("TRCGetInventoryReport", string.Empty);
                             xChangedPricesSL = GetSQLQueryXElementByJO(jo, "inventoryReport");
                         }
                     }
@@ -437,7 +437,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     // TransNum per item, and then a separate PRIVARAGetCalcPrice call is made for
                     // each row. The number of round trips therefore grows with the number of rows
                     // returned.
-                    JObject JSONSLQueryResult = ExecuteSQLQuery("PRIVARAGetMaxINMNum", string.Empty);
+                    JObject JSONSLQueryResult = ExecuteSQLQuery("TRCGetMaxINMNum", string.Empty);
                     XElement xTransNumsSL = GetSQLQueryXElementByJO(JSONSLQueryResult, "OINM");
                     if (xTransNumsSL is object && xTransNumsSL.Elements().Count() > 0)
                     {
@@ -448,7 +448,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                             // The ItemCode value is inserted without doubling quotes, unlike the
                             // filters built above.
                             jsonPayload.Add(new JProperty("ParamList", "itemCode='" + item.Element("ItemCode").Value + "'&" + "transNum='" + item.Element("TransNum").Value + "'"));
-                            JSONSLQueryResult = ExecuteSQLQuery("PRIVARAGetCalcPrice", jsonPayload.ToString());
+                            JSONSLQueryResult = ExecuteSQLQuery("TRCGetCalcPrice", jsonPayload.ToString());
                             XElement xCalcPrices = GetSQLQueryXElementByJO(JSONSLQueryResult, "FirstCalcPrice");
                             if (xCalcPrices is object && xCalcPrices.Elements().Count() > 0)
                             {
@@ -466,7 +466,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
                     // This mirrors the block above, using the minimum transaction numbers. Its
                     // rows are stored under LastCalcPrice.
-                    JSONSLQueryResult = ExecuteSQLQuery("PRIVARAGetMinINMNum", string.Empty);
+                    JSONSLQueryResult = ExecuteSQLQuery("TRCGetMinINMNum", string.Empty);
                     xTransNumsSL = GetSQLQueryXElementByJO(JSONSLQueryResult, "OINM");
                     if (xTransNumsSL is object && xTransNumsSL.Elements().Count() > 0)
                     {
@@ -474,7 +474,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         {
                             var jsonPayload = new JObject();
                             jsonPayload.Add(new JProperty("ParamList", "itemCode='" + item.Element("ItemCode").Value + "'&" + "transNum='" + item.Element("TransNum").Value + "'"));
-                            JSONSLQueryResult = ExecuteSQLQuery("PRIVARAGetCalcPrice", jsonPayload.ToString());
+                            JSONSLQueryResult = ExecuteSQLQuery("TRCGetCalcPrice", jsonPayload.ToString());
                             XElement xCalcPrices = GetSQLQueryXElementByJO(JSONSLQueryResult, "LastCalcPrice");
                             if (xCalcPrices is object && xCalcPrices.Elements().Count() > 0)
                             {

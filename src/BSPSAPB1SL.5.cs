@@ -341,7 +341,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     // parameter early; a null item becomes an empty code.
                     JProperty paramList = new JProperty("ParamList", "Item='" + (item ?? string.Empty).Replace("'", "''") + "'");
                     requestBody.Add(paramList);
-                    JObject queryResult = ExecuteSQLQuery("PRIVARAGetSpecialPrices", requestBody.ToString());
+                    JObject queryResult = ExecuteSQLQuery("TRCGetSpecialPrices", requestBody.ToString());
 
                     XElement queryResultSQL = GetSQLQueryXElementByJO(queryResult, "SpecialPrices");     // 2015/08/19 Z19AUG #20586
                     if (queryResultSQL != null && queryResultSQL.Elements().Count() > 0)

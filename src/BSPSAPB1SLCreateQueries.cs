@@ -152,6 +152,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 var sqlQuery = @"select [DocEntry],[LineNum],[Quantity] from [RDR1] where [DocEntry] = :docEntry";
                 CreateSQLQuery("TRCGetBaseDocLine", sqlQuery);
             }
+            if (!CheckSQLQueryExist("TRCGetSOLFreight"))
+            {
+                // Connect patches this query to its full column list once the assembly reaches
+                // 8.12.2.61, so it has to exist first.
+                var sqlQuery = @"select [DocEntry],[LineNum],[ExpnsCode],[LineTotal] from [RDR2] where [DocEntry] = :docEntry";
+                CreateSQLQuery("TRCGetSOLFreight", sqlQuery);
+            }
             if (!CheckSQLQueryExist("TRCGetLotDelivery"))
             {
                 // In the serial branch, SUM(1) counts one unit per serial number within each

@@ -302,7 +302,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     JObject jParamList = new JObject();
                     JProperty paramList = new JProperty("ParamList", "item='" + item + "'");
                     jParamList.Add(paramList);
-                    JObject jGeneralService = ExecuteSQLQuery("PRIVARAGetMinPriceList", jParamList.ToString());
+                    JObject jGeneralService = ExecuteSQLQuery("TRCGetMinPriceList", jParamList.ToString());
 
                     XElement oPlResult = GetSQLQueryXElementByJO(jGeneralService, "PriceList");
                     string itemPriceList = "1";
@@ -320,7 +320,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     paramList = new JProperty("ParamList", "itemCode='" + item + "'&cardCode='" + EscapeCharacter(custName, false) + "'&priceList=" + itemPriceList);
                     jParamList.Add(paramList);
 
-                    jGeneralService = ExecuteSQLQuery("PRIVARAGetBasePriceList", jParamList.ToString());
+                    jGeneralService = ExecuteSQLQuery("TRCGetBasePriceList", jParamList.ToString());
                     XElement innerPriceList = GetSQLQueryXElementByJO(jGeneralService, "PriceListBasic");
                     if (innerPriceList != null && innerPriceList.Elements().Count() > 0)
                     {
@@ -414,7 +414,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                                                      + "'&sItem='" + EscapeCharacter(sItemCode, false) + "'&sCardCode='" + EscapeCharacter(sCardCode, false) + "'");
                 jParamList.Add(paramList);
 
-                JObject jGeneralService = ExecuteSQLQuery("PRIVARAGetUomPrice", jParamList.ToString());
+                JObject jGeneralService = ExecuteSQLQuery("TRCGetUomPrice", jParamList.ToString());
                 xSpecialPriceArray = GetSQLQueryJArrayByJO(jGeneralService, "value");
             }
             else if (!_useSemantic)
@@ -660,7 +660,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 JProperty paramList = new JProperty("ParamList", $"BName='" + EscapeCharacter(branchName, false) + "'");
                 jParamList.Add(paramList);
 
-                JObject jGeneralService = ExecuteSQLQuery("PRIVARAGetBranchId", jParamList.ToString());
+                JObject jGeneralService = ExecuteSQLQuery("TRCGetBranchId", jParamList.ToString());
                 xBranchArray = GetSQLQueryJArrayByJO(jGeneralService, "value");
             }
             else if (!_useSemantic)

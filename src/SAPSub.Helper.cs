@@ -26,11 +26,11 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 string procName = string.Empty;
                 if (!isSOI)
                 {
-                    procName = "PRIVARAGetDupTrackPackNo";
+                    procName = "TRCGetDupTrackPackNo";
                 }
                 else
                 {
-                    procName = "PRIVARAGetDupTrackNo";
+                    procName = "TRCGetDupTrackNo";
                 }
                 foreach (string track in itemArr)
                 {
@@ -545,7 +545,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 JProperty oCriteriaList = new JProperty("ParamList", "sUserName='" + _sUsername + "'");
                 oCriteria.Add(oCriteriaList);
 
-                joArray = GetSQLQueryJArrayByJO(ExecuteSQLQuery("PRIVARAGetNextCustomNumByUser", oCriteria.ToString()));
+                joArray = GetSQLQueryJArrayByJO(ExecuteSQLQuery("TRCGetNextCustomNumByUser", oCriteria.ToString()));
             }
             else if (!_useSemantic)
             {
@@ -563,7 +563,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             {
                 if (_useSLForSAPSQL)
                 {
-                    joArray = GetSQLQueryJArrayByJO(ExecuteSQLQuery("PRIVARAGetNextCustomerNumByCompany", string.Empty));
+                    joArray = GetSQLQueryJArrayByJO(ExecuteSQLQuery("TRCGetNextCustomerNumByCompany", string.Empty));
                 }
                 else if (!_useSemantic)
                 {
@@ -760,7 +760,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     JProperty oCriteriaList = new JProperty("ParamList",
                         "ObjectCode='" + ObjectCode.ToString() + "'&" + "UserName='" + _sUsername + "'");
                     oCriteria.Add(oCriteriaList);
-                    JObject joSequence = ExecuteSQLQuery("PRIVARAGetDefaultSeriesByUser", oCriteria.ToString());
+                    JObject joSequence = ExecuteSQLQuery("TRCGetDefaultSeriesByUser", oCriteria.ToString());
                     joBP = GetSQLQueryJArrayByJO(joSequence, "value");
                 }
                 else if (!_useSemantic)
