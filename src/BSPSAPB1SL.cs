@@ -632,8 +632,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             if(!string.IsNullOrEmpty(iItemType))
             {
                 sql += String.Format("ItemType eq '{0}'", iItemType);
-                // The connector for the match criteria is "and" only when a type filter was added;
-                // the item group filter below adds its own "and" separately.
+                // The connector for the match criteria is "and" once a type or group condition
+                // stands in the filter; the item group filter below adds its own "and" separately.
                 anyWhereFilter = "and";
             }
             if (!string.IsNullOrEmpty(_sItemGroupType))
@@ -675,6 +675,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     // The group code is written unquoted because ItemsGroupCode is numeric in the
                     // service layer.
                     sql += string.Format("ItemsGroupCode eq {0}", itemGroupCode);
+                    anyWhereFilter = "and";
                 }
             }
             this.BuildSqlBasedOnMatchCriterial(ref sql, _MatchCriteria, "ItemCode", this.AddQuote(this._sMatchSearchString), this.AddQuote(this._sMatchRangeFromName), this.AddQuote(this._sMatchRangeToName), anyWhereFilter);
