@@ -359,7 +359,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         private bool CheckAsnType(string sType, ref string sTransactionType)
         {
             bool bReturn = true;
-            // This uses the same names as the overload above, but gives the transaction type name.
+            // Maps the descriptive name, ignoring case, or the code to the transaction type name.
             // On false, sTransactionType is left unchanged.
             switch (sType.ToUpper())
             {
