@@ -412,7 +412,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     // oDelivery and after the draft exists, not to the first POST.
                     if (!isDis)
                     {
-                        ProcessLot(xOrder, lstLotNode, adExpenses, "WAREHOUSE SHIPPING ADVICE", isASN ? true : isOverrideLotsAllocatedOnSalesOrder, docEntry);
+                        ProcessLot(xOrder, lstLotNode, adExpenses, isASN ? "ADVANCE SHIP NOTICE" : "WAREHOUSE SHIPPING ADVICE", isASN ? true : isOverrideLotsAllocatedOnSalesOrder, docEntry);
                         ProcessExpensesLine945(adExpenses, docEntry, isASN);
                     }
 
@@ -496,7 +496,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                 break;
                         }
 
-                        ProcessLot(xOrder, lstLotNode, oDelivery, "WAREHOUSE SHIPPING ADVICE", isASN ? true : isOverrideLotsAllocatedOnSalesOrder, docEntry);
+                        ProcessLot(xOrder, lstLotNode, oDelivery, isASN ? "ADVANCE SHIP NOTICE" : "WAREHOUSE SHIPPING ADVICE", isASN ? true : isOverrideLotsAllocatedOnSalesOrder, docEntry);
                         // This call edits adExpenses, which was already posted; the PATCH below
                         // sends oDelivery only.
                         ProcessExpensesLine945(adExpenses, docEntry, isASN);
