@@ -25,9 +25,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
       { ""ItemCode"": ""L100"", ""ItemName"": ""Assembly labour"", ""ItemType"": ""itLabor"", ""BarCode"": """", ""ItemsGroupCode"": 103 },
       { ""ItemCode"": ""T100"", ""ItemName"": ""Travel"", ""ItemType"": ""itFixedAssets"", ""BarCode"": """", ""ItemsGroupCode"": 103 } ] },
   ""Tables"": {
-    ""OITB"": [ { ""ItmsGrpCod"": 101, ""ItmsGrpNam"": ""Hardware"" }, { ""ItmsGrpCod"": 102, ""ItmsGrpNam"": ""Brackets"" }, { ""ItmsGrpCod"": 103, ""ItmsGrpNam"": ""Services"" } ],
-    ""OITM"": [ { ""ItemCode"": ""A100"", ""ItmsGrpCod"": 101 }, { ""ItemCode"": ""A200"", ""ItmsGrpCod"": 102 }, { ""ItemCode"": ""B100"", ""ItmsGrpCod"": 101 },
-              { ""ItemCode"": ""L100"", ""ItmsGrpCod"": 103 }, { ""ItemCode"": ""T100"", ""ItmsGrpCod"": 103 } ] } }";
+    ""OITB"": [ { ""ItmsGrpCod"": 101, ""ItmsGrpNam"": ""Hardware"" }, { ""ItmsGrpCod"": 102, ""ItmsGrpNam"": ""Brackets"" }, { ""ItmsGrpCod"": 103, ""ItmsGrpNam"": ""Services"" } ] } }";
 
         private readonly StandIn _standIn = new StandIn(Data);
         private readonly BSPSAPB1SL _plugin = new BSPSAPB1SL();

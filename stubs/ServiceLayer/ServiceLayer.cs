@@ -27,7 +27,8 @@ class ServiceLayer
         ["BusinessPartners"] = ["CardCode"], ["Items"] = ["ItemCode"], ["UserTablesMD"] = ["TableName"],
         ["UserFieldsMD"] = ["TableName", "FieldID"], ["SQLQueries"] = ["SqlCode"], ["PriceLists"] = ["PriceListNo"],
         ["SalesPersons"] = ["SalesEmployeeCode"], ["PickLists"] = ["Absoluteentry"], ["BlanketAgreements"] = ["AgreementNo"],
-        ["Series"] = ["Series"],
+        ["Series"] = ["Series"], ["PaymentTermsTypes"] = ["GroupNumber"], ["Warehouses"] = ["WarehouseCode"], ["ShippingTypes"] = ["Code"],
+        ["UnitOfMeasurements"] = ["AbsEntry"], ["ProductTrees"] = ["TreeCode"], ["ItemGroups"] = ["Number"],
     };
 
     readonly object gate = new();
@@ -35,6 +36,7 @@ class ServiceLayer
     readonly Sql sql;
     readonly HashSet<string> sessions = new();
     Dictionary<string, List<JsonObject>> sets = new(StringComparer.OrdinalIgnoreCase);
+    bool written = true;
 
     // The data file: CompanyDB, Users (name -> password), CompanyInfo, AdminInfo, Entities (set -> entities), Tables (table -> rows).
     public ServiceLayer(JsonObject data)
@@ -71,17 +73,24 @@ class ServiceLayer
     {
         var list = Set(set);
         var doc = DocOf(set);
+        var series = set.Equals("Series", StringComparison.OrdinalIgnoreCase) || e["Series"] == null ? null
+            : Set("Series").FirstOrDefault(s => Cmp(Val(s["Series"]), Val(e["Series"])) == 0);
         if (doc.Set != null)
         {
             e["DocEntry"] ??= Next(list, "DocEntry");
-            e["DocNum"] ??= Next(list, "DocNum");
-            if (doc.Code != "112") e["DocObjectCode"] ??= doc.Name;
+            e["DocNum"] ??= series?["NextNumber"]?.DeepClone() ?? Next(list, "DocNum");
+            if (doc.Code != "112") e["DocObjectCode"] ??= doc.Code == "1250000001" ? doc.Code : doc.Name;
             e["DocumentStatus"] ??= "bost_Open";
             e["Cancelled"] ??= "tNO";
             e["CancelStatus"] ??= "csNo";
-            if (e["DocumentLines"] is JsonArray lines)
-                for (int i = 0; i < lines.Count; i++) if (lines[i] is JsonObject l) l["LineNum"] ??= i;
+            foreach (var c in new[] { "DocumentAdditionalExpenses", "DocumentLineAdditionalExpenses", "DocumentSpecialLines" }) e[c] ??= new JsonArray();
         }
+        else if (set.Equals("Items", StringComparison.OrdinalIgnoreCase))
+        {
+            e["SalesItemsPerUnit"] ??= 1;
+            foreach (var c in new[] { "QuantityOnStock", "QuantityOrderedByCustomers", "QuantityOrderedFromVendors" }) e[c] ??= 0;
+        }
+        else if (set.Equals("BlanketAgreements", StringComparison.OrdinalIgnoreCase)) e["DocNum"] ??= Next(list, "DocNum");
         else if (set.Equals("UserFieldsMD", StringComparison.OrdinalIgnoreCase))
         {
             var same = list.Where(f => Cmp(Val(f["TableName"]), Val(e["TableName"])) == 0).ToList();
@@ -90,13 +99,53 @@ class ServiceLayer
         }
         else if (KeyOf(set) is ["AgreementNo" or "Absoluteentry"] k) e[k[0]] ??= Next(list, k[0]);
         var keys = KeyOf(set);
-        if (keys.All(k => e[k] != null) && Find(set, keys.Select(k => ((string)null, Val(e[k]))).ToList()) != null) throw Duplicate;
+        if (keys.All(k => e[k] != null) && Find(set, keys.Select(k => ((string)null, Val(e[k]))).ToList()) != null)
+            throw set.Equals("BusinessPartners", StringComparison.OrdinalIgnoreCase)
+                ? new SlError(-10, $"Code '{e["CardCode"]}' already assigned to a business partner; enter a unique business partner code", 400) : Duplicate;
         // A series that numbers a new entry moves on.
-        if (!loading && !set.Equals("Series", StringComparison.OrdinalIgnoreCase) && e["Series"] != null
-            && Set("Series").FirstOrDefault(s => Cmp(Val(s["Series"]), Val(e["Series"])) == 0) is JsonObject series)
-            series["NextNumber"] = Num(series["NextNumber"]) + 1;
+        if (!loading && series != null) series["NextNumber"] = Num(series["NextNumber"]) + 1;
+        Fill(e);
+        if (doc.Set != null && doc.Code != "112") Consume(e);
         list.Add(e);
         return e;
+    }
+
+    static IEnumerable<JsonObject> Lines(JsonObject d) => ((d?["DocumentLines"] ?? d?["StockTransferLines"]) as JsonArray)?.OfType<JsonObject>() ?? [];
+
+    // What SAP fills in on the lines of a new entity, and on lines that a PATCH adds.
+    static void Fill(JsonObject e)
+    {
+        foreach (var name in new[] { "DocumentLines", "StockTransferLines", "PickListsLines", "BlanketAgreements_ItemsLines" })
+        {
+            if (e[name] is not JsonArray lines) continue;
+            string num = name == "BlanketAgreements_ItemsLines" ? "AgreementRowNumber" : "LineNum";
+            foreach (var l in lines.OfType<JsonObject>())
+            {
+                l[num] ??= lines.OfType<JsonObject>().Where(x => x[num] != null).Select(x => (int)Num(x[num])).DefaultIfEmpty(-1).Max() + 1;
+                if (name is not ("DocumentLines" or "StockTransferLines")) continue;
+                l["LineStatus"] ??= "bost_Open";
+                l["VisualOrder"] ??= l[num].DeepClone();
+                l["RemainingOpenQuantity"] ??= l["Quantity"]?.DeepClone();
+                l["TreeType"] ??= "iNotATree";
+            }
+        }
+    }
+
+    // A line that names its base line (BaseType, BaseEntry, BaseLine) takes its quantity from that line's open quantity:
+    // the base line closes at zero, and the base document when all its lines are closed.
+    void Consume(JsonObject e)
+    {
+        foreach (var l in Lines(e))
+        {
+            var type = Val(l["BaseType"]);
+            var based = Docs.FirstOrDefault(d => Cmp(d.Code, type) == 0 || d.Name.Equals("o" + type, StringComparison.OrdinalIgnoreCase));
+            if (based.Set == null || l["BaseEntry"] == null) continue;
+            var b = Find(based.Set, [(null, Val(l["BaseEntry"]))]);
+            if (Lines(b).FirstOrDefault(x => Cmp(Val(x["LineNum"]), Val(l["BaseLine"])) == 0) is not JsonObject bl) continue;
+            bl["RemainingOpenQuantity"] = Math.Max(0, Num(bl["RemainingOpenQuantity"]) - Num(l["Quantity"]));
+            if (Num(bl["RemainingOpenQuantity"]) == 0) bl["LineStatus"] = "bost_Close";
+            if (Lines(b).All(x => Cmp(Val(x["LineStatus"]), "bost_Close") == 0)) b["DocumentStatus"] = "bost_Close";
+        }
     }
 
     static SlError Duplicate => new(-2035, "This entry already exists in the following tables (ODBC -2035)", 400);
@@ -122,9 +171,10 @@ class ServiceLayer
                 else if (!sessions.Contains(c.Request.Cookies["B1SESSION"] ?? ""))
                     throw new SlError(301, "Invalid session or session already timeout.", 401);
                 else if (path == "Logout") { sessions.Remove(c.Request.Cookies["B1SESSION"]); reply = new Reply(204); }
-                else if (path == "$batch") reply = Batch(body);
+                else if (path == "$batch") { reply = Batch(body); written = true; }
                 else reply = Handle(c.Request.Method.ToUpperInvariant(), path, c.Request.QueryString.Value ?? "", body,
                     c.Request.Headers["Prefer"].ToString(), c.Request.Headers["B1S-ReplaceCollectionsOnPatch"].ToString());
+                written |= c.Request.Method != "GET" && !path.EndsWith("/List");
             }
             catch (Exception ex) { reply = Fail(ex); }
         }
@@ -199,15 +249,16 @@ class ServiceLayer
                 }
             return new Reply(200, Text(Page(rows.ToList(), q, prefer, set, new JsonObject())));
         }
-        var e = Find(set, Key(m.Groups[2].Value)) ?? throw NoMatch;
+        var e = (m.Groups[2].Value.Trim() == "" ? null : Find(set, Key(m.Groups[2].Value))) ?? throw NoMatch;
         switch (method, action)
         {
             case ("GET", ""): return new Reply(200, Text(Select(e, q.GetValueOrDefault("$select"))));
-            case ("PATCH", ""): Merge(e, Obj(body), replaceCollections.Equals("true", StringComparison.OrdinalIgnoreCase)); return new Reply(204);
+            case ("PATCH", ""): Merge(e, Obj(body), replaceCollections.Equals("true", StringComparison.OrdinalIgnoreCase)); Fill(e); return new Reply(204);
             case ("PUT", ""):
                 var replaced = Obj(body);
                 foreach (var k in KeyOf(set)) replaced[k] = e[k]?.DeepClone();
                 Set(set)[Set(set).IndexOf(e)] = replaced;
+                Fill(replaced);
                 return new Reply(204);
             case ("DELETE", ""): Set(set).Remove(e); return new Reply(204);
             case ("POST" or "GET", "List") when set == "SQLQueries":
@@ -215,9 +266,14 @@ class ServiceLayer
                 var values = Regex.Matches(plist, @"(\w+)\s*=\s*(?:'((?:[^']|'')*)'|([^&]*))")
                     .ToDictionary(p => p.Groups[1].Value, p => p.Groups[2].Success ? p.Groups[2].Value.Replace("''", "'") : p.Groups[3].Value.Trim(), StringComparer.OrdinalIgnoreCase);
                 var result = new JsonObject { ["SqlText"] = e["SqlText"]?.DeepClone() };
+                if (written) sql.Load(sets);
+                written = false;
                 return new Reply(200, Text(Page(sql.Run((string)e["SqlText"], values), q, prefer, $"SQLQueries('{e["SqlCode"]}')/List", result)));
-            case ("POST", "Cancel"): e["Cancelled"] = "tYES"; e["CancelStatus"] = "csCancelled"; e["DocumentStatus"] = "bost_Close"; return new Reply(204);
-            case ("POST", "Close"): e["DocumentStatus"] = "bost_Close"; return new Reply(204);
+            case ("POST", "Cancel" or "Close"):
+                if (action == "Cancel") { e["Cancelled"] = "tYES"; e["CancelStatus"] = "csCancelled"; }
+                e["DocumentStatus"] = "bost_Close";
+                foreach (var l in Lines(e)) l["LineStatus"] = "bost_Close";
+                return new Reply(204);
             case ("POST", "SaveDraftToDocument") when set == "Drafts": SaveDraft(e); return new Reply(204);
         }
         throw new SlError(-1, $"Invalid action {method} {path}", 400);
