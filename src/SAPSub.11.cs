@@ -62,6 +62,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     JObject updateInfo = new JObject();
                     updateInfo.Add("ItemCode", itemCode);
                     updateInfo.Add("LineNum", existedLine["LineNum"]);
+                    updateInfo.Add("BaseLine", existedLine["BaseLine"]);
                     updateInfo.Add("Quantity", quantity);
                     updatedLines.Add(updateInfo);
                 }

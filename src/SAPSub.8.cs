@@ -497,9 +497,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         }
 
                         ProcessLot(xOrder, lstLotNode, oDelivery, isASN ? "ADVANCE SHIP NOTICE" : "WAREHOUSE SHIPPING ADVICE", isASN ? true : isOverrideLotsAllocatedOnSalesOrder, docEntry);
-                        // This call edits adExpenses, which was already posted; the PATCH below
-                        // sends oDelivery only.
-                        ProcessExpensesLine945(adExpenses, docEntry, isASN);
+                        ProcessExpensesLine945(oDelivery, docEntry, isASN);
 
                         sLink = string.Format("https://" + _sSLServer + "/b1s/v1/Drafts({0})", iDocEntry);
                         SendDocumentRequest(sLink, oDelivery, "PATCH", false);
