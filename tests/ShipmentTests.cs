@@ -11,8 +11,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
     {
         private const string Data = @"{ ""CompanyDB"": ""SBODEMO"", ""Users"": { ""manager"": ""1234"" }, ""AdminInfo"": { ""UniqueSerialNo"": ""usn_None"" },
   ""Entities"": {
-    ""BusinessPartners"": [ { ""CardCode"": ""C100"", ""CardType"": ""cCustomer"" }, { ""CardCode"": ""V100"", ""CardType"": ""cSupplier"" } ],
-    ""Items"": [ { ""ItemCode"": ""A100"" }, { ""ItemCode"": ""B100"", ""ManageBatchNumbers"": ""tYES"" }, { ""ItemCode"": ""K100"" } ],
+    ""BusinessPartners"": [ { ""CardCode"": ""C100"", ""CardType"": ""cCustomer"", ""SalesPersonCode"": 1, ""CommissionPercent"": 0 }, { ""CardCode"": ""V100"", ""CardType"": ""cSupplier"", ""SalesPersonCode"": 1, ""CommissionPercent"": 0 } ],
+    ""SalesPersons"": [ { ""SalesEmployeeCode"": 1, ""SalesEmployeeName"": ""Jane"", ""CommissionForSalesEmployee"": 3 } ],
+    ""Items"": [ { ""ItemCode"": ""A100"", ""CommissionPercent"": 7 }, { ""ItemCode"": ""B100"", ""ManageBatchNumbers"": ""tYES"" }, { ""ItemCode"": ""K100"" } ],
     ""ProductTrees"": [ { ""TreeCode"": ""K100"", ""TreeType"": ""iSalesTree"", ""Quantity"": 1, ""ProductTreeLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 2 } ] } ],
     ""Orders"": [
       { ""CardCode"": ""C100"", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 10 }, { ""ItemCode"": ""B100"", ""Quantity"": 5, ""UnitsOfMeasurment"": 1 } ] },
@@ -21,6 +22,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
           { ""ItemCode"": ""B100"", ""Quantity"": 2, ""UnitsOfMeasurment"": 1, ""DocumentLineAdditionalExpenses"": [ { ""ExpenseCode"": 2, ""GroupCode"": 1, ""LineTotal"": 3, ""PaidToDate"": 0 } ] } ] } ],
     ""PurchaseOrders"": [ { ""CardCode"": ""V100"", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 6 }, { ""ItemCode"": ""B100"", ""Quantity"": 4 } ] } ] },
   ""Tables"": {
+    ""OADM"": [ { ""CrdCommUse"": ""N"", ""SlpCommUse"": ""Y"", ""ItmCommUse"": ""N"" } ],
     ""OITL"": [ { ""LogEntry"": 7, ""DocEntry"": 1, ""DocLine"": 1, ""DocType"": 17, ""ApplyType"": 17, ""ItemCode"": ""B100"" },
               { ""LogEntry"": 8, ""DocEntry"": 2, ""DocLine"": 2, ""DocType"": 17, ""ApplyType"": 17, ""ItemCode"": ""B100"" } ],
     ""ITL1"": [ { ""LogEntry"": 7, ""ItemCode"": ""B100"", ""MdAbsEntry"": 1, ""SysNumber"": 1, ""AllocQty"": 5 },
@@ -83,7 +85,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
                 "<Pack><U_TRC_UCC>0002</U_TRC_UCC><U_TRC_TRACK>1Z2</U_TRC_TRACK>" + Item("A100", 1, 0) + "</Pack>"));
             var delivery = (JObject)_sl.Values("DeliveryNotes").Single();
             Assert.Equal("SOPI", (string)delivery["U_TRC_ASNT"]);
-            Assert.Equal(new[] { "A100 3 0 1", "B100 3 1 1" }, delivery["DocumentLines"].Select(l => $"{l["ItemCode"]} {l["Quantity"]} {l["BaseLine"]} {l["BaseEntry"]}"));
+            Assert.Equal(new[] { "A100 3 0 1 3", "B100 3 1 1 3" }, delivery["DocumentLines"].Select(l => $"{l["ItemCode"]} {l["Quantity"]} {l["BaseLine"]} {l["BaseEntry"]} {l["CommisionPercent"]}"));
             Assert.Equal("LOT-7 3", string.Join(",", delivery["DocumentLines"][1]["BatchNumbers"].Select(b => $"{b["BatchNumber"]} {b["Quantity"]}")));
             Assert.Equal(new[] { "1 0001 1Z1 5 A100:2,B100:3", "2 0002 1Z2 1 A100:1" }, delivery["DocumentPackages"].Select(p =>
                 $"{p["Number"]} {p["U_TRC_UCC"]} {p["U_TRC_TRACK"]} {p["U_TRC_CARTONCT"]} " + string.Join(",", p["DocumentPackageItems"].Select(i => $"{i["ItemCode"]}:{i["Quantity"]}"))));
@@ -113,6 +115,18 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             Assert.Equal("LOT-8 2", string.Join(",", line["BatchNumbers"].Select(b => $"{b["BatchNumber"]} {b["Quantity"]}")));
             Assert.Equal("2 3", string.Join(",", line["DocumentLineAdditionalExpenses"].Select(x => $"{x["ExpenseCode"]} {x["LineTotal"]}")));
             Assert.Equal(new JArray(0.0, 2.0, 0.0), Open("Orders", 2));
+        }
+
+        [Fact]
+        public void WithCreate945DraftTheShipmentStaysADraft()
+        {
+            _plugin.Connect(ConnectTests.ConnectRequest("localhost:" + _standIn.Port, "1234", "Create945Draft", "true"));
+            Assert.Equal(new[] { "Info: Status OK" }, Ship("Warehouse Shipping Advice SOI", 1, "C100", Item("A100", 3, 0)));
+            var draft = (JObject)_sl.Values("Drafts").Single();
+            Assert.Equal("Draft Delivery " + draft["DocEntry"], Key());
+            Assert.Equal("15 A100 3", $"{draft["DocObjectCode"]} {draft["DocumentLines"][0]["ItemCode"]} {draft["DocumentLines"][0]["Quantity"]}");
+            Assert.Empty(_sl.Values("DeliveryNotes"));
+            Assert.Equal(new JArray(10.0, 5.0), Open("Orders", 1));
         }
 
         [Fact]
