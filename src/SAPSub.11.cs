@@ -368,7 +368,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 string sDocEntry = GetPOEntry(sDocNum);
 
                 // Stops before any lookup or update when the PO number has no matching entry.
-                if (sDocEntry == null)
+                if (string.IsNullOrEmpty(sDocEntry))
                 {
                     throw new Exception(string.Format("Cannot find Purchase Order number {0}.", sDocNum));
                 }

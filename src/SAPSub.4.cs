@@ -107,7 +107,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             }
             else if (sDocumentType == "Purchase Order Change")
             {
-                String cancelItem = _oConfigSettings.GetValue("CancelItem");
+                String cancelItem = _oConfigSettings.GetValue("CancelItem", string.Empty, bUsePartnerLevelSettings);
                 bool blockAdd = _oConfigSettings.GetBoolValue("blockAdd", false, bUsePartnerLevelSettings);
 
                 bool bEnableCancelLineItem = !String.IsNullOrEmpty(cancelItem);
