@@ -23,7 +23,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         {
             string sMethodName = "CheckDocumentUpdatePrice";
             LogMethodStarted(_sCLASS_NAME, sMethodName);
-            string sPriceVerification = _oConfigSettings.GetValue("PRICEVERIFICATION");
+            string sPriceVerification = _oConfigSettings.GetValue("PRICEVERIFICATION", string.Empty, _oConfigSettings.GetBoolValue("UsePartnerLevelSettings", false));
 
             LogTrace("sPriceVerification:" + sPriceVerification);
             if (string.IsNullOrEmpty(sPriceVerification))

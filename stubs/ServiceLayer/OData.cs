@@ -73,20 +73,25 @@ static class OData
         : new JsonObject(sel.Split(',').Select(s => s.Trim()).Where(s => s != "").Distinct()
             .Select(s => KeyValuePair.Create(s, e[s]?.DeepClone())));
 
-    // PATCH: objects merge; a collection is replaced when B1S-ReplaceCollectionsOnPatch is true, otherwise its lines
-    // merge by LineNum and new lines are added.
+    // PATCH: objects merge; a collection's lines merge by LineNum and new lines are added; when
+    // B1S-ReplaceCollectionsOnPatch is true, the lines that the PATCH leaves out are removed.
     public static void Merge(JsonObject into, JsonObject from, bool replace)
     {
         foreach (var (k, v) in from.ToList())
         {
             if (into[k] is JsonObject o && v is JsonObject p) Merge(o, p, replace);
-            else if (into[k] is JsonArray a && v is JsonArray b && !replace)
+            else if (into[k] is JsonArray a && v is JsonArray b)
+            {
+                var kept = new JsonArray();
                 foreach (var item in b)
                 {
                     var line = item is JsonObject lo && lo["LineNum"] != null
                         ? a.OfType<JsonObject>().FirstOrDefault(x => Cmp(Val(x["LineNum"]), Val(lo["LineNum"])) == 0) : null;
-                    if (line != null) Merge(line, (JsonObject)item, replace); else a.Add(item?.DeepClone());
+                    if (line != null) Merge(line, (JsonObject)item, replace); else if (!replace) a.Add(item?.DeepClone());
+                    if (replace) kept.Add((line ?? item)?.DeepClone());
                 }
+                if (replace) into[k] = kept;
+            }
             else into[k] = v?.DeepClone();
         }
     }
