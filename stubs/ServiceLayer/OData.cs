@@ -87,6 +87,9 @@ static class OData
                 {
                     var line = item is JsonObject lo && lo["LineNum"] != null
                         ? a.OfType<JsonObject>().FirstOrDefault(x => Cmp(Val(x["LineNum"]), Val(lo["LineNum"])) == 0) : null;
+                    // The open quantity of a line follows a change of its quantity.
+                    if (line?["RemainingOpenQuantity"] != null && item["Quantity"] != null)
+                        line["RemainingOpenQuantity"] = Num(line["RemainingOpenQuantity"]) + Num(item["Quantity"]) - Num(line["Quantity"]);
                     if (line != null) Merge(line, (JsonObject)item, replace); else if (!replace) a.Add(item?.DeepClone());
                     if (replace) kept.Add((line ?? item)?.DeepClone());
                 }
