@@ -437,7 +437,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             try
             {
 
-                string documentType = xmlRequest.SelectSingleNode(string.Format("descendant-or-self::{0}", "Transaction")).Attributes["TransactionType"].Value;
+                string documentType = xmlRequest.SelectSingleNode(string.Format("//{0}", "Transaction")).Attributes["TransactionType"].Value;
 
                 if (documentType.ToUpper() == "Purchase Order".ToUpper())
                 {
