@@ -371,7 +371,14 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
                 // Workers append statuses in completion order, which is why the list is sorted by
                 // the index each worker stamped on its status before the response is written.
-                _MTC.RunMultiThreads(xmlRequest.SelectNodes("//Transaction[@TransactionType]").Cast<XmlNode>().ToList());
+                // Each worker is handed a request that holds its own transaction alone, as a single transaction comes.
+                _MTC.RunMultiThreads(xmlRequest.SelectNodes("//Transaction[@TransactionType]").Cast<XmlNode>().Select((transaction, i) =>
+                {
+                    var request = new XmlDocument();
+                    request.LoadXml(xmlRequest.OuterXml);
+                    request.SelectNodes("//Transaction[@TransactionType]").Cast<XmlNode>().Where((other, j) => j != i).ToList().ForEach(other => other.ParentNode.RemoveChild(other));
+                    return (XmlNode)request.DocumentElement;
+                }).ToList());
                 //re-assemble
                 _ResponseStatusList = _ResponseStatusList.OrderBy(x => int.Parse(x.Index)).ToList();
 

@@ -62,7 +62,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
                     block.SetAttribute("TransactionType", type);
                 }
                 var plugin = new BSPSAPB1SL { HostSettings = settings };
-                plugin.Connect(ConnectTests.ConnectRequest("localhost:" + standIn.Port, "1234", "UsePartnerLevelSettings", "true"));
+                plugin.Connect(ConnectTests.ConnectRequest("localhost:" + standIn.Port, "1234", "UsePartnerLevelSettings", "true", "exportThreads", "2"));
                 var doc = new XmlDocument();
                 doc.LoadXml(request);
                 var response = plugin.ExportTransactions(doc.DocumentElement);
@@ -132,6 +132,17 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             Assert.Equal(new[] { "Error : " + message }, statuses);
             Assert.Equal(Unchanged, Lines(order));
             Assert.Equal(PoUnchanged, Lines(po));
+        }
+
+        /// <summary>Two transactions in one request go through MultiThreadControler: each worker exports its own transaction.</summary>
+        [Fact]
+        public void SeveralTransactionsInOneRequestAreEachExportedAsIfTheyCameAlone()
+        {
+            string ack = Ack("501", "Standard"), transaction = ack.Substring(ack.IndexOf("<Transaction "), ack.IndexOf("</Transactions>") - ack.IndexOf("<Transaction "));
+            var (statuses, order, po) = Export(Change("<U_TRC_ConsSt>ST01</U_TRC_ConsSt>").Replace("</Transactions>", transaction + "</Transactions>"), "CancelItem", "Close Line Item");
+            Assert.Equal(new[] { "Info 301: Status OK", "Info 501: Status OK" }, statuses.OrderBy(s => s));
+            Assert.Equal("A100 12 5.5 Open|A200 4 8 Close|B100 2 3 Close|B200 6 2.5 Open", Lines(order));
+            Assert.Equal("A100 18 4.25 Open|B100 5 2 Open", Lines(po));
         }
     }
 }
