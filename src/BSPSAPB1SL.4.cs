@@ -413,12 +413,11 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     {
                         xChangedPriceFiltered.ForEach(delegate (XElement item)
                         {
-                            // Price is overwritten as PriceBEF divided by Rate. For example,
-                            // PriceBEF 250 with Rate 2.5 gives 100. A Rate of 0 throws
-                            // DivideByZeroException, and a non-numeric value throws
-                            // FormatException. Either one ends the whole catalog build.
-                            item.Element("Price").Value = (Decimal.Parse(item.Element("PriceBEF").Value) / Decimal.Parse(item.Element("Rate").Value)).ToString();
+                            // Price is the row's price of the chosen source: LastPurchasePrice
+                            // or LastEvaluatedPrice, the columns that the report query selects.
+                            item.SetElementValue("Price", item.Element(sPriceListName == "Last Purchase Price" ? "LastPurchasePrice" : "LastEvaluatedPrice").Value);
                         });
+                        lstXChangedPrices = xChangedPriceFiltered;
                     }
                 }
 
@@ -588,7 +587,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     {
                         // Only items whose ItemMasterUDF element equals "Y" are kept. An item that
                         // lacks the element throws NullReferenceException.
-                        lstTransformedItemCodes = sObj.lstItemCodes.Where(i => i.Element("U_PRIVARA_ItemMasterUDF").Value != null && i.Element("U_PRIVARA_ItemMasterUDF").Value == "Y").ToList();
+                        lstTransformedItemCodes = sObj.lstItemCodes.Where(i => i.Element("U_TRC_ItemMasterUDF").Value != null && i.Element("U_TRC_ItemMasterUDF").Value == "Y").ToList();
                     }
                     else
                     {
@@ -626,7 +625,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                            , new XElement("AccountID", "ALL")
                            , from b_item in innerJoinObectList
                              select Obdalia.Int.Platform.BSPPlugin.BSPBasePlugin.BuildObject(b_item.b.b.b.b.item, b_item.b.b.b.b.item_udf_group.DefaultIfEmpty(), b_item.b.b.b.item_bpcatalog_group.DefaultIfEmpty()
-                           , b_item.b.b.special_price_group.DefaultIfEmpty(), ((_bPullPriceByWarehouse) ? _useValue : _useValue), ((_bPullPriceByWarehouse) ? _useValue : _useValue), ((_bPullStockPriceByWarehouse) ? _useValue : false), lstXChangedPrices.Where(calcprice => calcprice.Element("ItemCode").Value == b_item.b.b.b.b.item.Element("ItemCode").Value).DefaultIfEmpty(), sObj, Enumerable.Empty<XElement>().DefaultIfEmpty(), b_item.b.fcalprice_group.DefaultIfEmpty(), b_item.lfcalprice_group.DefaultIfEmpty()));
+                           , b_item.b.b.special_price_group.DefaultIfEmpty(), ((_bPullPriceByWarehouse) ? _useValue : _useValue), ((_bPullPriceByWarehouse) ? _useValue : _useValue), ((_bPullStockPriceByWarehouse) ? _useValue : false), lstXChangedPrices.Where(calcprice => calcprice.Element("ItemCode").Value == b_item.b.b.b.b.item.Element("ItemCode").Value).DefaultIfEmpty(), sObj, lstXItemGroups.Where(g => g.Element("Number").Value == b_item.b.b.b.b.item.Element("ItemsGroupCode").Value).DefaultIfEmpty(), b_item.b.fcalprice_group.DefaultIfEmpty(), b_item.lfcalprice_group.DefaultIfEmpty()));
                     #endregion
 
                     ret.Add(xmlRecordData);
