@@ -27,7 +27,9 @@ static class OData
 
     static string Str(object o) => o switch { null => "", double d => d.ToString(CultureInfo.InvariantCulture), bool b => b ? "true" : "false", _ => o.ToString() };
 
-    static object Alias(object o) => o is string s && Docs.FirstOrDefault(d => d.Name.Equals(s, StringComparison.OrdinalIgnoreCase)).Code is string c ? c : o;
+    // A filter on a tYES/tNO property may use SAP's Y/N too.
+    static object Alias(object o) => o is string s && (Docs.FirstOrDefault(d => d.Name.Equals(s, StringComparison.OrdinalIgnoreCase)).Code
+        ?? (s == "tYES" ? "Y" : s == "tNO" ? "N" : null)) is string c ? c : o;
 
     // Numbers compare as numbers (a quoted number against a numeric property too); text compares without case, as SQL Server does.
     public static int? Cmp(object a, object b)
