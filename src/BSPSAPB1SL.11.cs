@@ -71,6 +71,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             destDoc.LoadXml(inventoryDocs.FirstOrDefault().InnerXml);
 
             header = destDoc.DocumentElement;
+            // The request's own lines give way to the pick lines that are appended below.
+            header.SelectNodes("StockTransferLines").Cast<XmlNode>().ToList().ForEach(line => header.RemoveChild(line));
 
             var rootElement = destPickLinesDoc.DocumentElement;
 
@@ -145,10 +147,11 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     throw new Exception("Line number " + pickLineNum + " of the Pick List doesn't exist in the Inventory Transfer Request");
                 }
                 //only executes if the tag is present
+                // Each SerialNumbers or BatchNumbers element of a line is one serial or batch entry.
                 //Serial Section that appends a bin allocation per serial number
                 mutatedInventoryLine.SelectNodes("SerialNumbers").Cast<XmlNode>().ToList().ForEach(batch =>
                 {
-                    batch.SelectNodes("SerialNumber").Cast<XmlNode>().ToList().ForEach(batchItem =>
+                    batch.SelectNodes(".").Cast<XmlNode>().ToList().ForEach(batchItem =>
                     {
                         XmlElement batchAllocation = ticketXmlDocument.CreateElement("BinAllocation");
 
@@ -177,7 +180,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 //Batch Section that appends a bin allocation per batch number
                 mutatedInventoryLine.SelectNodes("BatchNumbers").Cast<XmlNode>().ToList().ForEach(batch =>
                 {
-                    batch.SelectNodes("BatchNumber").Cast<XmlNode>().ToList().ForEach(batchItem =>
+                    batch.SelectNodes(".").Cast<XmlNode>().ToList().ForEach(batchItem =>
                     {
                         XmlElement batchAllocation = ticketXmlDocument.CreateElement("BinAllocation");
 
@@ -202,8 +205,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
                 // Reserve
                 //Extract the data from the BinAllocations
-                foreach (var binAllocation in (!_useSemantic ? binAllocations.Elements("results").Where(binAllocationLine => binAllocationLine.Element("PickLine").Value.ToString() == pickLineNum) :
-                    binAllocations.Elements("value").Where(binAllocationLine => binAllocationLine.Element("PickLine").Value.ToString() == pickLineNum)))
+                // The XS road answers rows under "results", the SQL and semantic roads under "value"; the
+                // SQL query names the request line BaseLineNumber.
+                foreach (var binAllocation in (!_useSemantic && !_useSLForSAPSQL ? binAllocations.Elements("results").Where(binAllocationLine => binAllocationLine.Element("PickLine").Value.ToString() == pickLineNum) :
+                    binAllocations.Elements("value").Where(binAllocationLine => (binAllocationLine.Element("PickLine") ?? binAllocationLine.Element("BaseLineNumber")).Value.ToString() == pickLineNum)))
                 {
                     XmlElement binAllocationElement = ticketXmlDocument.CreateElement("BinAllocation");
 

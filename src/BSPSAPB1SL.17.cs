@@ -185,8 +185,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
 				xmlWriter.WriteStartElement("Lines");
 
-				// Pick lists join on AbsEntry = AbsId. Other transfers join on DocEntry.
-				foreach (var line in isPickList ? xLines.Elements().Where(x => x.Element("AbsEntry").Value.Equals(header.Element("AbsId").Value)).ToList() : xLines.Elements().Where(x => x.Element("DocEntry").Value.Equals(header.Element("DocEntry").Value)).ToList())
+				// Pick lists join on PickIdNo. Other transfers join on DocEntry.
+				foreach (var line in isPickList ? xLines.Elements().Where(x => x.Element("PickIdNo").Value.Equals(header.Element("PickIdNo").Value)).ToList() : xLines.Elements().Where(x => x.Element("DocEntry").Value.Equals(header.Element("DocEntry").Value)).ToList())
 				{
 					XElement xLine = new XElement("Line", line.Elements());
 					xLine.WriteTo(xmlWriter);

@@ -123,6 +123,7 @@ class ServiceLayer
             {
                 l[num] ??= lines.OfType<JsonObject>().Where(x => x[num] != null).Select(x => (int)Num(x[num])).DefaultIfEmpty(-1).Max() + 1;
                 if (name is not ("DocumentLines" or "StockTransferLines")) continue;
+                l["DocEntry"] ??= e["DocEntry"]?.DeepClone();
                 l["LineStatus"] ??= "bost_Open";
                 l["VisualOrder"] ??= l[num].DeepClone();
                 l["RemainingOpenQuantity"] ??= l["Quantity"]?.DeepClone();
