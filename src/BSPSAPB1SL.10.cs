@@ -512,8 +512,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             {
                 // Every id is expected to match a header that has PriceList and SalesPersonCode
                 // elements; the price-list id and salesperson code are overwritten in place with
-                // their names.
-                XElement lnhere = xHeader.Elements().Where(h => h.Element(keyNodeName).Value == sDocEntry).FirstOrDefault();
+                // their names. A draft header's key carries "-Draft", which is cut off to compare.
+                XElement lnhere = xHeader.Elements().Where(h => RemoveSuffix(h.Element(keyNodeName).Value) == sDocEntry).FirstOrDefault();
                 XElement priceListID = lnhere.Element("PriceList");
                 XElement salesEmployeeCode = lnhere.Element("SalesPersonCode");
 

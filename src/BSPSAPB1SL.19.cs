@@ -40,6 +40,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 {
                     sTranKey += "-INV";
                 }
+                string sStatusKey = sTranKey;
                 xmlWriter.WriteStartElement("Transaction");
                 xmlWriter.WriteAttributeString("TransactionKey", sTranKey);
                 xmlWriter.WriteAttributeString("TransactionID", sTranID);
@@ -79,9 +80,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 }
                 foreach (ASNOrder asnOrder in Ship.lstAsnOrder)
                 {
-                    // From here on sTranKey holds a bare DocEntry. After the loop it keeps the
-                    // last order's DocEntry, and that value, not the suffixed key, is what goes
-                    // into the response status.
+                    // From here on sTranKey holds a bare DocEntry; the response status takes the
+                    // suffixed key kept in sStatusKey.
                     sTranKey = asnOrder.DocEntry;
 
                     if (!Ship.isInvoice)
@@ -360,11 +360,11 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 {
                     // A status is recorded once for each shipment right after its XML is written.
                     // It reports success even though nothing has been imported yet at this point.
-                    this._ResponseStatusList.Add(new ResponseStatus(StatusSeverity.Info, "Transaction Successful", TransactionMode.Import, Ship.U_TRC_ASNT + (isAlt ? "-Alternate" : ""), sTranKey, sTranID, ""));
+                    this._ResponseStatusList.Add(new ResponseStatus(StatusSeverity.Info, "Transaction Successful", TransactionMode.Import, Ship.U_TRC_ASNT + (isAlt ? "-Alternate" : ""), sStatusKey, sTranID, ""));
                 }
                 else
                 {
-                    this._ResponseStatusList.Add(new ResponseStatus(StatusSeverity.Info, "Transaction Successful", TransactionMode.Import, "Invoice", sTranKey, sTranID, ""));
+                    this._ResponseStatusList.Add(new ResponseStatus(StatusSeverity.Info, "Transaction Successful", TransactionMode.Import, "Invoice", sStatusKey, sTranID, ""));
                 }
             }
             LogMethodEnded(_sCLASS_NAME, sMETHOD_NAME);
