@@ -214,7 +214,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         }
                         else
                         {
-                            WriteImportPickTicketsXml(xmlWriter, xHeaders, xLines, txnInfo.TransactionType, xItemLot, sPickTicket);
+                            WriteImportPickTicketsXml(xmlWriter, xHeaders, xLines, txnInfo.TransactionType, xItemLot, sPickTicket, sPickStatus);
                         }
                     }
                     sSuffix = "-WSO";

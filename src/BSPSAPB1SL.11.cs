@@ -536,10 +536,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     //Merge text lines with document lines, using "After Line Number" to write comments on the lines
                     if (textLines.Count > 0)
                     {
-                        // The lines of every document are compared against each document's text
-                        // lines without checking DocEntry. Lines of other documents with the same
-                        // LineNum also receive the text.
-                        foreach (XElement line in xLines.Elements())
+                        // Only the lines of this document are compared against its text lines;
+                        // draft lines carry the "-Draft" suffix on their DocEntry.
+                        foreach (XElement line in xLines.Elements().Where(l => l.Element("DocEntry").Value.Equals(sTxnId + txnInfo.Suffix)))
                         {
                             string lineNum = line.Element("LineNum").Value.ToString();
 

@@ -121,8 +121,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 String sDocEntry = joRow["DocEntry"].ToString();
                 String sLineNum = joRow["LineNum"].ToString();
                 // Only the first matching line receives the columns. A row with no matching line
-                // is dropped.
-                XElement xLine = xLines.Elements().Where(l => l.Element("DocEntry").Value.Equals(sDocEntry) && l.Element("LineNum").Value.Equals(sLineNum)).FirstOrDefault();
+                // is dropped. Draft lines carry the "-Draft" suffix on their DocEntry.
+                XElement xLine = xLines.Elements().Where(l => l.Element("DocEntry").Value.Equals(sDocEntry + txnInfo.Suffix) && l.Element("LineNum").Value.Equals(sLineNum)).FirstOrDefault();
                 if (xLine != null)
                 {
                     foreach (JToken jTok in joRow.Children())
@@ -522,8 +522,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         continue;
                     }
                     LogTrace(String.Format("Transportation Code(TrnspCode) from Header Level: {0}", sTrnspCode), null);
-                    // The code is placed unquoted in the filter, so it is compared as a number.
-                    String sUrl = string.Format("https://{0}/b1s/v1/ShippingTypes?$filter=Code eq {1}", _sSLServer, sTrnspCode);
+                    // The code is the entity's key, so the shipping type itself comes back.
+                    String sUrl = string.Format("https://{0}/b1s/v1/ShippingTypes({1})", _sSLServer, sTrnspCode);
 
                     JObject oResponse = CallSLApiGetJObj(sUrl, null, "GET");
                     if (oResponse == null)

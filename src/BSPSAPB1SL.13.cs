@@ -261,9 +261,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 		}
 
 		/// <summary>
-		/// Copies PickDate from the pick list onto every header value. It also adds the
-		/// ReleasedQuantity of the pick-list row whose OrderRowID and OrderEntry match the line's
-		/// LineNum and DocEntry.
+		/// Copies PickDate and the pick list's key (AbsId) from the pick list onto every header
+		/// value. Each line gets the pick list's key (AbsEntry), the key again as PickListIdNumber
+		/// when a pick-list row's OrderRowID and OrderEntry match the line's LineNum and DocEntry
+		/// (empty otherwise), and that row's ReleasedQuantity.
 		/// </summary>
 		private void GetRelQtyForPickTicket(ref XElement xLines, ref XElement xHeader, string sPickTicket)
         {
@@ -271,12 +272,14 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 			LogMethodStarted(_sCLASS_NAME, sMETHOD_NAME);
 			string cmd = "https://" + _sSLServer + "/b1s/v1/PickLists({0})";
 			XElement xPickList = GetXElementBySL(string.Format(cmd, sPickTicket), "PickList");
-			xHeader.Elements("value").ToList().ForEach(x => x.Add(xPickList.Element("PickDate")));
+			string sAbsEntry = xPickList.Element("Absoluteentry").Value;
+			xHeader.Elements("value").ToList().ForEach(x => x.Add(xPickList.Element("PickDate"), new XElement("AbsId", sAbsEntry)));
 			foreach (XElement line in xLines.Elements())
 			{
 				string lineNum = line.Element("LineNum").Value;
 				string orderEntry = line.Element("DocEntry").Value;
 				XElement xPickListLine = xPickList.Elements("PickListsLines").Where(xi => xi.Element("OrderRowID").Value.Equals(lineNum) && xi.Element("OrderEntry").Value.Equals(orderEntry)).FirstOrDefault();
+				line.Add(new XElement("AbsEntry", sAbsEntry), new XElement("PickListIdNumber", xPickListLine != null ? sAbsEntry : string.Empty));
 				if (xPickListLine != null)
 				{
 					foreach (XElement xQty in xPickListLine.Elements())
@@ -603,11 +606,11 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 					var xMaxLogEntry = this.GetSQLQueryXElementByJO(queryObj, "OITL");
 					if (xMaxLogEntry != null && xMaxLogEntry.Elements().Count() > 0)
 					{
-						var logEntry = xMaxLogEntry.Element("LogEntry").Value.ToString();
+						var logEntry = xMaxLogEntry.Element("value").Element("LogEntry").Value.ToString();
 						reqObj = new Newtonsoft.Json.Linq.JObject();
 						reqParam = new Newtonsoft.Json.Linq.JProperty("ParamList", "docEntry='" + entry + "'&logEntry='" + logEntry + "'");
 						reqObj.Add(reqParam);
-						queryObj = this.ExecuteSQLQuery("TRCGetLot", reqObj.ToString());
+						queryObj = this.ExecuteSQLQuery("TRCGetSOLot", reqObj.ToString());
 						var lotXEle = this.GetSQLQueryXElementByJO(queryObj, "Lot");
 						if (lotXEle != null && lotXEle.Elements().Count() > 0)
 						{
@@ -638,23 +641,23 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 		}
 
 		/// <summary>
-		/// Copies the header field named by TPLFiled into U_PRIVARA_3PL when it exists. When the
-		/// target is missing, a Root element is added to the header instead.
+		/// Copies the header field named by TPLFiled into U_TRC_3PL when it exists. When the
+		/// target is missing, it is added to the header.
 		/// </summary>
 		private void Replace3PL(ref XElement xHeader)
 		{
 			string sMETHOD_NAME = "Replace3PL()";
 			LogMethodStarted(_sCLASS_NAME, sMETHOD_NAME);
-			string sField = _oConfigSettings.GetValue("TPLFiled", "U_PRIVARA_3PL", false);
+			string sField = _oConfigSettings.GetValue("TPLFiled", "U_TRC_3PL", false);
 			if (!string.IsNullOrEmpty(sField) && xHeader.Element("value").Element(sField) != null)
 			{
-				if (xHeader.Element("value").Element("U_PRIVARA_3PL") != null)
+				if (xHeader.Element("value").Element("U_TRC_3PL") != null)
 				{
-					xHeader.Element("value").Element("U_PRIVARA_3PL").Value = xHeader.Element("value").Element(sField).Value;
+					xHeader.Element("value").Element("U_TRC_3PL").Value = xHeader.Element("value").Element(sField).Value;
 				}
 				else
 				{
-					xHeader.Add(new XElement("Root", xHeader.Element("value").Element(sField).Value));
+					xHeader.Element("value").Add(new XElement("U_TRC_3PL", xHeader.Element("value").Element(sField).Value));
 				}
 			}
 			LogMethodEnded(_sCLASS_NAME, sMETHOD_NAME);

@@ -167,8 +167,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         private void CreateAddressXml(XElement xHeader, XElement xAddress, string sAddressType)
         {
             // Expects names of at least six characters; a shorter sAddressType makes Substring
-            // throw. Child elements whose names start with these six characters are copied with
-            // their last character dropped, and DocEntry is copied unchanged.
+            // throw. Child elements whose names start with these six characters are copied under
+            // their own names, and DocEntry is copied unchanged.
             var sTruncatedAddressType = sAddressType.Substring(0, 6);
 
             if (xAddress != null)
@@ -182,7 +182,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         string sElementName = xChild.Name.ToString();
                         if (sElementName.StartsWith(sTruncatedAddressType))
                         {
-                            xShipToAddress.Add(new XElement(sElementName.Substring(0, sElementName.Length - 1), xChild.Value));
+                            xShipToAddress.Add(new XElement(sElementName, xChild.Value));
                         }
                         if (sElementName == "DocEntry")
                         {

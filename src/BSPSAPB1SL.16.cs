@@ -447,8 +447,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         {
             bool first = true;
             // Builds one filter for all keys. For example, ids 5 and 7 give "DocObjectCode eq '13'
-            // and DocEntry eq 5 or DocEntry eq 7". An empty list leaves a trailing " and ".
-            string whereClause = $"?$filter=DocObjectCode eq '{txnInfo.ObjectType}' and ";
+            // and (DocEntry eq 5 or DocEntry eq 7)". An empty list leaves a trailing " and ()".
+            string whereClause = $"?$filter=DocObjectCode eq '{txnInfo.ObjectType}' and (";
             foreach (string sTxnId in lstTxnIds)
             {
                 if (!first)
@@ -461,6 +461,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 }
                 whereClause += $"DocEntry eq {sTxnId}";
             }
+            whereClause += ")";
 
             string sUrl = "https://" + _sSLServer + "/b1s/v1/" + txnInfo.QueryCmd + whereClause;
 

@@ -101,9 +101,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
 					if (xItemLot != null)
 					{
-						// Lots are matched on DocEntry only, not LineNum, so every lot of the
-						// document is added to every line of that document.
-						foreach (var item in xItemLot.Elements().Where(x => x.Element("DocEntry").Value.Equals(line.Element("DocEntry").Value)).ToList())
+						// Lots are matched on DocEntry and LineNum, so each lot goes to its own
+						// line.
+						foreach (var item in xItemLot.Elements().Where(x => x.Element("DocEntry").Value.Equals(line.Element("DocEntry").Value) && x.Element("LineNum").Value.Equals(line.Element("LineNum").Value)).ToList())
 						{
 							XElement xLot = new XElement("Lot", item.Elements());
 							// Setting a value to null removes the child element, so the join keys
@@ -242,13 +242,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
 				xmlWriter.WriteStartElement("Lines");
 
-				foreach (var line in xLines.Elements().Where(x => x.Element("AbsEntry").Value.Equals(header.Element("AbsId").Value)).ToList())
+				foreach (var line in xLines.Elements().Where(x => x.Element("AbsEntry").Value.Equals(header.Element("AbsId").Value) && x.Element("DocEntry").Value.Equals(header.Element("DocEntry").Value)).ToList())
 				{
 					XElement xLine = new XElement("Line", line.Elements());
 
 					if (xItemLot != null)
 					{
-						foreach (var item in xItemLot.Elements().Where(x => x.Element("AbsEntry").Value.Equals(line.Element("AbsEntry").Value)).ToList())
+						foreach (var item in xItemLot.Elements().Where(x => x.Element("DocEntry").Value.Equals(line.Element("DocEntry").Value) && x.Element("LineNum").Value.Equals(line.Element("LineNum").Value)).ToList())
 						{
 							XElement xLot = new XElement("Lot", item.Elements());
 							xLot.SetElementValue("DocEntry", null);
@@ -304,13 +304,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
 				xmlWriter.WriteStartElement("Lines");
 
-				foreach (var line in xLines.Elements().Where(x => x.Element("AbsEntry").Value.Equals(header.Element("AbsId").Value)).ToList())
+				foreach (var line in xLines.Elements().Where(x => x.Element("AbsEntry").Value.Equals(header.Element("AbsId").Value) && x.Element("DocEntry").Value.Equals(header.Element("DocEntry").Value)).ToList())
 				{
 					XElement xLine = new XElement("Line", line.Elements());
 
 					if (xItemLot != null)
 					{
-						foreach (var item in xItemLot.Elements().Where(x => x.Element("AbsEntry").Value.Equals(line.Element("AbsEntry").Value)).ToList())
+						foreach (var item in xItemLot.Elements().Where(x => x.Element("DocEntry").Value.Equals(line.Element("DocEntry").Value) && x.Element("LineNum").Value.Equals(line.Element("LineNum").Value)).ToList())
 						{
 							XElement xLot = new XElement("Lot", item.Elements());
 							xLot.SetElementValue("DocEntry", null);
