@@ -27,7 +27,9 @@ static class OData
 
     static string Str(object o) => o switch { null => "", double d => d.ToString(CultureInfo.InvariantCulture), bool b => b ? "true" : "false", _ => o.ToString() };
 
-    static object Alias(object o) => o is string s && Docs.FirstOrDefault(d => d.Name.Equals(s, StringComparison.OrdinalIgnoreCase)).Code is string c ? c : o;
+    // A filter on a tYES/tNO property may use SAP's Y/N too.
+    static object Alias(object o) => o is string s && (Docs.FirstOrDefault(d => d.Name.Equals(s, StringComparison.OrdinalIgnoreCase)).Code
+        ?? (s == "tYES" ? "Y" : s == "tNO" ? "N" : null)) is string c ? c : o;
 
     // Numbers compare as numbers (a quoted number against a numeric property too); text compares without case, as SQL Server does.
     public static int? Cmp(object a, object b)
@@ -73,20 +75,28 @@ static class OData
         : new JsonObject(sel.Split(',').Select(s => s.Trim()).Where(s => s != "").Distinct()
             .Select(s => KeyValuePair.Create(s, e[s]?.DeepClone())));
 
-    // PATCH: objects merge; a collection is replaced when B1S-ReplaceCollectionsOnPatch is true, otherwise its lines
-    // merge by LineNum and new lines are added.
+    // PATCH: objects merge; a collection's lines merge by LineNum and new lines are added; when
+    // B1S-ReplaceCollectionsOnPatch is true, the lines that the PATCH leaves out are removed.
     public static void Merge(JsonObject into, JsonObject from, bool replace)
     {
         foreach (var (k, v) in from.ToList())
         {
             if (into[k] is JsonObject o && v is JsonObject p) Merge(o, p, replace);
-            else if (into[k] is JsonArray a && v is JsonArray b && !replace)
+            else if (into[k] is JsonArray a && v is JsonArray b)
+            {
+                var kept = new JsonArray();
                 foreach (var item in b)
                 {
                     var line = item is JsonObject lo && lo["LineNum"] != null
                         ? a.OfType<JsonObject>().FirstOrDefault(x => Cmp(Val(x["LineNum"]), Val(lo["LineNum"])) == 0) : null;
-                    if (line != null) Merge(line, (JsonObject)item, replace); else a.Add(item?.DeepClone());
+                    // The open quantity of a line follows a change of its quantity.
+                    if (line?["RemainingOpenQuantity"] != null && item["Quantity"] != null)
+                        line["RemainingOpenQuantity"] = Num(line["RemainingOpenQuantity"]) + Num(item["Quantity"]) - Num(line["Quantity"]);
+                    if (line != null) Merge(line, (JsonObject)item, replace); else if (!replace) a.Add(item?.DeepClone());
+                    if (replace) kept.Add((line ?? item)?.DeepClone());
                 }
+                if (replace) into[k] = kept;
+            }
             else into[k] = v?.DeepClone();
         }
     }
