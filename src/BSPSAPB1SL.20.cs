@@ -341,14 +341,14 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                             WriteTransactionElement(xmlWriter, "Pick Tickets", SqlResult["AbsEntry"].ToString() + "-PT-WSO",
                                             SqlResult["AbsEntry"].ToString(),
                                             Convert.ToDateTime(SqlResult["PickDate"].ToString().Length == 8 ? SqlResult["PickDate"].ToString().Substring(0, 4) + "-" + SqlResult["PickDate"].ToString().Substring(4, 2) + "-" + SqlResult["PickDate"].ToString().Substring(6, 2) : SqlResult["PickDate"].ToString()).ToString("yyyy-MM-dd"),
-                                            "0", SqlResult["U_PRIVARA_3PL"].ToString().Trim());
+                                            "0", SqlResult["U_TRC_3PL"].ToString().Trim());
                         }
                         else
                         {
                             WriteTransactionElement(xmlWriter, "Pick Tickets", SqlResult["AbsEntry"].ToString() + "-PT-WSO",
                                             SqlResult["AbsEntry"].ToString(),
                                             Convert.ToDateTime(SqlResult["PickDate"].ToString()).ToString("yyyy-MM-dd"),
-                                            "0", SqlResult["U_PRIVARA_3PL"].ToString().Trim());
+                                            "0", SqlResult["U_TRC_3PL"].ToString().Trim());
                         }
                     }
                 }
@@ -570,14 +570,14 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             {
                 bool pass = true;
 
-                pass = pass && !MatchStringForPT(resObj, _MatchCriteria, "3PL", _sMatchSearchString, _sMatchRangeFromName, _sMatchRangeToName);
+                pass = pass && !MatchStringForPT(resObj, _MatchCriteria, "U_TRC_3PL", _sMatchSearchString, _sMatchRangeFromName, _sMatchRangeToName);
                 pass = pass && !MatchPickStatus(resObj, "Status", sDocStatus);
                 pass = pass && !MatchDateForPT(resObj, "PickDate", _sDocumentStartDate, _sDocumentEndDate);
                 pass = pass && !MatchStringForPT(resObj, _sDocumentCriteria, "AbsEntry", _sDocSearchString, _sDocRangeFromName, _sDocRangeToName);
-                pass = pass && !MatchStringForPT(resObj, _sUDF1Criteria, "U_PRIVARA_UDF1", _sUDF1SearchString, _sUDF1RangeFromName, _sUDF1RangeToName);
-                pass = pass && !MatchStringForPT(resObj, _sUDF2Criteria, "U_PRIVARA_UDF2", _sUDF2SearchString, _sUDF2RangeFromName, _sUDF2RangeToName);
-                pass = pass && !MatchStringForPT(resObj, _sUDF3Criteria, "U_PRIVARA_UDF3", _sUDF3SearchString, _sUDF3RangeFromName, _sUDF3RangeToName);
-                pass = pass && !MatchStringForPT(resObj, _sUDF8Criteria, "U_PRIVARA_UDF8", _sUDF8SearchString, _sUDF8RangeFromName, _sUDF8RangeToName);
+                pass = pass && !MatchStringForPT(resObj, _sUDF1Criteria, "U_TRC_UDF1", _sUDF1SearchString, _sUDF1RangeFromName, _sUDF1RangeToName);
+                pass = pass && !MatchStringForPT(resObj, _sUDF2Criteria, "U_TRC_UDF2", _sUDF2SearchString, _sUDF2RangeFromName, _sUDF2RangeToName);
+                pass = pass && !MatchStringForPT(resObj, _sUDF3Criteria, "U_TRC_UDF3", _sUDF3SearchString, _sUDF3RangeFromName, _sUDF3RangeToName);
+                pass = pass && !MatchStringForPT(resObj, _sUDF8Criteria, "U_TRC_UDF8", _sUDF8SearchString, _sUDF8RangeFromName, _sUDF8RangeToName);
 
                 if (!pass)
                     continue;
@@ -590,7 +590,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     var _3PLList = _s3PLValues.Split(';').Where(i => !string.IsNullOrEmpty(i.Trim())).Select(i => i.Trim()).ToList();
                     if (_3PLList != null && _3PLList.Count() > 0)
                     {
-                        if (!_3PLList.Contains(resObj["U_PRIVARA_3PL"]?.ToString()))
+                        if (!_3PLList.Contains(resObj["U_TRC_3PL"]?.ToString()))
                             continue;
                     }
                 }
