@@ -99,7 +99,6 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     importItems.Add(new ImportTxnInfo("Invoices", "INV1", 13, "Invoice", false, "Invoices"));
                     importItems.Add(new ImportTxnInfo("Orders", "RDR1", 17, "Warehouse Shipping Order", false, "Orders"));
                     importItems.Add(new ImportTxnInfo("DeliveryNotes", "DLN1", 15, "Delivery", false, "DeliveryNotes"));
-                    importItems.Add(new ImportTxnInfo("DeliveryNotes", "DLN1", 15, "Delivery-Alternate", false, "DeliveryNotes"));
                     importItems.Add(new ImportTxnInfo("CreditNotes", "RIN1", 14, "Credit Memo", false, "CreditNotes"));
                     importItems.Add(new ImportTxnInfo("PurchaseOrders", "POR1", 22, "Purchase Order", false, "PurchaseOrders"));
                     importItems.Add(new ImportTxnInfo("InventoryTransferRequests", "INV1", 1250000001, "Warehouse Stock Transfer Shipment Advice", false, "InventoryTransferRequests"));
@@ -277,6 +276,15 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                             }
                             else if (SqlDocObjectCode.Equals("15") || SqlDocObjectCode.Equals("oDeliveryNotes"))
                             {
+                                // In "ALL" mode a delivery is written twice as well: "-ASN-ALT" and then
+                                // "-ASN".
+                                if (_sDocumentType.ToUpper().Equals("ALL"))
+                                {
+                                    WriteTransactionElement(xmlWriter, "Delivery-Alternate", SqlTranId + "-ASN-ALT", key["DocNum"].ToString().Trim(),
+                                        key["DocDate"].ToString().Trim(), key["DocTotal"].ToString().Trim(),
+                                        key["CardCode"].ToString().Trim());
+                                }
+
                                 SqlTranId = SqlTranId + "-ASN";
                                 SqlTranType = "Delivery";
                             }

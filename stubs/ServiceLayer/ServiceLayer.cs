@@ -98,6 +98,8 @@ class ServiceLayer
             e["FieldID"] ??= Next(same, "FieldID", 0);
         }
         else if (KeyOf(set) is ["AgreementNo" or "Absoluteentry"] k) e[k[0]] ??= Next(list, k[0]);
+        // SAP keeps the object type of pick lists in OPKL.ObjType (156), which the pick-list queries select by.
+        if (set.Equals("PickLists", StringComparison.OrdinalIgnoreCase)) e["ObjType"] ??= 156;
         var keys = KeyOf(set);
         if (keys.All(k => e[k] != null) && Find(set, keys.Select(k => ((string)null, Val(e[k]))).ToList()) != null)
             throw set.Equals("BusinessPartners", StringComparison.OrdinalIgnoreCase)
