@@ -99,7 +99,6 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     importItems.Add(new ImportTxnInfo("Invoices", "INV1", 13, "Invoice", false, "Invoices"));
                     importItems.Add(new ImportTxnInfo("Orders", "RDR1", 17, "Warehouse Shipping Order", false, "Orders"));
                     importItems.Add(new ImportTxnInfo("DeliveryNotes", "DLN1", 15, "Delivery", false, "DeliveryNotes"));
-                    importItems.Add(new ImportTxnInfo("DeliveryNotes", "DLN1", 15, "Delivery-Alternate", false, "DeliveryNotes"));
                     importItems.Add(new ImportTxnInfo("CreditNotes", "RIN1", 14, "Credit Memo", false, "CreditNotes"));
                     importItems.Add(new ImportTxnInfo("PurchaseOrders", "POR1", 22, "Purchase Order", false, "PurchaseOrders"));
                     importItems.Add(new ImportTxnInfo("InventoryTransferRequests", "INV1", 1250000001, "Warehouse Stock Transfer Shipment Advice", false, "InventoryTransferRequests"));
@@ -277,6 +276,15 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                             }
                             else if (SqlDocObjectCode.Equals("15") || SqlDocObjectCode.Equals("oDeliveryNotes"))
                             {
+                                // In "ALL" mode a delivery is written twice as well: "-ASN-ALT" and then
+                                // "-ASN".
+                                if (_sDocumentType.ToUpper().Equals("ALL"))
+                                {
+                                    WriteTransactionElement(xmlWriter, "Delivery-Alternate", SqlTranId + "-ASN-ALT", key["DocNum"].ToString().Trim(),
+                                        key["DocDate"].ToString().Trim(), key["DocTotal"].ToString().Trim(),
+                                        key["CardCode"].ToString().Trim());
+                                }
+
                                 SqlTranId = SqlTranId + "-ASN";
                                 SqlTranType = "Delivery";
                             }
@@ -341,14 +349,14 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                             WriteTransactionElement(xmlWriter, "Pick Tickets", SqlResult["AbsEntry"].ToString() + "-PT-WSO",
                                             SqlResult["AbsEntry"].ToString(),
                                             Convert.ToDateTime(SqlResult["PickDate"].ToString().Length == 8 ? SqlResult["PickDate"].ToString().Substring(0, 4) + "-" + SqlResult["PickDate"].ToString().Substring(4, 2) + "-" + SqlResult["PickDate"].ToString().Substring(6, 2) : SqlResult["PickDate"].ToString()).ToString("yyyy-MM-dd"),
-                                            "0", SqlResult["U_PRIVARA_3PL"].ToString().Trim());
+                                            "0", SqlResult["U_TRC_3PL"].ToString().Trim());
                         }
                         else
                         {
                             WriteTransactionElement(xmlWriter, "Pick Tickets", SqlResult["AbsEntry"].ToString() + "-PT-WSO",
                                             SqlResult["AbsEntry"].ToString(),
                                             Convert.ToDateTime(SqlResult["PickDate"].ToString()).ToString("yyyy-MM-dd"),
-                                            "0", SqlResult["U_PRIVARA_3PL"].ToString().Trim());
+                                            "0", SqlResult["U_TRC_3PL"].ToString().Trim());
                         }
                     }
                 }
@@ -570,14 +578,14 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             {
                 bool pass = true;
 
-                pass = pass && !MatchStringForPT(resObj, _MatchCriteria, "3PL", _sMatchSearchString, _sMatchRangeFromName, _sMatchRangeToName);
+                pass = pass && !MatchStringForPT(resObj, _MatchCriteria, "U_TRC_3PL", _sMatchSearchString, _sMatchRangeFromName, _sMatchRangeToName);
                 pass = pass && !MatchPickStatus(resObj, "Status", sDocStatus);
                 pass = pass && !MatchDateForPT(resObj, "PickDate", _sDocumentStartDate, _sDocumentEndDate);
                 pass = pass && !MatchStringForPT(resObj, _sDocumentCriteria, "AbsEntry", _sDocSearchString, _sDocRangeFromName, _sDocRangeToName);
-                pass = pass && !MatchStringForPT(resObj, _sUDF1Criteria, "U_PRIVARA_UDF1", _sUDF1SearchString, _sUDF1RangeFromName, _sUDF1RangeToName);
-                pass = pass && !MatchStringForPT(resObj, _sUDF2Criteria, "U_PRIVARA_UDF2", _sUDF2SearchString, _sUDF2RangeFromName, _sUDF2RangeToName);
-                pass = pass && !MatchStringForPT(resObj, _sUDF3Criteria, "U_PRIVARA_UDF3", _sUDF3SearchString, _sUDF3RangeFromName, _sUDF3RangeToName);
-                pass = pass && !MatchStringForPT(resObj, _sUDF8Criteria, "U_PRIVARA_UDF8", _sUDF8SearchString, _sUDF8RangeFromName, _sUDF8RangeToName);
+                pass = pass && !MatchStringForPT(resObj, _sUDF1Criteria, "U_TRC_UDF1", _sUDF1SearchString, _sUDF1RangeFromName, _sUDF1RangeToName);
+                pass = pass && !MatchStringForPT(resObj, _sUDF2Criteria, "U_TRC_UDF2", _sUDF2SearchString, _sUDF2RangeFromName, _sUDF2RangeToName);
+                pass = pass && !MatchStringForPT(resObj, _sUDF3Criteria, "U_TRC_UDF3", _sUDF3SearchString, _sUDF3RangeFromName, _sUDF3RangeToName);
+                pass = pass && !MatchStringForPT(resObj, _sUDF8Criteria, "U_TRC_UDF8", _sUDF8SearchString, _sUDF8RangeFromName, _sUDF8RangeToName);
 
                 if (!pass)
                     continue;
@@ -590,7 +598,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     var _3PLList = _s3PLValues.Split(';').Where(i => !string.IsNullOrEmpty(i.Trim())).Select(i => i.Trim()).ToList();
                     if (_3PLList != null && _3PLList.Count() > 0)
                     {
-                        if (!_3PLList.Contains(resObj["U_PRIVARA_3PL"]?.ToString()))
+                        if (!_3PLList.Contains(resObj["U_TRC_3PL"]?.ToString()))
                             continue;
                     }
                 }
