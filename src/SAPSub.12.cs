@@ -344,7 +344,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 // fetched by key below.
                 string strSQLInventoryTransferRequest = @"https://" + _sSLServer + @"/b1s/v1/InventoryTransferRequests?$filter=DocNum eq " + iKey.ToString(CultureInfo.InvariantCulture) + "&$select=DocEntry";
                 XElement oityXEle = GetXElementBySL(strSQLInventoryTransferRequest, "InventoryTransferRequest");
-                if (oityXEle.Element("value").Element("DocEntry") != null)
+                if (oityXEle.Element("value")?.Element("DocEntry") != null)
                 {
                     sDocEntry = oityXEle.Element("value").Element("DocEntry").Value;
                 }
