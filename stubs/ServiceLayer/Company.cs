@@ -59,7 +59,7 @@ static class Company
         ["cCustomer"] = "C", ["cSupplier"] = "S", ["cLid"] = "L", ["bo_ShipTo"] = "S", ["bo_BillTo"] = "B",
         ["iNotATree"] = "N", ["iSalesTree"] = "S", ["iAssemblyTree"] = "A", ["iProductionTree"] = "P", ["iTemplateTree"] = "T", ["iIngredient"] = "I",
         ["ps_Released"] = "R", ["ps_Picked"] = "Y", ["ps_PartiallyPicked"] = "P", ["ps_PartiallyDelivered"] = "D", ["ps_Closed"] = "C",
-        ["dDocument_Items"] = "I", ["dDocument_Service"] = "S",
+        ["dDocument_Items"] = "I", ["dDocument_Service"] = "S", ["InventoryTransferRequest"] = "1250000001",
     };
 
     // The value of a table's column for an entity, or for a line of it.

@@ -127,6 +127,7 @@ class ServiceLayer
                 l["VisualOrder"] ??= l[num].DeepClone();
                 l["RemainingOpenQuantity"] ??= l["Quantity"]?.DeepClone();
                 l["TreeType"] ??= "iNotATree";
+                if (name == "DocumentLines") l["DocumentLineAdditionalExpenses"] ??= new JsonArray();
             }
         }
     }
