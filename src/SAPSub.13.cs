@@ -31,7 +31,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             var lineIn944 = new List<string>();
 
             List<XElement> xITLines = itr.Elements("StockTransferLines").ToList();
-            // Closed pick list lines are dropped here, so later lookups by BaseLineNumber only
+            // Closed pick list lines are dropped here, so later lookups by OrderRowID (the request line) only
             // ever see lines that are not closed. When pt is null, this list stays null.
             List<XElement> xPickListLines = pt?.Elements("PickListsLines")?.Where(x => x.Element("PickStatus")?.Value != "ps_Closed").ToList();
             Dictionary<string, List<XElement>> dicPTLots = new Dictionary<string, List<XElement>>();
@@ -138,7 +138,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 // request's LineNum against the receipt's BaseLine.
                 var targStockTransferLine = stockTransferLines_JList.Where(jt => jt.Element("LineNum").Value == sBaseLine).Select(jt => jt).FirstOrDefault();
 
-                XElement xPTBaseLine = xPickListLines?.Where(x => x.Element("BaseLineNumber").Value == sBaseLine).FirstOrDefault();
+                XElement xPTBaseLine = xPickListLines?.Where(x => x.Element("OrderRowID").Value == sBaseLine).FirstOrDefault();
                 #region Check Received Quantities                
 
                 ///Line received quantity will not be checked if "From Pick List" is Checked in Integration Setting and Pick List Line is Closed.
