@@ -349,7 +349,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             foreach (var xmlLineNode in xmlLinesList)
             {
                 oBlaLine = new JObject();
-                foreach (XmlNode xmlChildNode in xmlLineNode.ChildNodes)
+                foreach (XmlNode xmlChildNode in xmlLineNode.ChildNodes.Cast<XmlNode>().ToList())
                 {
                     // DocType is never copied. EndOfWarranty goes through date handling. Only
                     // known fields and U_TRC user fields are sent.

@@ -447,7 +447,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 }
                 else
                 {
-                    string EmployeeName = document.SelectSingleNode("///SLPCode").InnerText;
+                    string EmployeeName = document.SelectSingleNode("//SLPCode").InnerText;
                     QueryEmployeeCommPect(cf, EmployeeName);
                 }
                 foreach (XmlNode xmlNode in xmlUseLines)
@@ -523,8 +523,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 // The flags arrive as Y or N and are rewritten as True or False so that
                 // Convert.ToBoolean can read them. Any other text throws.
                 cf.useCustomerComm = Convert.ToBoolean(getCommisstionSettingResultsArr[0]["CrdCommUse"].ToString().Replace("Y", "True").Replace("N", "False"));
-                cf.useEmployeeComm = Convert.ToBoolean(getCommisstionSettingResultsArr[0]["ItmCommUse"].ToString().Replace("Y", "True").Replace("N", "False"));
-                cf.useItemComm = Convert.ToBoolean(getCommisstionSettingResultsArr[0]["SlpCommUse"].ToString().Replace("Y", "True").Replace("N", "False"));
+                cf.useEmployeeComm = Convert.ToBoolean(getCommisstionSettingResultsArr[0]["SlpCommUse"].ToString().Replace("Y", "True").Replace("N", "False"));
+                cf.useItemComm = Convert.ToBoolean(getCommisstionSettingResultsArr[0]["ItmCommUse"].ToString().Replace("Y", "True").Replace("N", "False"));
             }
             LogMethodEnded(_sCLASS_NAME, sMethodName);
         }

@@ -30,7 +30,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             // Single quotes are doubled so the value stays inside the quoted filter literal. For
             // example, A'B becomes A''B.
             string sLookupId = (GUID ?? string.Empty).Replace("'", "''");
-            HttpWebRequest windowsUser = WebRequest.Create(new Uri("https://" + _sSLServer + "/b1s/v1/Drafts?$filter=U_TRC_DocLookupID eq '" + sLookupId + "'")) as HttpWebRequest;
+            HttpWebRequest windowsUser = WebRequest.Create(new Uri("https://" + _sSLServer + "/b1s/v1/Drafts?$filter=U_PRIVARA_DocLookupID eq '" + sLookupId + "'")) as HttpWebRequest;
             draft = SendRequest(windowsUser, null, "GET");
 
 

@@ -662,7 +662,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             }
             DateTime dt = Convert.ToDateTime(node.InnerText);
             string n_dt = dt.ToString("yyyy-MM-dd");
-            SetJObjectValue(jobj, fieldName, DateTime.Now.ToString("yyyy-MM-dd"));
+            SetJObjectValue(jobj, fieldName, n_dt);
             node.ParentNode.RemoveChild(node);
         }
 
