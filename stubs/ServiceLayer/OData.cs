@@ -74,7 +74,7 @@ static class OData
             .Select(s => KeyValuePair.Create(s, e[s]?.DeepClone())));
 
     // PATCH: objects merge; a collection is replaced when B1S-ReplaceCollectionsOnPatch is true, otherwise its lines
-    // merge by LineNum and new lines are added.
+    // merge by LineNum (partners' addresses by RowNum, contacts by InternalCode) and new lines are added.
     public static void Merge(JsonObject into, JsonObject from, bool replace)
     {
         foreach (var (k, v) in from.ToList())
@@ -83,8 +83,8 @@ static class OData
             else if (into[k] is JsonArray a && v is JsonArray b && !replace)
                 foreach (var item in b)
                 {
-                    var line = item is JsonObject lo && lo["LineNum"] != null
-                        ? a.OfType<JsonObject>().FirstOrDefault(x => Cmp(Val(x["LineNum"]), Val(lo["LineNum"])) == 0) : null;
+                    var key = item is JsonObject lo ? new[] { "LineNum", "RowNum", "InternalCode" }.FirstOrDefault(n => lo[n] != null) : null;
+                    var line = key != null ? a.OfType<JsonObject>().FirstOrDefault(x => Cmp(Val(x[key]), Val(item[key])) == 0) : null;
                     if (line != null) Merge(line, (JsonObject)item, replace); else a.Add(item?.DeepClone());
                 }
             else into[k] = v?.DeepClone();

@@ -90,7 +90,11 @@ class ServiceLayer
             e["SalesItemsPerUnit"] ??= 1;
             foreach (var c in new[] { "QuantityOnStock", "QuantityOrderedByCustomers", "QuantityOrderedFromVendors" }) e[c] ??= 0;
         }
-        else if (set.Equals("BlanketAgreements", StringComparison.OrdinalIgnoreCase)) e["DocNum"] ??= Next(list, "DocNum");
+        else if (set.Equals("BlanketAgreements", StringComparison.OrdinalIgnoreCase))
+        {
+            e["AgreementNo"] ??= Next(list, "AgreementNo");
+            e["DocNum"] ??= Next(list, "DocNum");
+        }
         else if (set.Equals("UserFieldsMD", StringComparison.OrdinalIgnoreCase))
         {
             var same = list.Where(f => Cmp(Val(f["TableName"]), Val(e["TableName"])) == 0).ToList();
@@ -115,10 +119,10 @@ class ServiceLayer
     // What SAP fills in on the lines of a new entity, and on lines that a PATCH adds.
     static void Fill(JsonObject e)
     {
-        foreach (var name in new[] { "DocumentLines", "StockTransferLines", "PickListsLines", "BlanketAgreements_ItemsLines" })
+        foreach (var name in new[] { "DocumentLines", "StockTransferLines", "PickListsLines", "BlanketAgreements_ItemsLines", "BPAddresses", "ContactEmployees" })
         {
             if (e[name] is not JsonArray lines) continue;
-            string num = name == "BlanketAgreements_ItemsLines" ? "AgreementRowNumber" : "LineNum";
+            string num = name switch { "BlanketAgreements_ItemsLines" => "AgreementRowNumber", "BPAddresses" => "RowNum", "ContactEmployees" => "InternalCode", _ => "LineNum" };
             foreach (var l in lines.OfType<JsonObject>())
             {
                 l[num] ??= lines.OfType<JsonObject>().Where(x => x[num] != null).Select(x => (int)Num(x[num])).DefaultIfEmpty(-1).Max() + 1;
