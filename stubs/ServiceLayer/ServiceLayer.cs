@@ -126,6 +126,7 @@ class ServiceLayer
             foreach (var l in lines.OfType<JsonObject>())
             {
                 l[num] ??= lines.OfType<JsonObject>().Where(x => x[num] != null).Select(x => (int)Num(x[num])).DefaultIfEmpty(-1).Max() + 1;
+                if (name == "BlanketAgreements_ItemsLines") l["AgreementNo"] ??= e["AgreementNo"]?.DeepClone();
                 if (name is not ("DocumentLines" or "StockTransferLines")) continue;
                 l["LineStatus"] ??= "bost_Open";
                 l["VisualOrder"] ??= l[num].DeepClone();
