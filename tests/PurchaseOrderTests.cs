@@ -156,6 +156,22 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         }
 
         [Theory]
+        [InlineData("<ItemCode>I100</ItemCode>", "<ItemCode>NOPE</ItemCode>", "Error Parsing Purchase Order PO-1 Export XML... \nPurchase Order Item Line 1: Item # 'NOPE' does not exist in SAP. \n")]
+        [InlineData("<U_TRC_ASNT>Standard</U_TRC_ASNT>", "", "Invalid ASN Type: ''")]
+        [InlineData("<CardName>Harbor Supply</CardName>", "", "Please provide Customer Name for customer creation.")]
+        public void MistakesAreReportedAndNothingIsPosted(string from, string to, string message)
+        {
+            using (var standIn = new StandIn(Data))
+            {
+                var response = Export(Plugin(standIn), Order(Customer).Replace(from, to));
+                Assert.Equal(new[] { "Error   : " + message }, Statuses(response));
+                var sl = new ServiceLayerClient(standIn.Port);
+                Assert.Empty(sl.Values("Orders"));
+                Assert.Empty(sl.Values("PurchaseOrders"));
+            }
+        }
+
+        [Theory]
         [InlineData("Y", "N", "N", "<SLPCode>Jane Seller</SLPCode>", "2.5,2.5")]
         [InlineData("N", "Y", "N", "<SLPCode>Jane Seller</SLPCode>", "4,4")]
         [InlineData("N", "Y", "N", "", "8,8")]
