@@ -75,8 +75,9 @@ static class OData
         : new JsonObject(sel.Split(',').Select(s => s.Trim()).Where(s => s != "").Distinct()
             .Select(s => KeyValuePair.Create(s, e[s]?.DeepClone())));
 
-    // PATCH: objects merge; a collection's lines merge by LineNum and new lines are added; when
-    // B1S-ReplaceCollectionsOnPatch is true, the lines that the PATCH leaves out are removed.
+    // PATCH: objects merge; a collection's lines merge by LineNum (partners' addresses by RowNum, contacts by
+    // InternalCode) and new lines are added; when B1S-ReplaceCollectionsOnPatch is true, the lines that the PATCH leaves
+    // out are removed.
     public static void Merge(JsonObject into, JsonObject from, bool replace)
     {
         foreach (var (k, v) in from.ToList())
@@ -87,8 +88,8 @@ static class OData
                 var kept = new JsonArray();
                 foreach (var item in b)
                 {
-                    var line = item is JsonObject lo && lo["LineNum"] != null
-                        ? a.OfType<JsonObject>().FirstOrDefault(x => Cmp(Val(x["LineNum"]), Val(lo["LineNum"])) == 0) : null;
+                    var key = item is JsonObject lo ? new[] { "LineNum", "RowNum", "InternalCode" }.FirstOrDefault(n => lo[n] != null) : null;
+                    var line = key != null ? a.OfType<JsonObject>().FirstOrDefault(x => Cmp(Val(x[key]), Val(item[key])) == 0) : null;
                     // The open quantity of a line follows a change of its quantity.
                     if (line?["RemainingOpenQuantity"] != null && item["Quantity"] != null)
                         line["RemainingOpenQuantity"] = Num(line["RemainingOpenQuantity"]) + Num(item["Quantity"]) - Num(line["Quantity"]);
