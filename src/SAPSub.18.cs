@@ -447,7 +447,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 }
                 else
                 {
-                    string EmployeeName = document.SelectSingleNode("///SLPCode").InnerText;
+                    string EmployeeName = document.SelectSingleNode("//SLPCode").InnerText;
                     QueryEmployeeCommPect(cf, EmployeeName);
                 }
                 foreach (XmlNode xmlNode in xmlUseLines)
