@@ -163,8 +163,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         #region Use SL methods
 
         /// <summary>
-        /// Escapes the URL before use, then strips odata.metadata so callers see only the payload
-        /// properties.
+        /// Escapes the URL before use, then strips odata.metadata and odata.nextLink so callers see
+        /// only the payload properties.
         /// </summary>
         private JObject CallSLApiGetJObj(string sUrl, string sBody = null, string sHttpMethod = "POST")
         {
@@ -177,6 +177,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
             if (jResult != null)
                 jResult.Remove("odata.metadata");
+            jResult?.Remove("odata.nextLink");
 
             LogMethodEnded(_sCLASS_NAME, sMethodName);
             return jResult;

@@ -266,14 +266,15 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         }
 
         /// <summary>
-        /// Escapes the URL before use, then strips odata.metadata so callers see only the payload
-        /// properties.
+        /// Escapes the URL before use, then strips odata.metadata and odata.nextLink so callers see
+        /// only the payload properties.
         /// </summary>
         private JObject CallSLApiGetJObj(string sUrl, string sBody = null, string sHttpMethod = "POST")
         {
             var httpReq = WebRequest.Create(new Uri(EscapeUrl(sUrl))) as HttpWebRequest;
             JObject jResult = SendRequest(httpReq, sBody, sHttpMethod);
             jResult?.Remove("odata.metadata");
+            jResult?.Remove("odata.nextLink");
             return jResult;
         }
 

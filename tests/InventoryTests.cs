@@ -17,15 +17,16 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
     ""Warehouses"": [ { ""WarehouseCode"": ""01"", ""WarehouseName"": ""Main"", ""Inactive"": ""tNO"", ""DropShip"": ""tNO"" },
                      { ""WarehouseCode"": ""02"", ""WarehouseName"": ""East"", ""Inactive"": ""tNO"", ""DropShip"": ""tNO"" } ],
     ""Items"": [
-      { ""ItemCode"": ""A100"", ""ItemName"": ""Anchor bolt"", ""ItemsGroupCode"": 101, ""InventoryItem"": ""tYES"", ""Frozen"": ""tNO"", ""U_TRC_ItemMasterUDF"": ""Y"",
+      { ""ItemCode"": ""A100"", ""ItemName"": ""Anchor bolt"", ""ItemsGroupCode"": 101, ""InventoryItem"": ""tYES"", ""Frozen"": ""tNO"", ""U_TRC_ItemMasterUDF"": ""Y"", ""UpdateDate"": ""2026-11-30"", ""UpdateTime"": ""09:00:00"",
         ""LastPurchasePrice"": 3.5, ""QuantityOnStock"": 14, ""ItemBarCodeCollection"": [ { ""Barcode"": ""0001001"", ""FreeText"": ""each"" } ],
         ""ItemPrices"": [ { ""PriceList"": 1, ""Price"": 4.0 }, { ""PriceList"": 2, ""Price"": 5.5 } ],
         ""ItemWarehouseInfoCollection"": [ { ""WarehouseCode"": ""01"", ""InStock"": 10, ""Committed"": 3, ""Ordered"": 5 }, { ""WarehouseCode"": ""02"", ""InStock"": 4 } ] },
-      { ""ItemCode"": ""B100"", ""ItemName"": ""Bearing"", ""ItemsGroupCode"": 102, ""InventoryItem"": ""tYES"", ""Frozen"": ""tNO"", ""U_TRC_ItemMasterUDF"": ""N"",
+      { ""ItemCode"": ""B100"", ""ItemName"": ""Bearing"", ""ItemsGroupCode"": 102, ""InventoryItem"": ""tYES"", ""Frozen"": ""tNO"", ""U_TRC_ItemMasterUDF"": ""N"", ""CreateDate"": ""2026-10-01"", ""CreateTime"": ""08:00:00"",
         ""LastPurchasePrice"": 6.0, ""ItemBarCodeCollection"": [], ""ItemPrices"": [ { ""PriceList"": 2, ""Price"": 8.25 } ],
         ""ItemWarehouseInfoCollection"": [ { ""WarehouseCode"": ""01"", ""InStock"": 2, ""Committed"": 1 } ] },
-      { ""ItemCode"": ""F100"", ""ItemName"": ""Flange"", ""ItemsGroupCode"": 101, ""InventoryItem"": ""tYES"", ""Frozen"": ""tYES"", ""U_TRC_ItemMasterUDF"": ""Y"",
-        ""LastPurchasePrice"": 2.0, ""ItemBarCodeCollection"": [], ""ItemPrices"": [], ""ItemWarehouseInfoCollection"": [ { ""WarehouseCode"": ""02"", ""InStock"": 7 } ] } ],
+      { ""ItemCode"": ""F100"", ""ItemName"": ""Flange"", ""ItemsGroupCode"": 101, ""InventoryItem"": ""tYES"", ""Frozen"": ""tYES"", ""U_TRC_ItemMasterUDF"": ""Y"", ""UpdateDate"": ""2015-01-05"", ""UpdateTime"": ""09:00:00"",
+        ""LastPurchasePrice"": 2.0, ""ItemBarCodeCollection"": [], ""ItemPrices"": [], ""ItemWarehouseInfoCollection"": [ { ""WarehouseCode"": ""02"", ""InStock"": 7 } ] },
+      { ""ItemCode"": ""G100"", ""ItemsGroupCode"": 101, ""InventoryItem"": ""tYES"", ""Frozen"": ""tNO"", ""CreateDate"": ""2026-11-01"", ""CreateTime"": ""08:00:00"" } ],
     ""SpecialPrices"": [ { ""CardCode"": ""C100"", ""ItemCode"": ""A100"", ""Price"": 4.8, ""DiscountPercent"": 10 } ] },
   ""Tables"": {
     ""OSCN"": [ { ""CardCode"": ""C100"", ""ItemCode"": ""A100"", ""Substitute"": ""ACME-A1"" } ],
@@ -69,7 +70,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         [Fact]
         public void CatalogGivesTheReportAndCalculatedPricesPerItem()
         {
-            _plugin.Connect(ConnectTests.ConnectRequest("localhost:" + _standIn.Port));
+            // The items are read in pages of two; A100, B100 and G100 match.
+            _plugin.Connect(ConnectTests.ConnectRequest("localhost:" + _standIn.Port, "1234", "OdataPageSize", "2"));
             var response = Import("InventoryType", "Catalog", "PriceSource", "Last Purchase Price", "FilterBySQLForInventoryReport", "true",
                 "ItemGroups", "Hardware;Bearings", "ActiveInactive", "Active", "AvailableForTrc", "true",
                 "AdditionalItemAndPricingData", "true", "PriceLists", "Retail");
@@ -86,6 +88,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         [InlineData(true, "ActiveInactive", "Inactive", "F100/02/7/7/2.00/14.00")]
         [InlineData(false, "AvailableForTrc", "true", "A100/01/10/12/3.50/35.00", "A100/02/4/4/3.50/14.00", "F100/02/7/7/2.00/14.00")]
         [InlineData(true, "AvailableForTrc", "true", "A100/01/10/12/3.50/35.00", "A100/02/4/4/3.50/14.00", "F100/02/7/7/2.00/14.00")]
+        [InlineData(true, "Interval", "3650", "A100/01/10/12/3.50/35.00", "A100/02/4/4/3.50/14.00", "B100/01/2/1/6.00/12.00")]
         [InlineData(false, "IncludeSpecialPricing", "true", "A100/01/10/12/3.50/35.00/C100:4.32", "A100/02/4/4/3.50/14.00/C100:4.32",
             "B100/01/2/1/6.00/12.00/C100:8.25", "F100/02/7/7/2.00/14.00/C100:0.00")]
         public void InventoryReportFilters(bool sqlFilter, string name, string value, params string[] expected)
