@@ -126,7 +126,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 {
                     string queryURLFormat1 = "https://" + _sSLServer + "/b1s/v1/{0}?$select=DocEntry,DocNum,DocDate,CardCode,DocObjectCode,ToWarehouse";
                     string searchLink = BuildTransactionSearchString(queryURLFormat1, processtype.HeaderTable, processtype.ObjectType, sCookies, _sDocumentStatus, processtype.TransactionType);
-                    transactionLinks.Add(searchLink);
+                    if (!_sDocumentStatus.Equals("DRAFT")) transactionLinks.Add(searchLink);
                 }
                 else
                 {
@@ -299,7 +299,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                 // "-INV-ALT" and then "-INV".
                                 if (_sDocumentType.ToUpper().Equals("ALL"))
                                 {
-                                    WriteTransactionElement(xmlWriter, "INVOICE-ALTERNATE", SqlTranId + "-INV-ALT", key["DocNum"].ToString().Trim(),
+                                    WriteTransactionElement(xmlWriter, "Invoice-Alternate", SqlTranId + "-INV-ALT", key["DocNum"].ToString().Trim(),
                                         key["DocDate"].ToString().Trim(), key["DocTotal"].ToString().Trim(),
                                         key["CardCode"].ToString().Trim());
                                 }

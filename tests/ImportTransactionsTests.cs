@@ -161,6 +161,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             Assert.Equal(new[] { "B100" }, Values(Txn(response, "2-Draft-POA"), "PurchaseOrderAcknowledgement/PurchaseOrderAcknowledgement/Lines/Line/ItemCode"));
         }
 
+        [Fact]
+        public void AnAlternateInvoiceKeyOfTheAllTypesListIsImportedWithItsListedType()
+        {
+            var type = _plugin.GetTransactionList(Host.Request("Search")).SelectSingleNode("//Transactions[TransactionKey='1-INV-ALT']/TransactionType").InnerText;
+            Assert.Equal(new[] { "Invoice-Alternate" }, Values(Import(_plugin, type, "1-INV-ALT"), "ResponseStatus/Status[@TransactionKey='1-INV-ALT']/@TransactionType"));
+        }
+
         [Theory]
         [InlineData("Credit Memo", "1-CM", "1-CM")]
         [InlineData("Sales Order", "1", "1-POA")]

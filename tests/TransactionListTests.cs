@@ -101,6 +101,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         [InlineData("DocumentType=Invoice|DocumentStatus=Open", "1-INV")]
         [InlineData("DocumentType=Invoice|DocumentStatus=Closed", "2-INV")]
         [InlineData("DocumentType=Invoice|DocumentStatus=Draft", "1-Draft-INV")]
+        [InlineData("DocumentStatus=Draft", "1-Draft-INV-ALT,1-Draft-INV")]
         [InlineData("DocumentType=Invoice|DocumentDate.StartDate=2026-11-06|DocumentDate.EndDate=2026-12-31", "2-INV,1-Draft-INV")]
         [InlineData("DocumentType=Invoice|ShipType=FedEx", "2-INV")]
         [InlineData("DocumentType=PickTicket|DocumentStatus=PickTicket - Picked", "2-PT-WSO")]
