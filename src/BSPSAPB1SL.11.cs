@@ -134,11 +134,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     inventoryLines
                     .FirstOrDefault(hg =>
                     {
-                        // Matching is on LineNum alone, across the lines of every queried request.
-                        // If two requests share a LineNum, the first request in lstTicketIds order
-                        // wins, whatever OrderEntry the pick line has.
+                        // Matching is on the request that the pick line names (OrderEntry) and its LineNum.
                         var pickLineNumberInInventorytTransferRequest = hg.SelectSingleNode("LineNum").InnerText;
-                        return pickLineNumberInInventorytTransferRequest == pickLineNum;
+                        return hg.SelectSingleNode("DocEntry")?.InnerText == pickLineTicketId && pickLineNumberInInventorytTransferRequest == pickLineNum;
                     })
                     ?.Clone();
 
@@ -206,9 +204,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 // Reserve
                 //Extract the data from the BinAllocations
                 // The XS road answers rows under "results", the SQL and semantic roads under "value"; the
-                // SQL query names the request line BaseLineNumber.
+                // SQL query names the request line BaseLineNumber and its request OrderEntry.
                 foreach (var binAllocation in (!_useSemantic && !_useSLForSAPSQL ? binAllocations.Elements("results").Where(binAllocationLine => binAllocationLine.Element("PickLine").Value.ToString() == pickLineNum) :
-                    binAllocations.Elements("value").Where(binAllocationLine => (binAllocationLine.Element("PickLine") ?? binAllocationLine.Element("BaseLineNumber")).Value.ToString() == pickLineNum)))
+                    binAllocations.Elements("value").Where(binAllocationLine => (binAllocationLine.Element("PickLine") ?? binAllocationLine.Element("BaseLineNumber")).Value.ToString() == pickLineNum && binAllocationLine.Element("OrderEntry")?.Value == pickLineTicketId)))
                 {
                     XmlElement binAllocationElement = ticketXmlDocument.CreateElement("BinAllocation");
 

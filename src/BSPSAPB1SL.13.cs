@@ -641,23 +641,26 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 		}
 
 		/// <summary>
-		/// Copies the header field named by TPLFiled into U_TRC_3PL when it exists. When the
-		/// target is missing, it is added to the header.
+		/// Copies the header field named by TPLFiled into U_TRC_3PL on each header where it exists.
+		/// When the target is missing, it is added to the header.
 		/// </summary>
 		private void Replace3PL(ref XElement xHeader)
 		{
 			string sMETHOD_NAME = "Replace3PL()";
 			LogMethodStarted(_sCLASS_NAME, sMETHOD_NAME);
 			string sField = _oConfigSettings.GetValue("TPLFiled", "U_TRC_3PL", false);
-			if (!string.IsNullOrEmpty(sField) && xHeader.Element("value").Element(sField) != null)
+			foreach (XElement xValue in xHeader.Elements("value"))
 			{
-				if (xHeader.Element("value").Element("U_TRC_3PL") != null)
+				if (!string.IsNullOrEmpty(sField) && xValue.Element(sField) != null)
 				{
-					xHeader.Element("value").Element("U_TRC_3PL").Value = xHeader.Element("value").Element(sField).Value;
-				}
-				else
-				{
-					xHeader.Element("value").Add(new XElement("U_TRC_3PL", xHeader.Element("value").Element(sField).Value));
+					if (xValue.Element("U_TRC_3PL") != null)
+					{
+						xValue.Element("U_TRC_3PL").Value = xValue.Element(sField).Value;
+					}
+					else
+					{
+						xValue.Add(new XElement("U_TRC_3PL", xValue.Element(sField).Value));
+					}
 				}
 			}
 			LogMethodEnded(_sCLASS_NAME, sMETHOD_NAME);

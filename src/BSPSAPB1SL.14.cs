@@ -21,7 +21,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
         /// <summary>
         /// Fills only zero prices on item lines of each header's documents from that header's price
-        /// list. An empty code list or an empty list name ends the whole method at once.
+        /// list. A header with an empty code list or an empty list name is skipped.
         /// </summary>
         private void UpdatePriceByPriceListName(ref XElement xLines,List<TxnHeader> xheader)
         {
@@ -45,8 +45,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 if (string.IsNullOrEmpty(codeArr) || string.IsNullOrEmpty(listName))
                 {
                     LogTrace("No need to update price.");
-                    LogMethodEnded(_sCLASS_NAME,sMETHOD_NAME);
-                    return;
+                    continue;
                 }
 
                 var sLink = "";

@@ -27,18 +27,22 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         { ""Number"": 1, ""U_TRC_PalletID"": ""P1"", ""DocumentPackageItems"": [ { ""PackageNumber"": 1, ""ItemCode"": ""A100"", ""Quantity"": 3 } ] },
         { ""Number"": 2, ""U_TRC_PalletID"": ""P2"", ""DocumentPackageItems"": [ { ""PackageNumber"": 2, ""ItemCode"": ""B100"", ""Quantity"": 2 } ] } ] } ],
     ""InventoryTransferRequests"": [ { ""DocDate"": ""2026-12-07"", ""CardCode"": ""C100"", ""PriceList"": 1, ""SalesPersonCode"": 3,
-      ""StockTransferLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 8 }, { ""ItemCode"": ""B100"", ""Quantity"": 2 } ] } ],
+      ""StockTransferLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 8 }, { ""ItemCode"": ""B100"", ""Quantity"": 2 } ] },
+      { ""DocDate"": ""2026-12-08"", ""CardCode"": ""C100"", ""PriceList"": 1, ""SalesPersonCode"": 3, ""StockTransferLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 4 } ] } ],
     ""Drafts"": [ { ""DocObjectCode"": ""1250000001"", ""DocDate"": ""2026-12-08"", ""CardCode"": ""C100"", ""PriceList"": 1, ""SalesPersonCode"": 3,
       ""StockTransferLines"": [ { ""ItemCode"": ""B100"", ""Quantity"": 1 } ] } ],
     ""PickLists"": [ { ""Absoluteentry"": 1, ""Name"": ""picker1"", ""Status"": ""ps_Released"",
-      ""PickListsLines"": [ { ""LineNumber"": 0, ""OrderEntry"": 1, ""OrderRowID"": 0, ""BaseObjectType"": 1250000001, ""ReleasedQuantity"": 8, ""PickedQuantity"": 5 } ] } ] },
+      ""PickListsLines"": [ { ""LineNumber"": 0, ""OrderEntry"": 1, ""OrderRowID"": 0, ""BaseObjectType"": 1250000001, ""ReleasedQuantity"": 8, ""PickedQuantity"": 5 } ] },
+      { ""Absoluteentry"": 2, ""PickListsLines"": [ { ""LineNumber"": 0, ""OrderEntry"": 2, ""OrderRowID"": 0 }, { ""LineNumber"": 1, ""OrderEntry"": 1, ""OrderRowID"": 0 } ] } ] },
   ""Tables"": {
     ""OITL"": [ { ""LogEntry"": 1, ""DocEntry"": 1, ""DocType"": 15, ""ItemCode"": ""B100"", ""StockEff"": 1 } ],
     ""ITL1"": [ { ""LogEntry"": 1, ""ItemCode"": ""B100"", ""MdAbsEntry"": 1, ""SysNumber"": 1, ""Quantity"": 2 } ],
     ""OBTN"": [ { ""AbsEntry"": 1, ""ItemCode"": ""B100"", ""DistNumber"": ""BT-7"", ""SysNumber"": 1 } ],
     ""OBIN"": [ { ""AbsEntry"": 1, ""BinCode"": ""01-A-1"", ""WhsCode"": ""01"" } ],
     ""OIBQ"": [ { ""BinAbs"": 1, ""ItemCode"": ""A100"", ""OnHandQty"": 50 } ],
-    ""PKL2"": [ { ""AbsEntry"": 1, ""PickEntry"": 0, ""ItemCode"": ""A100"", ""BinAbs"": 1, ""SnBEntry"": 0, ""RelQtty"": 8, ""PickQtty"": 5 } ] } }";
+    ""PKL2"": [ { ""AbsEntry"": 1, ""PickEntry"": 0, ""ItemCode"": ""A100"", ""BinAbs"": 1, ""SnBEntry"": 0, ""RelQtty"": 8, ""PickQtty"": 5 },
+      { ""AbsEntry"": 2, ""PickEntry"": 0, ""ItemCode"": ""A100"", ""BinAbs"": 1, ""SnBEntry"": 0, ""PickQtty"": 1 },
+      { ""AbsEntry"": 2, ""PickEntry"": 1, ""ItemCode"": ""A100"", ""BinAbs"": 1, ""SnBEntry"": 0, ""PickQtty"": 3 } ] } }";
 
         private readonly StandIn _standIn = new StandIn(Data);
         private readonly BSPSAPB1SL _plugin = new BSPSAPB1SL();
@@ -115,9 +119,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         }
 
         [Fact]
-        public void TransferPickListComesBackWithThePickedLinesOfItsRequestAndTheirBins()
+        public void TransferPickListComesBackWithThePickedLinesOfItsRequestsAndTheirBins()
         {
-            var response = Import(new[] { "Warehouse Stock Transfer Shipment Advice - Pick List", "1-TR-PT" });
+            var response = Import(new[] { "Warehouse Stock Transfer Shipment Advice - Pick List", "1-TR-PT", "Warehouse Stock Transfer Shipment Advice - Pick List", "2-TR-PT" });
             var pick = response.SelectSingleNode("//Transaction[@TransactionKey='1-TR-PT']//Header/..");
             Assert.Equal("1", pick.SelectSingleNode("Header/PickIdNo").InnerText);
             Assert.Equal("picker1", pick.SelectSingleNode("Header/Picker").InnerText);
@@ -125,6 +129,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             Assert.Equal(new[] { "8" }, Values(pick, "Lines/Line/ReleasedQuantity"));
             Assert.Equal(new[] { "01-A-1" }, Values(pick, "Lines/Line/BinAllocation/BinCode"));
             Assert.Equal(new[] { "5" }, Values(pick, "Lines/Line/BinAllocation/Quantity"));
+            var overTwo = response.SelectSingleNode("//Transaction[@TransactionKey='2-TR-PT']//Header/..");
+            Assert.Equal(new[] { "4", "8" }, Values(overTwo, "Lines/Line/Quantity"));
+            Assert.Equal(new[] { "1", "3" }, Values(overTwo, "Lines/Line/BinAllocation/Quantity"));
         }
 
         [Theory]

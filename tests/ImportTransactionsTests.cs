@@ -8,12 +8,14 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
     public class ImportTransactionsTests : IDisposable
     {
         private const string Lines = @"""WarehouseCode"": ""01"", ""Weight1"": 0, ""Volume"": 0";
+        private const string Kit = @"{ ""ItemCode"": ""K100"", ""Quantity"": 1, ""Price"": 0, ""TreeType"": ""iSalesTree"", " + Lines + " }";
         private const string Addr = @"""DocDate"": ""2026-12-01"", ""ShipToCode"": ""SHIP"", ""PayToCode"": ""BILL"", ""AddressExtension"": { ""ShipToStreet"": ""7 Pier St"", ""BillToStreet"": ""1 Main St"" }";
         private const string Data = @"{ ""CompanyDB"": ""SBODEMO"", ""Users"": { ""manager"": ""1234"" }, ""AdminInfo"": { ""CompanyName"": ""Demo Inc"" },
   ""Entities"": {
     ""BusinessPartners"": [
       { ""CardCode"": ""C100"", ""CardName"": ""Acme"", ""CardType"": ""cCustomer"", ""ShipToDefault"": ""SHIP"", ""BilltoDefault"": ""BILL"", ""ShippingType"": 1,
         ""BPAddresses"": [ { ""AddressName"": ""SHIP"", ""AddressType"": ""bo_ShipTo"", ""State"": ""NJ"" } ] },
+      { ""CardCode"": ""C200"", ""CardName"": ""Bay"", ""CardType"": ""cCustomer"" },
       { ""CardCode"": ""V100"", ""CardName"": ""Parts"", ""CardType"": ""cSupplier"", ""ShipToDefault"": ""SHIP"", ""BilltoDefault"": ""BILL"" } ],
     ""Items"": [ { ""ItemCode"": ""A100"", ""ItemWarehouseInfoCollection"": [ { ""WarehouseCode"": ""01"" } ] }, { ""ItemCode"": ""B100"" }, { ""ItemCode"": ""K100"", ""ItemPrices"": [ { ""PriceList"": 2, ""Price"": 25 } ] } ],
     ""PriceLists"": [ { ""PriceListNo"": 2, ""PriceListName"": ""Retail"" } ],
@@ -22,12 +24,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
     ""ShippingTypes"": [ { ""Code"": 1, ""Name"": ""Ground"", ""U_TRC_Carrier"": ""UPS"" } ],
     ""Invoices"": [ { ""CardCode"": ""C100"", ""PaymentGroupCode"": 1, ""TransportationCode"": 1, ""SalesPersonCode"": 4, " + Addr + @",
         ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 2, ""Price"": 10, " + Lines + @" },
-          { ""ItemCode"": ""K100"", ""Quantity"": 1, ""Price"": 0, ""TreeType"": ""iSalesTree"", " + Lines + @" },
-          { ""ItemCode"": ""A100"", ""Quantity"": 2, ""Price"": 0, ""TreeType"": ""iIngredient"", " + Lines + @" } ] } ],
+          " + Kit + @",
+          { ""ItemCode"": ""A100"", ""Quantity"": 2, ""Price"": 0, ""TreeType"": ""iIngredient"", " + Lines + @" } ] },
+      { ""CardCode"": ""C200"", " + Addr + @", ""DocumentLines"": [ " + Kit + @" ] }, { ""CardCode"": ""C100"", " + Addr + @", ""DocumentLines"": [ " + Kit + @" ] } ],
     ""CreditNotes"": [ { ""CardCode"": ""C100"", " + Addr + @", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 1, ""Price"": 10, " + Lines + @" } ] } ],
-    ""Orders"": [ { ""CardCode"": ""C100"", ""U_TRC_3PL"": ""3PLA"", " + Addr + @",
+    ""Orders"": [ { ""CardCode"": ""C100"", ""U_TRC_3PL"": ""3PLA"", ""U_WhsPartner"": ""WP1"", " + Addr + @",
         ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 5, ""Price"": 10, " + Lines + @" }, { ""ItemCode"": ""B100"", ""Quantity"": 3, ""Price"": 20, " + Lines + @" } ] },
-      { ""CardCode"": ""C100"", ""U_TRC_3PL"": ""3PLA"", " + Addr + @",
+      { ""CardCode"": ""C100"", ""U_TRC_3PL"": ""3PLA"", ""U_WhsPartner"": ""WP2"", " + Addr + @",
         ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 1, ""Price"": 10, " + Lines + @" }, { ""ItemCode"": ""B100"", ""Quantity"": 1, ""Price"": 20, " + Lines + @" } ] } ],
     ""PurchaseOrders"": [ { ""CardCode"": ""V100"", " + Addr + @", ""DocumentSpecialLines"": [ { ""AfterLineNumber"": 0, ""LineText"": ""Rush"" } ],
         ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 2, ""Price"": 6, ""BaseType"": 17, ""BaseEntry"": 1, ""BaseLine"": 0, " + Lines + @" } ] },
@@ -97,8 +100,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         [Fact]
         public void InvoiceAndCreditMemoComeBackWithAddressesTermsShippingAndPriceListedKit()
         {
-            var response = Import(_plugin, "Invoice", "1-INV", "Credit Memo", "1-CM");
-            Assert.Equal(new[] { "1-INV", "1-CM" }, Values(response, "ResponseStatus/Status/@TransactionKey"));
+            var response = Import(_plugin, "Invoice", "1-INV", "Invoice", "2-INV", "Invoice", "3-INV", "Credit Memo", "1-CM");
+            Assert.Equal(new[] { "1-INV", "2-INV", "3-INV", "1-CM" }, Values(response, "ResponseStatus/Status/@TransactionKey"));
+            Assert.Equal(new[] { "0", "25" }, Values(response, "ResponseData/Transaction[@TransactionKey='2-INV' or @TransactionKey='3-INV']//Line/Price"));
             var header = Txn(response, "1-INV").SelectSingleNode("Invoice/Invoice/Header");
             Assert.Equal("7 Pier St", header.SelectSingleNode("ShipToAddress/ShipToStreet").InnerText);
             Assert.Equal("1 Main St", header.SelectSingleNode("BillToAddress/BillToStreet").InnerText);
@@ -126,13 +130,18 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         }
 
         [Fact]
-        public void ShippingOrderLotGoesToItsOwnLine()
+        public void ShippingOrderLotGoesToItsOwnLineAndEachOrderTakesTheTPLFiledField()
         {
             var order = Txn(Import(_plugin, "Warehouse Shipping Order", "1-WSO"), "1-WSO").SelectSingleNode("WarehouseShippingOrder/WarehouseShippingOrder/Order");
             Assert.Equal("3PLA", order.SelectSingleNode("Header/U_TRC_3PL").InnerText);
             Assert.Empty(Values(order, "Lines/Line[ItemCode='A100']/Lot"));
             Assert.Equal(new[] { "LOT-7" }, Values(order, "Lines/Line[ItemCode='B100']/Lot/DistNumber"));
             Assert.Equal(new[] { "3" }, Values(order, "Lines/Line[ItemCode='B100']/Lot/AllocQty"));
+
+            var tpl = Connect("TPLFiled", "U_WhsPartner");
+            var response = Import(tpl, "Warehouse Shipping Order", "1-WSO", "Warehouse Shipping Order", "2-WSO");
+            tpl.Disconnect();
+            Assert.Equal(new[] { "WP1", "WP2" }, Values(response, "ResponseData/Transaction//Order/Header/U_TRC_3PL"));
         }
 
         [Fact]
