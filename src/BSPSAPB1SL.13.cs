@@ -579,7 +579,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 		}
 
 		/// <summary>
-		/// In SQL mode, only lots from the newest inventory log entry per document are taken. Rows
+		/// In SQL mode, only lots from the newest inventory log entry per document line are taken. Rows
 		/// with zero allocated quantity are skipped.
 		/// </summary>
 		private void QueryDocLotsSO(List<String> lstTxnIds, ref XElement xItemLot)
@@ -604,9 +604,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 					reqObj.Add(reqParam);
 					var queryObj = this.ExecuteSQLQuery("TRCGetMaxITLEntry", reqObj.ToString());
 					var xMaxLogEntry = this.GetSQLQueryXElementByJO(queryObj, "OITL");
-					if (xMaxLogEntry != null && xMaxLogEntry.Elements().Count() > 0)
+					if (xMaxLogEntry != null)
+					foreach (var xLogEntry in xMaxLogEntry.Elements("value"))
 					{
-						var logEntry = xMaxLogEntry.Element("value").Element("LogEntry").Value.ToString();
+						var logEntry = xLogEntry.Element("LogEntry").Value.ToString();
 						reqObj = new Newtonsoft.Json.Linq.JObject();
 						reqParam = new Newtonsoft.Json.Linq.JProperty("ParamList", "docEntry='" + entry + "'&logEntry='" + logEntry + "'");
 						reqObj.Add(reqParam);

@@ -735,7 +735,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
                         foreach (XmlNode packField in pack)
                         {
-                            if (!packageFieldArr.Contains(packField.Name) && !packField.Name.StartsWith("U_TRC"))
+                            if (!packageFieldArr.Contains(packField.Name) && !packField.Name.StartsWith("U_TRC") && !packField.Name.Equals("Quantity"))
                             {
                                 continue;
                             }

@@ -476,8 +476,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         templateRows = templateRows.Distinct().ToList();
                         foreach (var assignTranDoc in templateRows)
                         {
-                            string itemInTransDoc = assignTranDoc["ItemCode"].ToString();
-                            double dItemQuantity = ((double)assignTranDoc["Quantity"] * GetNumInSale(itemInTransDoc, docItemCodesToDist, itemsInSaleJArr));
+                            double dItemQuantity = (double)assignTranDoc["Quantity"];
                             // Take limits the lots to the line's quantity, so at most that many
                             // serials or lots are used per line. A non-integer quantity fails in
                             // int.Parse.
@@ -498,7 +497,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                     // lines of the same item do not take them again.
                                     lot.Remove();
                                 }
-                                else
+                                else if (dItemQuantity > 0)
                                 {
                                     double itemPerUoM = GetItemPerUoM(assignTranDoc, sDocumentType);
                                     string distNumber = lot["DistNumber"].ToString();
@@ -507,9 +506,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                     // sales units, so it is divided by itemPerUoM for the
                                     // comparison. Example: with 6 per unit, an AllocQty of 30
                                     // covers up to 5 line units.
-                                    if (double.Parse(assignTranDoc["Quantity"].ToString()) <= (double.Parse(lot["AllocQty"].ToString()) / itemPerUoM))
+                                    if (dItemQuantity <= (double.Parse(lot["AllocQty"].ToString()) / itemPerUoM))
                                     {
-                                        quantityStr = (double.Parse(assignTranDoc["Quantity"].ToString()) * itemPerUoM).ToString();
+                                        quantityStr = (dItemQuantity * itemPerUoM).ToString();
                                         dItemQuantity = 0;
                                     }
                                     else
@@ -517,10 +516,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                         quantityStr = lot["AllocQty"].ToString();
                                         dItemQuantity -= double.Parse(quantityStr) / itemPerUoM;
                                     }
-                                    // The full line need is subtracted even when the lot covers
-                                    // only part of it, so AllocQty can go negative, and the lot is
-                                    // then removed.
-                                    lot["AllocQty"] = (double.Parse(lot["AllocQty"].ToString()) - (double.Parse(assignTranDoc["Quantity"].ToString()) * itemPerUoM)).ToString();
+                                    lot["AllocQty"] = (double.Parse(lot["AllocQty"].ToString()) - double.Parse(quantityStr)).ToString();
                                     SetBatchNumber(distNumber, quantityStr, assignTranDoc);
                                     if (double.Parse(lot["AllocQty"].ToString()) <= 0)
                                     {

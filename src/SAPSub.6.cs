@@ -201,10 +201,11 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 o1.Add(new JProperty("ParamList", "docEntry='" + DocEntry + "'"));
                 JObject result = ExecuteSQLQuery("TRCGetMaxITLEntry", o1.ToString());
                 XElement SOLotEntryBatch = GetSQLQueryXElementByJO(result, "OITL");
-                // The second query depends on the LogEntry returned by the first. With no rows the
-                // result stays an empty array rather than null.
-                if (SOLotEntryBatch != null && SOLotEntryBatch.Elements().Count() > 0) {
-                    String LogEntry = SOLotEntryBatch.Element("value").Element("LogEntry").Value.ToString();
+                // The second query runs for each LogEntry returned by the first (one per order
+                // line). With no rows the result stays an empty array rather than null.
+                if (SOLotEntryBatch != null)
+                foreach (XElement xLogEntry in SOLotEntryBatch.Elements("value")) {
+                    String LogEntry = xLogEntry.Element("LogEntry").Value.ToString();
 
                     o1 = new JObject();
                     o1.Add(new JProperty("ParamList", "docEntry='" + DocEntry + "'&logEntry='" + LogEntry + "'"));

@@ -9,7 +9,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
     /// <summary>ExportTransactions of AR Invoice, Invoice (AP) and Warehouse Stock Transfer Receipt Advice.</summary>
     public class ExportInvoiceTransferTests : IDisposable
     {
-        // Order 501 (lot LOT-9 allocated to its B100 line, a freight line), invoice INV-1 of store S10, PO 601 with
+        // Order 501 (lot LOT-9 allocated to its B100 line, serial SN-2 to its S100 line, a freight line), invoice INV-1 of store S10, PO 601 with
         // 6 of 10 received by GRPO 651, transfer request 701 (3 of its A100 line transferred already), pick list 3.
         private const string Data = @"{ ""CompanyDB"": ""SBODEMO"", ""Users"": { ""manager"": ""1234"" },
   ""Entities"": {
@@ -18,7 +18,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
                  { ""ItemCode"": ""S100"", ""ManageSerialNumbers"": ""tYES"" } ],
     ""Warehouses"": [ { ""WarehouseCode"": ""01"", ""EnableBinLocations"": ""tNO"" }, { ""WarehouseCode"": ""02"", ""EnableBinLocations"": ""tYES"" } ],
     ""BinLocations"": [ { ""AbsEntry"": 5, ""BinCode"": ""02-A1"" } ],
-    ""Orders"": [ { ""DocNum"": 501, ""CardCode"": ""C100"", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 5, ""UnitPrice"": 10 }, { ""ItemCode"": ""B100"", ""Quantity"": 2, ""UnitPrice"": 20 } ],
+    ""Orders"": [ { ""DocNum"": 501, ""CardCode"": ""C100"", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 5, ""UnitPrice"": 10 }, { ""ItemCode"": ""B100"", ""Quantity"": 2, ""UnitPrice"": 20 },
+        { ""ItemCode"": ""S100"", ""Quantity"": 1, ""UnitPrice"": 90 } ],
         ""DocumentAdditionalExpenses"": [ { ""LineNum"": 0, ""ExpenseCode"": 1, ""LineTotal"": 15, ""LineTotalFC"": 0, ""PaidToDate"": 0, ""Status"": ""bost_Open"" } ] } ],
     ""Invoices"": [ { ""CardCode"": ""C100"", ""NumAtCard"": ""INV-1"", ""U_TRC_ConsSt"": ""S10"" } ],
     ""PurchaseOrders"": [ { ""DocNum"": 601, ""CardCode"": ""V100"", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 10, ""UnitPrice"": 4 } ] } ],
@@ -30,8 +31,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
     ""PickLists"": [ { ""Absoluteentry"": 3, ""Status"": ""ps_Picked"", ""PickListsLines"": [ { ""OrderEntry"": 1, ""OrderRowID"": 1, ""PickStatus"": ""ps_Picked"", ""PickedQuantity"": 3 } ] } ] },
   ""Tables"": {
     ""OACT"": [ { ""AcctCode"": ""_SYS00000000120"", ""ActId"": 400010 } ],
-    ""OITL"": [ { ""LogEntry"": 7, ""DocEntry"": 1, ""DocLine"": 1, ""DocType"": 17, ""ApplyType"": 17, ""ItemCode"": ""B100"" } ],
-    ""ITL1"": [ { ""LogEntry"": 7, ""ItemCode"": ""B100"", ""MdAbsEntry"": 1, ""SysNumber"": 1, ""AllocQty"": 2 } ],
+    ""OITL"": [ { ""LogEntry"": 7, ""DocEntry"": 1, ""DocLine"": 1, ""DocType"": 17, ""ApplyType"": 17, ""ItemCode"": ""B100"" }, { ""LogEntry"": 8, ""DocEntry"": 1, ""DocLine"": 2, ""DocType"": 17, ""ApplyType"": 17, ""ItemCode"": ""S100"" } ],
+    ""ITL1"": [ { ""LogEntry"": 7, ""ItemCode"": ""B100"", ""MdAbsEntry"": 1, ""SysNumber"": 1, ""AllocQty"": 2 }, { ""LogEntry"": 8, ""ItemCode"": ""S100"", ""MdAbsEntry"": 1, ""SysNumber"": 1, ""AllocQty"": 1 } ],
+    ""OSRN"": [ { ""AbsEntry"": 1, ""ItemCode"": ""S100"", ""DistNumber"": ""SN-2"", ""SysNumber"": 1 } ], ""OSRI"": [ { ""ItemCode"": ""S100"", ""SysSerial"": 1, ""Status"": 0 } ],
     ""OBTN"": [ { ""AbsEntry"": 1, ""ItemCode"": ""B100"", ""DistNumber"": ""LOT-9"", ""SysNumber"": 1 } ] } }";
 
         private const string Transfer = "Warehouse Stock Transfer Receipt Advice";
@@ -85,12 +87,14 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             Connect("C100", "AR Invoice", "PRICEVERIFICATION", "Assign the EDI Unit Price (Warning)");
             var statuses = Export("AR Invoice", "<CardCode>C100</CardCode><NumAtCard>INV-2</NumAtCard><U_TRC_ASNT>No ASN</U_TRC_ASNT>",
                 Line("A100", 5, "<UnitPrice>10</UnitPrice><BaseRef>501</BaseRef><BaseLine>0</BaseLine>")
-                + Line("B100", 2, "<UnitPrice>19</UnitPrice><BaseRef>501</BaseRef><BaseLine>1</BaseLine>"));
+                + Line("B100", 2, "<UnitPrice>19</UnitPrice><BaseRef>501</BaseRef><BaseLine>1</BaseLine>")
+                + Line("S100", 1, "<UnitPrice>90</UnitPrice><BaseRef>501</BaseRef><BaseLine>2</BaseLine>"));
             Assert.Equal(new[] { "Warning: Price Difference for Item: B100 EDI price: 19 SAP price: 20. EDI price has been assigned.", "Info: Status OK" }, statuses);
 
             JObject invoice = _sl.Send("Invoices(2)");
-            Assert.Equal(new[] { "1|17|0", "1|17|1" }, invoice["DocumentLines"].Select(l => $"{l["BaseEntry"]}|{l["BaseType"]}|{l["BaseLine"]}"));
+            Assert.Equal(new[] { "1|17|0", "1|17|1", "1|17|2" }, invoice["DocumentLines"].Select(l => $"{l["BaseEntry"]}|{l["BaseType"]}|{l["BaseLine"]}"));
             Assert.Equal("LOT-9", (string)invoice["DocumentLines"][1]["BatchNumbers"][0]["BatchNumber"]);
+            Assert.Equal("SN-2", (string)invoice["DocumentLines"][2]["SerialNumbers"][0]["InternalSerialNumber"]);
             Assert.Equal(1, (int)invoice["DocumentAdditionalExpenses"][0]["BaseDocEntry"]);
             Assert.Equal("bost_Close", (string)_sl.Send("Orders(1)")["DocumentStatus"]);
         }

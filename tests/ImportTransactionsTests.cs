@@ -15,7 +15,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
       { ""CardCode"": ""C100"", ""CardName"": ""Acme"", ""CardType"": ""cCustomer"", ""ShipToDefault"": ""SHIP"", ""BilltoDefault"": ""BILL"", ""ShippingType"": 1,
         ""BPAddresses"": [ { ""AddressName"": ""SHIP"", ""AddressType"": ""bo_ShipTo"", ""State"": ""NJ"" } ] },
       { ""CardCode"": ""V100"", ""CardName"": ""Parts"", ""CardType"": ""cSupplier"", ""ShipToDefault"": ""SHIP"", ""BilltoDefault"": ""BILL"" } ],
-    ""Items"": [ { ""ItemCode"": ""A100"", ""ItemWarehouseInfoCollection"": [ { ""WarehouseCode"": ""01"" } ] }, { ""ItemCode"": ""B100"" }, { ""ItemCode"": ""K100"", ""ItemPrices"": [ { ""PriceList"": 2, ""Price"": 25 } ] } ],
+    ""Items"": [ { ""ItemCode"": ""A100"", ""ItemWarehouseInfoCollection"": [ { ""WarehouseCode"": ""01"" } ] }, { ""ItemCode"": ""B100"" }, { ""ItemCode"": ""S100"" }, { ""ItemCode"": ""K100"", ""ItemPrices"": [ { ""PriceList"": 2, ""Price"": 25 } ] } ],
     ""PriceLists"": [ { ""PriceListNo"": 2, ""PriceListName"": ""Retail"" } ],
     ""ProductTrees"": [ { ""TreeCode"": ""K100"", ""TreeType"": ""iSalesTree"", ""Quantity"": 1, ""ProductTreeLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 2, ""Warehouse"": ""01"" } ] } ],
     ""PaymentTermsTypes"": [ { ""GroupNumber"": 1, ""PaymentTermsGroupName"": ""Net 30"" } ],
@@ -26,7 +26,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
           { ""ItemCode"": ""A100"", ""Quantity"": 2, ""Price"": 0, ""TreeType"": ""iIngredient"", " + Lines + @" } ] } ],
     ""CreditNotes"": [ { ""CardCode"": ""C100"", " + Addr + @", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 1, ""Price"": 10, " + Lines + @" } ] } ],
     ""Orders"": [ { ""CardCode"": ""C100"", ""U_TRC_3PL"": ""3PLA"", " + Addr + @",
-        ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 5, ""Price"": 10, " + Lines + @" }, { ""ItemCode"": ""B100"", ""Quantity"": 3, ""Price"": 20, " + Lines + @" } ] },
+        ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 5, ""Price"": 10, " + Lines + @" }, { ""ItemCode"": ""B100"", ""Quantity"": 3, ""Price"": 20, " + Lines + @" },
+          { ""ItemCode"": ""S100"", ""Quantity"": 1, ""Price"": 90, " + Lines + @" } ] },
       { ""CardCode"": ""C100"", ""U_TRC_3PL"": ""3PLA"", " + Addr + @",
         ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 1, ""Price"": 10, " + Lines + @" }, { ""ItemCode"": ""B100"", ""Quantity"": 1, ""Price"": 20, " + Lines + @" } ] } ],
     ""PurchaseOrders"": [ { ""CardCode"": ""V100"", " + Addr + @", ""DocumentSpecialLines"": [ { ""AfterLineNumber"": 0, ""LineText"": ""Rush"" } ],
@@ -42,8 +43,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         { ""OrderEntry"": 2, ""OrderRowID"": 1, ""ReleasedQuantity"": 1, ""PickStatus"": ""ps_Released"" } ] } ] },
   ""Tables"": {
     ""OADM"": [ { ""Code"": ""1"", ""CompnyName"": ""Demo Inc"" } ], ""ADM1"": [ { ""Code"": ""1"", ""City"": ""Albany"" } ],
-    ""OITL"": [ { ""LogEntry"": 10, ""DocEntry"": 1, ""DocLine"": 1, ""DocType"": 17, ""ApplyType"": 17, ""ItemCode"": ""B100"" } ],
-    ""ITL1"": [ { ""LogEntry"": 10, ""ItemCode"": ""B100"", ""MdAbsEntry"": 1, ""SysNumber"": 1, ""AllocQty"": 3 } ],
+    ""OITL"": [ { ""LogEntry"": 10, ""DocEntry"": 1, ""DocLine"": 1, ""DocType"": 17, ""ApplyType"": 17, ""ItemCode"": ""B100"" }, { ""LogEntry"": 11, ""DocEntry"": 1, ""DocLine"": 2, ""DocType"": 17, ""ApplyType"": 17, ""ItemCode"": ""S100"" } ],
+    ""ITL1"": [ { ""LogEntry"": 10, ""ItemCode"": ""B100"", ""MdAbsEntry"": 1, ""SysNumber"": 1, ""AllocQty"": 3 }, { ""LogEntry"": 11, ""ItemCode"": ""S100"", ""MdAbsEntry"": 1, ""SysNumber"": 1, ""AllocQty"": 1 } ],
+    ""OSRN"": [ { ""AbsEntry"": 1, ""ItemCode"": ""S100"", ""SysNumber"": 1, ""DistNumber"": ""SN-1"" } ], ""OSRI"": [ { ""ItemCode"": ""S100"", ""SysSerial"": 1, ""Status"": 0 } ],
     ""OBTN"": [ { ""AbsEntry"": 1, ""ItemCode"": ""B100"", ""SysNumber"": 1, ""DistNumber"": ""LOT-7"" } ] } }";
 
         private readonly StandIn _standIn = new StandIn(Data);
@@ -133,6 +135,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             Assert.Empty(Values(order, "Lines/Line[ItemCode='A100']/Lot"));
             Assert.Equal(new[] { "LOT-7" }, Values(order, "Lines/Line[ItemCode='B100']/Lot/DistNumber"));
             Assert.Equal(new[] { "3" }, Values(order, "Lines/Line[ItemCode='B100']/Lot/AllocQty"));
+            Assert.Equal(new[] { "SN-1" }, Values(order, "Lines/Line[ItemCode='S100']/Lot/DistNumber"));
         }
 
         [Fact]

@@ -13,20 +13,23 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
   ""Entities"": {
     ""BusinessPartners"": [ { ""CardCode"": ""C100"", ""CardType"": ""cCustomer"", ""SalesPersonCode"": 1, ""CommissionPercent"": 0 }, { ""CardCode"": ""V100"", ""CardType"": ""cSupplier"", ""SalesPersonCode"": 1, ""CommissionPercent"": 0 } ],
     ""SalesPersons"": [ { ""SalesEmployeeCode"": 1, ""SalesEmployeeName"": ""Jane"", ""CommissionForSalesEmployee"": 3 } ],
-    ""Items"": [ { ""ItemCode"": ""A100"", ""CommissionPercent"": 7 }, { ""ItemCode"": ""B100"", ""ManageBatchNumbers"": ""tYES"" }, { ""ItemCode"": ""K100"" } ],
+    ""Items"": [ { ""ItemCode"": ""A100"", ""CommissionPercent"": 7 }, { ""ItemCode"": ""B100"", ""ManageBatchNumbers"": ""tYES"" }, { ""ItemCode"": ""K100"" }, { ""ItemCode"": ""S100"", ""ManageSerialNumbers"": ""tYES"" } ],
     ""ProductTrees"": [ { ""TreeCode"": ""K100"", ""TreeType"": ""iSalesTree"", ""Quantity"": 1, ""ProductTreeLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 2 } ] } ],
     ""Orders"": [
       { ""CardCode"": ""C100"", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 10 }, { ""ItemCode"": ""B100"", ""Quantity"": 5, ""UnitsOfMeasurment"": 1 } ] },
       { ""CardCode"": ""C100"", ""DocumentLines"": [ { ""ItemCode"": ""K100"", ""Quantity"": 1, ""TreeType"": ""iSalesTree"" },
           { ""ItemCode"": ""A100"", ""Quantity"": 2, ""TreeType"": ""iIngredient"" },
-          { ""ItemCode"": ""B100"", ""Quantity"": 2, ""UnitsOfMeasurment"": 1, ""DocumentLineAdditionalExpenses"": [ { ""ExpenseCode"": 2, ""GroupCode"": 1, ""LineTotal"": 3, ""PaidToDate"": 0 } ] } ] } ],
+          { ""ItemCode"": ""B100"", ""Quantity"": 2, ""UnitsOfMeasurment"": 1, ""DocumentLineAdditionalExpenses"": [ { ""ExpenseCode"": 2, ""GroupCode"": 1, ""LineTotal"": 3, ""PaidToDate"": 0 } ] },
+          { ""ItemCode"": ""S100"", ""Quantity"": 1 } ] } ],
     ""PurchaseOrders"": [ { ""CardCode"": ""V100"", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 6 }, { ""ItemCode"": ""B100"", ""Quantity"": 4 } ] } ] },
   ""Tables"": {
     ""OADM"": [ { ""CrdCommUse"": ""N"", ""SlpCommUse"": ""Y"", ""ItmCommUse"": ""N"" } ],
     ""OITL"": [ { ""LogEntry"": 7, ""DocEntry"": 1, ""DocLine"": 1, ""DocType"": 17, ""ApplyType"": 17, ""ItemCode"": ""B100"" },
-              { ""LogEntry"": 8, ""DocEntry"": 2, ""DocLine"": 2, ""DocType"": 17, ""ApplyType"": 17, ""ItemCode"": ""B100"" } ],
-    ""ITL1"": [ { ""LogEntry"": 7, ""ItemCode"": ""B100"", ""MdAbsEntry"": 1, ""SysNumber"": 1, ""AllocQty"": 5 },
-              { ""LogEntry"": 8, ""ItemCode"": ""B100"", ""MdAbsEntry"": 2, ""SysNumber"": 2, ""AllocQty"": 2 } ],
+              { ""LogEntry"": 8, ""DocEntry"": 2, ""DocLine"": 2, ""DocType"": 17, ""ApplyType"": 17, ""ItemCode"": ""B100"" },
+              { ""LogEntry"": 9, ""DocEntry"": 2, ""DocLine"": 3, ""DocType"": 17, ""ApplyType"": 17, ""ItemCode"": ""S100"" } ],
+    ""ITL1"": [ { ""LogEntry"": 7, ""ItemCode"": ""B100"", ""MdAbsEntry"": 1, ""SysNumber"": 1, ""AllocQty"": 2 }, { ""LogEntry"": 7, ""ItemCode"": ""B100"", ""MdAbsEntry"": 2, ""SysNumber"": 2, ""AllocQty"": 3 },
+              { ""LogEntry"": 8, ""ItemCode"": ""B100"", ""MdAbsEntry"": 2, ""SysNumber"": 2, ""AllocQty"": 2 }, { ""LogEntry"": 9, ""ItemCode"": ""S100"", ""MdAbsEntry"": 1, ""SysNumber"": 1, ""AllocQty"": 1 } ],
+    ""OSRN"": [ { ""AbsEntry"": 1, ""ItemCode"": ""S100"", ""DistNumber"": ""SN-1"", ""SysNumber"": 1 } ], ""OSRI"": [ { ""ItemCode"": ""S100"", ""SysSerial"": 1, ""Status"": 0 } ],
     ""OBTN"": [ { ""AbsEntry"": 1, ""ItemCode"": ""B100"", ""DistNumber"": ""LOT-7"", ""SysNumber"": 1 }, { ""AbsEntry"": 2, ""ItemCode"": ""B100"", ""DistNumber"": ""LOT-8"", ""SysNumber"": 2 } ] } }";
 
         private readonly StandIn _standIn = new StandIn(Data);
@@ -86,7 +89,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             var delivery = (JObject)_sl.Values("DeliveryNotes").Single();
             Assert.Equal("SOPI", (string)delivery["U_TRC_ASNT"]);
             Assert.Equal(new[] { "A100 3 0 1 3", "B100 3 1 1 3" }, delivery["DocumentLines"].Select(l => $"{l["ItemCode"]} {l["Quantity"]} {l["BaseLine"]} {l["BaseEntry"]} {l["CommisionPercent"]}"));
-            Assert.Equal("LOT-7 3", string.Join(",", delivery["DocumentLines"][1]["BatchNumbers"].Select(b => $"{b["BatchNumber"]} {b["Quantity"]}")));
+            Assert.Equal("LOT-7 2,LOT-8 1", string.Join(",", delivery["DocumentLines"][1]["BatchNumbers"].Select(b => $"{b["BatchNumber"]} {b["Quantity"]}")));
             Assert.Equal(new[] { "1 0001 1Z1 5 A100:2,B100:3", "2 0002 1Z2 1 A100:1" }, delivery["DocumentPackages"].Select(p =>
                 $"{p["Number"]} {p["U_TRC_UCC"]} {p["U_TRC_TRACK"]} {p["U_TRC_CARTONCT"]} " + string.Join(",", p["DocumentPackageItems"].Select(i => $"{i["ItemCode"]}:{i["Quantity"]}"))));
             Assert.Equal(new JArray(7.0, 2.0), Open("Orders", 1));
@@ -106,15 +109,16 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         [Fact]
         public void AKitWhoseComponentsDifferGoesThroughADraftThatIsSavedAsTheDelivery()
         {
-            Assert.Equal(new[] { "Info: Status OK", Partial }, Ship("Warehouse Shipping Advice SOI", 2, "C100", Item("K100", 1, 0) + Item("A100", 1, 1) + Item("B100", 2, 2)));
+            Assert.Equal(new[] { "Info: Status OK", Partial }, Ship("Warehouse Shipping Advice SOI", 2, "C100", Item("K100", 1, 0) + Item("A100", 1, 1) + Item("B100", 2, 2) + Item("S100", 1, 3)));
             var delivery = (JObject)_sl.Values("DeliveryNotes").Single();
             Assert.Equal("Delivery " + delivery["DocEntry"], Key());
             Assert.Empty(_sl.Values("Drafts"));
-            Assert.Equal(new[] { "K100", "B100" }, delivery["DocumentLines"].Select(l => (string)l["ItemCode"]));
+            Assert.Equal(new[] { "K100", "B100", "S100" }, delivery["DocumentLines"].Select(l => (string)l["ItemCode"]));
+            Assert.Equal("SN-1", (string)delivery["DocumentLines"][2]["SerialNumbers"][0]["InternalSerialNumber"]);
             var line = delivery["DocumentLines"][1];
             Assert.Equal("LOT-8 2", string.Join(",", line["BatchNumbers"].Select(b => $"{b["BatchNumber"]} {b["Quantity"]}")));
             Assert.Equal("2 3", string.Join(",", line["DocumentLineAdditionalExpenses"].Select(x => $"{x["ExpenseCode"]} {x["LineTotal"]}")));
-            Assert.Equal(new JArray(0.0, 2.0, 0.0), Open("Orders", 2));
+            Assert.Equal(new JArray(0.0, 2.0, 0.0, 0.0), Open("Orders", 2));
         }
 
         [Fact]
@@ -145,9 +149,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         [Theory]
         [InlineData("SOI", "<Item><ItemCode>A100</ItemCode><Quantity>3</Quantity><BaseLine>0</BaseLine><U_TRC_TRACK_SOI>1Z9</U_TRC_TRACK_SOI></Item>", "")]
         [InlineData("SOPI", "<Pack><U_TRC_UCC>01</U_TRC_UCC><U_TRC_TRACK>1Z1</U_TRC_TRACK><Item><ItemCode>A100</ItemCode><Quantity>3</Quantity><BaseLine>0</BaseLine></Item></Pack>", "01 1Z1 3 A100:3")]
-        [InlineData("SOIP", "<Item><ItemCode>A100</ItemCode><Quantity>3</Quantity><BaseLine>0</BaseLine><Pack><U_TRC_UCC>01</U_TRC_UCC><U_TRC_TRACK>1Z1</U_TRC_TRACK><Quantity>2</Quantity></Pack><Pack><U_TRC_UCC>02</U_TRC_UCC><U_TRC_TRACK>1Z2</U_TRC_TRACK><Quantity>1</Quantity></Pack></Item>", "01 1Z1  A100:2|02 1Z2  A100:1")]
+        [InlineData("SOIP", "<Item><ItemCode>A100</ItemCode><Quantity>3</Quantity><BaseLine>0</BaseLine><Pack><U_TRC_UCC>01</U_TRC_UCC><U_TRC_TRACK>1Z1</U_TRC_TRACK><Quantity>2</Quantity></Pack><Pack><U_TRC_UCC>02</U_TRC_UCC><U_TRC_TRACK>1Z2</U_TRC_TRACK><Quantity>1</Quantity></Pack></Item>", "01 1Z1 2 A100:2|02 1Z2 1 A100:1")]
         [InlineData("SOTPI", "<Tare><U_TRC_PalletID>P1</U_TRC_PalletID><Pack><U_TRC_UCC>01</U_TRC_UCC><U_TRC_TRACK>1Z1</U_TRC_TRACK><Item><ItemCode>A100</ItemCode><Quantity>3</Quantity><BaseLine>0</BaseLine></Item></Pack></Tare>", "01 1Z1 3 A100:3 P1")]
-        [InlineData("SOITP", "<Item><ItemCode>A100</ItemCode><Quantity>3</Quantity><BaseLine>0</BaseLine><Tare><U_TRC_PalletID>P1</U_TRC_PalletID><Pack><U_TRC_UCC>01</U_TRC_UCC><U_TRC_TRACK>1Z1</U_TRC_TRACK><Quantity>3</Quantity></Pack></Tare></Item>", "01 1Z1  A100:3 P1")]
+        [InlineData("SOITP", "<Item><ItemCode>A100</ItemCode><Quantity>3</Quantity><BaseLine>0</BaseLine><Tare><U_TRC_PalletID>P1</U_TRC_PalletID><Pack><U_TRC_UCC>01</U_TRC_UCC><U_TRC_TRACK>1Z1</U_TRC_TRACK><Quantity>3</Quantity></Pack></Tare></Item>", "01 1Z1 3 A100:3 P1")]
         public void EachPackageTypeBuildsItsLinesAndPackages(string type, string items, string packages)
         {
             Assert.Equal(new[] { "Info: Status OK", Partial }, Ship("Warehouse Shipping Advice " + type, 1, "C100", items));
@@ -164,6 +168,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         [InlineData("SOI", 1, "<Item><ItemCode>A100</ItemCode><Quantity>1</Quantity><BaseLine>0</BaseLine><U_TRC_TRACK_SOI>1Z0</U_TRC_TRACK_SOI></Item>", "", "Tracking number has exsited.")]
         [InlineData("SOPI", 1, "<Pack><U_TRC_TRACK>1Z0</U_TRC_TRACK><Item><ItemCode>A100</ItemCode><Quantity>1</Quantity><BaseLine>0</BaseLine></Item></Pack>", "", "Tracking number has exsited.")]
         [InlineData("SOPI", 1, "<Pack><U_TRC_UCC>7</U_TRC_UCC><Item><ItemCode>A100</ItemCode><Quantity>1</Quantity><BaseLine>0</BaseLine></Item></Pack><Pack><U_TRC_UCC>7</U_TRC_UCC><Item><ItemCode>A100</ItemCode><Quantity>1</Quantity><BaseLine>0</BaseLine></Item></Pack>", "", "UCC number should be unique.")]
+        [InlineData("SOIP", 1, "<Item><ItemCode>A100</ItemCode><Quantity>4</Quantity><BaseLine>0</BaseLine><Pack><Quantity>2</Quantity></Pack><Pack><Quantity>1</Quantity></Pack></Item>", "", "Invalid package.")]
         [InlineData("SOI", 99, "<Item><ItemCode>A100</ItemCode><Quantity>1</Quantity><BaseLine>0</BaseLine></Item>", "", "Sales order 99 does not exist.")]
         public void OvershipAndTrackingChecks(string type, int docNum, string items, string shipment, string expected)
         {
