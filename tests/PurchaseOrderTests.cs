@@ -177,12 +177,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         [InlineData("N", "Y", "N", "", "8,8")]
         [InlineData("N", "N", "Y", "<SLPCode>Jane Seller</SLPCode>", "3,6")]
         [InlineData("N", "N", "N", "", "0.00,0.00")]
-        public void CommissionComesFromTheCompanysSetting(string customer, string employee, string item, string header, string expected)
+        [InlineData("Y", "Y", "N", "", "0,0", "<Customer><CardName>Pier Market</CardName><CardType>cCustomer</CardType></Customer>")]
+        public void CommissionComesFromTheCompanysSetting(string customer, string employee, string item, string header, string expected, string bp = Customer)
         {
             using (var standIn = new StandIn(Data.Replace(@"""CrdCommUse"": ""N"", ""SlpCommUse"": ""N"", ""ItmCommUse"": ""N""",
                 $@"""CrdCommUse"": ""{customer}"", ""SlpCommUse"": ""{employee}"", ""ItmCommUse"": ""{item}""")))
             {
-                Export(Plugin(standIn), Order(Customer, header, Lines.Replace("<BarCode>0200200</BarCode>", "<ItemCode>I200</ItemCode>")));
+                Export(Plugin(standIn), Order(bp, header, Lines.Replace("<BarCode>0200200</BarCode>", "<ItemCode>I200</ItemCode>")));
                 Assert.Equal(expected, Column(new ServiceLayerClient(standIn.Port).Send("Orders(1)")["DocumentLines"], "CommisionPercent"));
             }
         }

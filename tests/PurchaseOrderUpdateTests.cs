@@ -45,9 +45,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         }
 
         /// <summary>
-        /// Exports the request through the plug-in as the example does, with the partners' settings (C100 for the change,
-        /// V100 for the acknowledgement), and returns the statuses ("Severity Key: Message"), the sales order and the
-        /// purchase order that the stand-in then holds.
+        /// Exports the request through the plug-in as the example does, with up to 3 workers and the partner settings of C100
+        /// (the change; V100, the acknowledgement's partner, has none), and returns the statuses ("Severity Key: Message"),
+        /// the sales order and the purchase order that the stand-in then holds.
         /// </summary>
         private static (string[] Statuses, JObject Order, JObject PO) Export(string request, params string[] partnerSettings)
         {
@@ -57,12 +57,12 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
                 settings.LoadXml("<Settings/>");
                 foreach (var (account, type) in new[] { ("C100", "Purchase Order Change"), ("V100", "Purchase Order Acknowledgement") })
                 {
-                    var block = (XmlElement)settings.DocumentElement.AppendChild(settings.ImportNode(Host.Request("Configuration", partnerSettings).FirstChild, true));
+                    var block = (XmlElement)settings.DocumentElement.AppendChild(settings.ImportNode(Host.Request("Configuration", account == "C100" ? partnerSettings : new string[0]).FirstChild, true));
                     block.SetAttribute("AccountID", account);
                     block.SetAttribute("TransactionType", type);
                 }
                 var plugin = new BSPSAPB1SL { HostSettings = settings };
-                plugin.Connect(ConnectTests.ConnectRequest("localhost:" + standIn.Port, "1234", "UsePartnerLevelSettings", "true", "exportThreads", "2"));
+                plugin.Connect(ConnectTests.ConnectRequest("localhost:" + standIn.Port, "1234", "UsePartnerLevelSettings", "true", "exportThreads", "3"));
                 var doc = new XmlDocument();
                 doc.LoadXml(request);
                 var response = plugin.ExportTransactions(doc.DocumentElement);
@@ -134,7 +134,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             Assert.Equal(PoUnchanged, Lines(po));
         }
 
-        /// <summary>Two transactions in one request go through MultiThreadControler: each worker exports its own transaction.</summary>
+        /// <summary>Two transactions in one request go through MultiThreadControler: each worker exports its own transaction with its own partner's settings.</summary>
         [Fact]
         public void SeveralTransactionsInOneRequestAreEachExportedAsIfTheyCameAlone()
         {

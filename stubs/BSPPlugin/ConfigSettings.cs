@@ -2,12 +2,15 @@
 //
 // Entry 0 holds the global settings: the Parameters of the requests whose parameters are of Type
 // Configuration, merged by name. Later entries hold partner-level settings, one per account id and
-// transaction type, the most recently added last. A setting is a <Parameter Name="..">value</Parameter>;
-// names compare without case and without spaces, and an empty value counts as not set.
+// transaction type, the most recently added last; the partner entry that is read and set is the one
+// the calling thread added last, as the host keeps each caller's partner block apart. A setting is a
+// <Parameter Name="..">value</Parameter>; names compare without case and without spaces, and an empty
+// value counts as not set.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Xml;
 
 namespace Obdalia.Int.Platform.BSPPlugin
@@ -24,6 +27,7 @@ namespace Obdalia.Int.Platform.BSPPlugin
 
         private readonly object _oLock = new object();
         private readonly List<Entry> _lstEntries = new List<Entry> { NewEntry("<Parameters />", string.Empty, string.Empty) };
+        private readonly ThreadLocal<Entry> _oLatest = new ThreadLocal<Entry>();
 
         public int Count
         {
@@ -49,15 +53,16 @@ namespace Obdalia.Int.Platform.BSPPlugin
                 }
                 _lstEntries.RemoveAll(e => e.AcctId == oEntry.AcctId && e.TxnType == oEntry.TxnType);
                 _lstEntries.Add(oEntry);
+                _oLatest.Value = oEntry;
             }
         }
 
-        /// <summary>With bUsePartner, the latest partner entry is read first, then the global one.</summary>
+        /// <summary>With bUsePartner, the partner entry this thread added last is read first, then the global one.</summary>
         public string GetValue(string sName, string sDefault = "", bool bUsePartner = false)
         {
             lock (_oLock)
             {
-                XmlElement xParam = bUsePartner && _lstEntries.Count > 1 ? FindParameter(_lstEntries[_lstEntries.Count - 1].Xml, sName) : null;
+                XmlElement xParam = bUsePartner && _oLatest.Value != null ? FindParameter(_oLatest.Value.Xml, sName) : null;
                 if (string.IsNullOrWhiteSpace(xParam?.InnerText)) xParam = FindParameter(_lstEntries[0].Xml, sName);
                 return string.IsNullOrWhiteSpace(xParam?.InnerText) ? sDefault : xParam.InnerText;
             }
@@ -79,12 +84,12 @@ namespace Obdalia.Int.Platform.BSPPlugin
             return double.TryParse(GetValue(sName, string.Empty, bUsePartner), NumberStyles.Float, CultureInfo.InvariantCulture, out dValue) ? dValue : dDefault;
         }
 
-        /// <summary>Sets the value in the latest partner entry (bUsePartner) or the global one, and marks that entry updated.</summary>
+        /// <summary>Sets the value in the partner entry this thread added last (bUsePartner) or the global one, and marks that entry updated.</summary>
         public void SetValue(string sName, string sValue, bool bUsePartner = false)
         {
             lock (_oLock)
             {
-                Entry oEntry = bUsePartner ? _lstEntries[_lstEntries.Count - 1] : _lstEntries[0];
+                Entry oEntry = bUsePartner ? _oLatest.Value ?? _lstEntries[0] : _lstEntries[0];
                 XmlElement xParam = FindParameter(oEntry.Xml, sName);
                 if (xParam == null)
                 {

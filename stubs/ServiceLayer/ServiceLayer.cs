@@ -45,6 +45,9 @@ class ServiceLayer
         sql = new Sql(data["Tables"] as JsonObject);
         foreach (var (set, list) in data["Entities"] as JsonObject ?? new JsonObject())
             foreach (var e in list.AsArray().OfType<JsonObject>()) Create(set, (JsonObject)e.DeepClone(), true);
+        // Every company holds the sales employee -1.
+        if (Find("SalesPersons", [(null, -1)]) == null)
+            Create("SalesPersons", new JsonObject { ["SalesEmployeeCode"] = -1, ["SalesEmployeeName"] = "-No Sales Employee-", ["CommissionForSalesEmployee"] = 0 }, true);
     }
 
     static string[] KeyOf(string set) => Keys.TryGetValue(set, out var k) ? k : set.StartsWith("U_", StringComparison.OrdinalIgnoreCase) ? ["Code"] : ["DocEntry"];
@@ -78,6 +81,8 @@ class ServiceLayer
         if (doc.Set != null)
         {
             e["DocEntry"] ??= Next(list, "DocEntry");
+            // A DocNum in the body counts only with HandWritten tYES; the data file's entities keep theirs.
+            if (!loading && Cmp(Val(e["HandWritten"]), "tYES") != 0) e.Remove("DocNum");
             e["DocNum"] ??= series?["NextNumber"]?.DeepClone() ?? Next(list, "DocNum");
             if (doc.Code != "112") e["DocObjectCode"] ??= doc.Code == "1250000001" ? doc.Code : doc.Name;
             e["DocumentStatus"] ??= "bost_Open";
@@ -89,6 +94,12 @@ class ServiceLayer
         {
             e["SalesItemsPerUnit"] ??= 1;
             foreach (var c in new[] { "QuantityOnStock", "QuantityOrderedByCustomers", "QuantityOrderedFromVendors" }) e[c] ??= 0;
+        }
+        else if (set.Equals("BusinessPartners", StringComparison.OrdinalIgnoreCase))
+        {
+            e["CommissionPercent"] ??= 0;
+            e["SalesPersonCode"] ??= -1;
+            e["PriceListNum"] ??= 1;
         }
         else if (set.Equals("BlanketAgreements", StringComparison.OrdinalIgnoreCase))
         {
@@ -140,20 +151,35 @@ class ServiceLayer
         }
     }
 
+    static IEnumerable<JsonObject> Expenses(JsonObject o, string name) => (o?[name] as JsonArray)?.OfType<JsonObject>() ?? [];
+
+    // The document that a base type (object code or enum name) and entry name.
+    JsonObject Base(object type, JsonNode entry)
+    {
+        var based = Docs.FirstOrDefault(d => Cmp(d.Code, type) == 0 || d.Name.Equals("o" + type, StringComparison.OrdinalIgnoreCase));
+        return based.Set == null || entry == null ? null : Find(based.Set, [(null, Val(entry))]);
+    }
+
     // A line that names its base line (BaseType, BaseEntry, BaseLine) takes its quantity from that line's open quantity:
-    // the base line closes at zero, and the base document when all its lines are closed.
+    // the base line closes at zero, and the base document when all its lines are closed. Without a price it takes the
+    // base line's; its expenses add their LineTotal to the PaidToDate of the base line's expense of the same ExpenseCode.
+    // A header expense that names its base expense (BaseDocType, BaseDocEntry, BaseDocLine) closes it.
     void Consume(JsonObject e)
     {
+        foreach (var x in Expenses(e, "DocumentAdditionalExpenses"))
+            if (Expenses(Base(Val(x["BaseDocType"]), x["BaseDocEntry"]), "DocumentAdditionalExpenses")
+                .FirstOrDefault(y => Cmp(Val(y["LineNum"]), Val(x["BaseDocLine"])) == 0) is JsonObject be) be["Status"] = "bost_Close";
         foreach (var l in Lines(e))
         {
-            var type = Val(l["BaseType"]);
-            var based = Docs.FirstOrDefault(d => Cmp(d.Code, type) == 0 || d.Name.Equals("o" + type, StringComparison.OrdinalIgnoreCase));
-            if (based.Set == null || l["BaseEntry"] == null) continue;
-            var b = Find(based.Set, [(null, Val(l["BaseEntry"]))]);
+            var b = Base(Val(l["BaseType"]), l["BaseEntry"]);
             if (Lines(b).FirstOrDefault(x => Cmp(Val(x["LineNum"]), Val(l["BaseLine"])) == 0) is not JsonObject bl) continue;
             bl["RemainingOpenQuantity"] = Math.Max(0, Num(bl["RemainingOpenQuantity"]) - Num(l["Quantity"]));
             if (Num(bl["RemainingOpenQuantity"]) == 0) bl["LineStatus"] = "bost_Close";
             if (Lines(b).All(x => Cmp(Val(x["LineStatus"]), "bost_Close") == 0)) b["DocumentStatus"] = "bost_Close";
+            if (l["UnitPrice"] == null && l["Price"] == null && (bl["UnitPrice"] ?? bl["Price"]) is JsonNode price) l["UnitPrice"] = price.DeepClone();
+            foreach (var x in Expenses(l, "DocumentLineAdditionalExpenses"))
+                if (Expenses(bl, "DocumentLineAdditionalExpenses").FirstOrDefault(y => Cmp(Val(y["ExpenseCode"]), Val(x["ExpenseCode"])) == 0) is JsonObject be)
+                    be["PaidToDate"] = Num(be["PaidToDate"]) + Num(x["LineTotal"]);
         }
     }
 
