@@ -176,8 +176,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             JObject jResult = SendRequest(httpReq, sBody, sHttpMethod);
 
             if (jResult != null)
+            {
                 jResult.Remove("odata.metadata");
-            jResult?.Remove("odata.nextLink");
+                jResult.Remove("odata.nextLink");
+            }
 
             LogMethodEnded(_sCLASS_NAME, sMethodName);
             return jResult;
