@@ -210,6 +210,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             LogMethodStarted(_sCLASS_NAME, LOG_METHOD_NAME);
             int iDraftDocEntry = -1;
             bool isDis = false;
+            // The line expenses of a draft are read before ProcessLot reads this order's lines.
+            _jSOLines = null;
 
             try
             {
@@ -408,13 +410,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     }
                     #endregion
 
-                    // For a dissolution, lots and line expenses are applied later, against
-                    // oDelivery and after the draft exists, not to the first POST.
+                    // For a dissolution, lots are applied later, against oDelivery and after the
+                    // draft exists, not to the first POST; line expenses go on every based line here.
                     if (!isDis)
                     {
                         ProcessLot(xOrder, lstLotNode, adExpenses, isASN ? "ADVANCE SHIP NOTICE" : "WAREHOUSE SHIPPING ADVICE", isASN ? true : isOverrideLotsAllocatedOnSalesOrder, docEntry);
-                        ProcessExpensesLine945(adExpenses, docEntry, isASN);
                     }
+                    ProcessExpensesLine945(adExpenses, docEntry, isASN);
 
                     #region ProcessBinAllocation
                     if (isEnableBinAllocation)
@@ -497,7 +499,6 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         }
 
                         ProcessLot(xOrder, lstLotNode, oDelivery, isASN ? "ADVANCE SHIP NOTICE" : "WAREHOUSE SHIPPING ADVICE", isASN ? true : isOverrideLotsAllocatedOnSalesOrder, docEntry);
-                        ProcessExpensesLine945(oDelivery, docEntry, isASN);
 
                         sLink = string.Format("https://" + _sSLServer + "/b1s/v1/Drafts({0})", iDocEntry);
                         SendDocumentRequest(sLink, oDelivery, "PATCH", false);

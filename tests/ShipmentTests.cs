@@ -17,7 +17,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
     ""ProductTrees"": [ { ""TreeCode"": ""K100"", ""TreeType"": ""iSalesTree"", ""Quantity"": 1, ""ProductTreeLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 2 } ] } ],
     ""Orders"": [
       { ""CardCode"": ""C100"", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 10 }, { ""ItemCode"": ""B100"", ""Quantity"": 5, ""UnitsOfMeasurment"": 1 } ] },
-      { ""CardCode"": ""C100"", ""DocumentLines"": [ { ""ItemCode"": ""K100"", ""Quantity"": 1, ""TreeType"": ""iSalesTree"" },
+      { ""CardCode"": ""C100"", ""DocumentLines"": [ { ""ItemCode"": ""K100"", ""Quantity"": 1, ""TreeType"": ""iSalesTree"", ""DocumentLineAdditionalExpenses"": [ { ""ExpenseCode"": 5, ""GroupCode"": 1, ""LineTotal"": 9, ""PaidToDate"": 0 } ] },
           { ""ItemCode"": ""A100"", ""Quantity"": 2, ""TreeType"": ""iIngredient"" },
           { ""ItemCode"": ""B100"", ""Quantity"": 2, ""UnitsOfMeasurment"": 1, ""DocumentLineAdditionalExpenses"": [ { ""ExpenseCode"": 2, ""GroupCode"": 1, ""LineTotal"": 3, ""PaidToDate"": 0 } ] },
           { ""ItemCode"": ""S100"", ""Quantity"": 1 } ] } ],
@@ -113,12 +113,22 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             var delivery = (JObject)_sl.Values("DeliveryNotes").Single();
             Assert.Equal("Delivery " + delivery["DocEntry"], Key());
             Assert.Empty(_sl.Values("Drafts"));
-            Assert.Equal(new[] { "K100", "B100", "S100" }, delivery["DocumentLines"].Select(l => (string)l["ItemCode"]));
-            Assert.Equal("SN-1", (string)delivery["DocumentLines"][2]["SerialNumbers"][0]["InternalSerialNumber"]);
-            var line = delivery["DocumentLines"][1];
-            Assert.Equal("LOT-8 2", string.Join(",", line["BatchNumbers"].Select(b => $"{b["BatchNumber"]} {b["Quantity"]}")));
-            Assert.Equal("2 3", string.Join(",", line["DocumentLineAdditionalExpenses"].Select(x => $"{x["ExpenseCode"]} {x["LineTotal"]}")));
-            Assert.Equal(new JArray(0.0, 2.0, 0.0, 0.0), Open("Orders", 2));
+            Assert.Equal(new[] { "K100 1 0 5:9", "A100 1 1 ", "B100 2 2 2:3", "S100 1 3 " }, delivery["DocumentLines"].Select(l => $"{l["ItemCode"]} {l["Quantity"]} {l["BaseLine"]} "
+                + string.Join(",", l["DocumentLineAdditionalExpenses"].Select(x => $"{x["ExpenseCode"]}:{x["LineTotal"]}"))));
+            Assert.Equal("SN-1", (string)delivery["DocumentLines"][3]["SerialNumbers"][0]["InternalSerialNumber"]);
+            Assert.Equal("LOT-8 2", string.Join(",", delivery["DocumentLines"][2]["BatchNumbers"].Select(b => $"{b["BatchNumber"]} {b["Quantity"]}")));
+            Assert.Equal(new JArray(0.0, 1.0, 0.0, 0.0), Open("Orders", 2));
+        }
+
+        [Fact]
+        public void AKitWhoseComponentsMatchIsDeliveredWithTheComponentLinesThatSAPAdds()
+        {
+            Assert.Equal(new[] { "Info: Status OK", Partial }, Ship("Warehouse Shipping Advice SOI", 2, "C100", Item("K100", 1, 0) + Item("A100", 2, 1)));
+            var delivery = (JObject)_sl.Values("DeliveryNotes").Single();
+            Assert.Equal(new[] { "K100 1 0 5:9", "A100 2 1 " }, delivery["DocumentLines"].Select(l => $"{l["ItemCode"]} {l["Quantity"]} {l["BaseLine"]} "
+                + string.Join(",", l["DocumentLineAdditionalExpenses"].Select(x => $"{x["ExpenseCode"]}:{x["LineTotal"]}"))));
+            Assert.Empty(_sl.Values("Drafts"));
+            Assert.Equal(new JArray(0.0, 0.0, 2.0, 1.0), Open("Orders", 2));
         }
 
         [Fact]

@@ -121,6 +121,7 @@ class ServiceLayer
                 ? new SlError(-10, $"Code '{e["CardCode"]}' already assigned to a business partner; enter a unique business partner code", 400) : Duplicate;
         // A series that numbers a new entry moves on.
         if (!loading && series != null) series["NextNumber"] = Num(series["NextNumber"]) + 1;
+        if (doc.Set != null && !loading) Components(e);
         Fill(e);
         if (doc.Set != null && doc.Code != "112") Consume(e);
         list.Add(e);
@@ -147,6 +148,34 @@ class ServiceLayer
                 l["RemainingOpenQuantity"] ??= l["Quantity"]?.DeepClone();
                 l["TreeType"] ??= "iNotATree";
                 if (name == "DocumentLines") l["DocumentLineAdditionalExpenses"] ??= new JsonArray();
+            }
+        }
+    }
+
+    // SAP adds a line per component of a sales BOM right after a new line of the kit: TreeType iIngredient, the kit line's
+    // quantity × the component's ÷ the tree's; a based kit line's components are based on the base's component lines.
+    // Lines that already carry a TreeType (a saved draft's) are taken as they are.
+    void Components(JsonObject e)
+    {
+        if (e["DocumentLines"] is not JsonArray lines) return;
+        foreach (var l in lines.OfType<JsonObject>().Where(x => x["TreeType"] == null).ToList())
+        {
+            var tree = Find("ProductTrees", [(null, Val(l["ItemCode"]))]);
+            if (tree == null || Cmp(Val(tree["TreeType"]), "iSalesTree") != 0) continue;
+            l["TreeType"] = "iSalesTree";
+            var own = Lines(Base(Val(l["BaseType"]), l["BaseEntry"])).SkipWhile(x => Cmp(Val(x["LineNum"]), Val(l["BaseLine"])) != 0).Skip(1)
+                .TakeWhile(x => Cmp(Val(x["TreeType"]), "iIngredient") == 0).ToList();
+            int at = lines.IndexOf(l);
+            foreach (var c in (tree["ProductTreeLines"] as JsonArray)?.OfType<JsonObject>() ?? [])
+            {
+                var line = new JsonObject { ["ItemCode"] = c["ItemCode"]?.DeepClone(), ["Quantity"] = Num(l["Quantity"]) * Num(c["Quantity"]) / Num(tree["Quantity"]), ["TreeType"] = "iIngredient" };
+                if (own.FirstOrDefault(x => Cmp(Val(x["ItemCode"]), Val(c["ItemCode"])) == 0) is JsonObject b)
+                {
+                    line["BaseType"] = l["BaseType"]?.DeepClone();
+                    line["BaseEntry"] = l["BaseEntry"]?.DeepClone();
+                    line["BaseLine"] = b["LineNum"]?.DeepClone();
+                }
+                lines.Insert(++at, line);
             }
         }
     }
