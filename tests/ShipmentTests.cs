@@ -106,6 +106,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             Assert.Equal("bost_Close", (string)_sl.Send("Orders(1)")["DocumentStatus"]);
         }
 
+        /// <summary>Each line of the delivery as "ItemCode Quantity BaseLine ExpenseCode:LineTotal,...".</summary>
+        private static string[] KitLines(JObject delivery)
+        {
+            return delivery["DocumentLines"].Select(l => $"{l["ItemCode"]} {l["Quantity"]} {l["BaseLine"]} "
+                + string.Join(",", l["DocumentLineAdditionalExpenses"].Select(x => $"{x["ExpenseCode"]}:{x["LineTotal"]}"))).ToArray();
+        }
+
         [Fact]
         public void AKitWhoseComponentsDifferGoesThroughADraftThatIsSavedAsTheDelivery()
         {
@@ -113,8 +120,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             var delivery = (JObject)_sl.Values("DeliveryNotes").Single();
             Assert.Equal("Delivery " + delivery["DocEntry"], Key());
             Assert.Empty(_sl.Values("Drafts"));
-            Assert.Equal(new[] { "K100 1 0 5:9", "A100 1 1 ", "B100 2 2 2:3", "S100 1 3 " }, delivery["DocumentLines"].Select(l => $"{l["ItemCode"]} {l["Quantity"]} {l["BaseLine"]} "
-                + string.Join(",", l["DocumentLineAdditionalExpenses"].Select(x => $"{x["ExpenseCode"]}:{x["LineTotal"]}"))));
+            Assert.Equal(new[] { "K100 1 0 5:9", "A100 1 1 ", "B100 2 2 2:3", "S100 1 3 " }, KitLines(delivery));
             Assert.Equal("SN-1", (string)delivery["DocumentLines"][3]["SerialNumbers"][0]["InternalSerialNumber"]);
             Assert.Equal("LOT-8 2", string.Join(",", delivery["DocumentLines"][2]["BatchNumbers"].Select(b => $"{b["BatchNumber"]} {b["Quantity"]}")));
             Assert.Equal(new JArray(0.0, 1.0, 0.0, 0.0), Open("Orders", 2));
@@ -125,8 +131,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         {
             Assert.Equal(new[] { "Info: Status OK", Partial }, Ship("Warehouse Shipping Advice SOI", 2, "C100", Item("K100", 1, 0) + Item("A100", 2, 1)));
             var delivery = (JObject)_sl.Values("DeliveryNotes").Single();
-            Assert.Equal(new[] { "K100 1 0 5:9", "A100 2 1 " }, delivery["DocumentLines"].Select(l => $"{l["ItemCode"]} {l["Quantity"]} {l["BaseLine"]} "
-                + string.Join(",", l["DocumentLineAdditionalExpenses"].Select(x => $"{x["ExpenseCode"]}:{x["LineTotal"]}"))));
+            Assert.Equal(new[] { "K100 1 0 5:9", "A100 2 1 " }, KitLines(delivery));
             Assert.Empty(_sl.Values("Drafts"));
             Assert.Equal(new JArray(0.0, 0.0, 2.0, 1.0), Open("Orders", 2));
         }
