@@ -179,6 +179,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             else
             {
 				var commDict = new List<string>();
+				udfList = new List<string>(udfList);
 				// The length budget counts the template, including its placeholders, plus the
 				// filter. That makes it a close estimate of the final URL rather than an exact
 				// one.
@@ -198,8 +199,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 				}
 				selectStm = "ItemCode," + string.Join(",", commDict);
 				itemArr = this.GetJArrayBySL(string.Format(cmd, filter, selectStm));
-				// Fields already fetched are removed from the caller's udfList. This list is the
-				// same instance used for every batch, so later batches select fewer fields.
+				// Fields already fetched are removed from a copy of udfList, so every batch
+				// still selects the full field list.
 				commDict.ForEach(e =>
 				{
 					udfList.Remove(e);
@@ -220,8 +221,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 		/// </summary>
 		private void GetRemainItemFields(Newtonsoft.Json.Linq.JArray itemArr, string selectStm, List<string> udfList, int iCommonLength, string cmd, string filter)
         {
-			// This loop ends only if each pass removes at least one field. A single field name
-			// long enough to break the limit on its own would leave subUDFs empty.
+			// This loop ends because each pass removes at least one field, even when that
+			// field alone breaks the limit.
 			while (udfList.Count > 0)
 				{
 				List<string> subUDFs = new List<string>();
@@ -237,6 +238,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     {
 						subUDFs.Add(udf);
 					}
+				}
+				if (subUDFs.Count == 0)
+				{
+					subUDFs.Add(udfList[0]);
 				}
 				Newtonsoft.Json.Linq.JArray subItemArr = new Newtonsoft.Json.Linq.JArray();
 				selectStm = "ItemCode," + string.Join(",", subUDFs);
