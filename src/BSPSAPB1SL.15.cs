@@ -102,7 +102,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             {
                 JObject oParameter = new JObject();
                 // Quotes in the company name are doubled for the SQL parameter. The other two
-                // branches insert the name unescaped.
+                // branches escape them as well.
                 JProperty jComName = new JProperty("ParamList", "comName='" + GetCompanyName()?.Replace("'", "''") + "'");
                 oParameter.Add(jComName);
                 var jResult = ExecuteSQLQuery("TRCGetComAddr", oParameter.ToString());
@@ -113,11 +113,11 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 if (!_useSemantic)
                 {
                     sXSUrl = _sXSURL + "GetComAddrParm(comName='{0}')/Results?$format=json";
-                    xResult = GetXElementByXS(String.Format(sXSUrl, GetCompanyName()), "GetComAddrParm").Element("results");
+                    xResult = GetXElementByXS(String.Format(sXSUrl, EscapeCharacter(GetCompanyName())), "GetComAddrParm").Element("results");
                 }
                 else
                 {
-                    sCompanyName = GetCompanyName();
+                    sCompanyName = EscapeCharacter(GetCompanyName(), true);
                     sXSUrl = String.Format(_sSemURL, _sSLServer, "GetComAddr", String.Format("comName='{0}'", sCompanyName));
                     xResult = GetXElementBySL(sXSUrl, "GetComAddr");
                 }
