@@ -225,8 +225,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             // If any existing customer IDs are found, then add 1 to the 5-digit postfix
             if (!string.IsNullOrEmpty(existingMaxCardCode))
             {
-                // Find the actual digits in the existing Card Code and increment (moved codes into here)
-                string postfixDigits = (Int32.Parse(System.Text.RegularExpressions.Regex.Replace(existingMaxCardCode, "[^0-9]+", string.Empty)) + 1).ToString().PadLeft(5, '0');
+                // Find the actual digits in the 5-character postfix of the existing Card Code and increment (moved codes into here)
+                string postfixDigits = (Int32.Parse(System.Text.RegularExpressions.Regex.Replace(existingMaxCardCode.Substring(Math.Max(0, existingMaxCardCode.Length - 5)), "[^0-9]+", string.Empty)) + 1).ToString().PadLeft(5, '0');
                 sResult = (sCardCode.Trim().ToUpper()) + postfixDigits.Substring(postfixDigits.Length - 5, 5);
             }
             else
