@@ -121,9 +121,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                             foreach (string pallet in pallets)
                             {
                                 bool isFirstPackage = true;
-                                // ToString() on a null pallet ID throws, so every package here
-                                // needs a pallet ID.
-                                var packagestoConsider = asnOrder.lstPackages.Where(x => x.U_TRC_PalletID.ToString() == pallet).ToList();
+                                // Pallet IDs are compared directly, so packages without a pallet
+                                // ID are grouped together.
+                                var packagestoConsider = asnOrder.lstPackages.Where(x => x.U_TRC_PalletID == pallet).ToList();
 
                                 foreach (Package package in packagestoConsider)
                                 {
@@ -405,9 +405,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         Lot existingLot = existingItem.lstLots.FirstOrDefault(l => l.BatchNumber == sourceLot.BatchNumber && string.IsNullOrEmpty(l.SerialNumber));
                         if (existingLot != null)
                         {
-                            // Lot quantities are added as Int32, unlike item quantities, so a
-                            // fractional lot quantity throws here.
-                            existingLot.Quantity = (Convert.ToInt32(existingLot.Quantity) + Convert.ToInt32(sourceLot.Quantity)).ToString();
+                            // Lot quantities are parsed as decimals, like item quantities.
+                            existingLot.Quantity = (decimal.Parse(existingLot.Quantity) + decimal.Parse(sourceLot.Quantity)).ToString();
                             // The summed quantity is also pushed into the LotQuantity member so
                             // that the written Lot shows the total and not the first lot's value.
                             existingLot.ManuallySetMember("LotQuantity", existingLot.Quantity, false);
