@@ -569,7 +569,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 _sPassword = _sPasswordSecondary;
             }
 
-            sBody = string.Format(sBody, _sCompanyCode, _sUsername, _sPassword);
+            sBody = string.Format(sBody, JsonEscape(_sCompanyCode), JsonEscape(_sUsername), JsonEscape(_sPassword));
 
             string sUrl = "https://" + _sSLServer + "/b1s/v1/Login";
 
@@ -794,6 +794,12 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         private string CreateHeaderItem(string strName, string strValue)
         {
             return string.Format("{0} : {1}\n", strName, strValue);
+        }
+
+        private static string JsonEscape(string sValue)
+        {
+            string sQuoted = Newtonsoft.Json.JsonConvert.ToString(sValue ?? string.Empty);
+            return sQuoted.Substring(1, sQuoted.Length - 2);
         }
 
         #endregion
