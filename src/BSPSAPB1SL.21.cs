@@ -165,18 +165,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     ItemDetail combinedItemDetail = null;
                     if (itemDetail.lstPackages.Any())
                     {
-                        Package existingPackage = null;
-                        // For kit-related items or when components are included, the package is
-                        // copied so the quantity change below does not touch a Package object
-                        // another item may also reference.
-                        if (bIncludeComponents || itemDetail.TreeType == "T" || itemDetail.FatherType == "T")
-                        {
-                            existingPackage = new Package(itemDetail.lstPackages[0]);
-                        }
-                        else
-                        {
-                            existingPackage = itemDetail.lstPackages[0];
-                        }
+                        // The package is copied so the quantity change below does not touch a
+                        // Package object that other items in the same package also reference.
+                        Package existingPackage = new Package(itemDetail.lstPackages[0]);
 
                         // The package takes the item's own quantity, not the quantity of the
                         // package detail row.
@@ -243,9 +234,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 }
                 itemDetail.lstLots.Add(asnItemLot);
 
-                // The lot quantity is read as an absolute value, so a negative lot still counts as
+                // The lot quantity is cut to a whole number and read as an absolute value, so a negative lot still counts as
                 // stock.
-                int lotQty = Math.Abs(Convert.ToInt32(lot.Element("LotQuantity").Value));
+                int lotQty = (int)Math.Abs(Convert.ToDecimal(lot.Element("LotQuantity").Value));
 
                 restItemQuantity = itemQuantity - lotQty;
 
