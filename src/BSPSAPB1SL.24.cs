@@ -69,7 +69,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
             // This is a one-character flag limited to Y or N with default Y. Size 1 fits because
             // every listed value is a single character.
-            request = new ChildBatchRequest(10, @"{""Name"": ""PackRem"", ""Type"": ""db_Alpha"", ""Size"": 1, ""Description"": ""Auto-Pack Remainder"", ""SubType"": ""st_None"", ""TableName"": ""@TRC_PartnerData"",""ValidValuesMD"":[{""Value"":""Y"",""Description"":""Y""},{""Value"":""N"",""Description"":""N""}],""DefaultValue"":""Y""}}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
+            request = new ChildBatchRequest(10, @"{""Name"": ""PackRem"", ""Type"": ""db_Alpha"", ""Size"": 1, ""Description"": ""Auto-Pack Remainder"", ""SubType"": ""st_None"", ""TableName"": ""@TRC_PartnerData"",""ValidValuesMD"":[{""Value"":""Y"",""Description"":""Y""},{""Value"":""N"",""Description"":""N""}],""DefaultValue"":""Y""}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
             requestIds.Add(request);
 
             // The field on DLN7 holds a "UCC 128 #" value in up to 30 characters.
@@ -183,15 +183,15 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             ChildBatchRequest request = null;
             // Each flag is one character, Y or N, with default Y. The default must be one of the
             // listed values.
-            request = new ChildBatchRequest(0, @"{""Name"": ""InComPack"", ""Type"": ""db_Alpha"", ""Size"": 1, ""Description"": ""Include Com in Package"", ""SubType"": ""st_None"", ""TableName"": ""@TRC_PartnerData"",""ValidValuesMD"":[{""Value"":""Y"",""Description"":""Y""},{""Value"":""N"",""Description"":""N""}],""DefaultValue"":""Y""}}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
+            request = new ChildBatchRequest(0, @"{""Name"": ""InComPack"", ""Type"": ""db_Alpha"", ""Size"": 1, ""Description"": ""Include Com in Package"", ""SubType"": ""st_None"", ""TableName"": ""@TRC_PartnerData"",""ValidValuesMD"":[{""Value"":""Y"",""Description"":""Y""},{""Value"":""N"",""Description"":""N""}],""DefaultValue"":""Y""}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
             requestIds.Add(request);
 
-            request = new ChildBatchRequest(1, @"{""Name"": ""InComExInv"", ""Type"": ""db_Alpha"", ""Size"": 1, ""Description"": ""Include Invoice Com in Export"", ""SubType"": ""st_None"", ""TableName"": ""@TRC_PartnerData"",""ValidValuesMD"":[{""Value"":""Y"",""Description"":""Y""},{""Value"":""N"",""Description"":""N""}],""DefaultValue"":""Y""}}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
+            request = new ChildBatchRequest(1, @"{""Name"": ""InComExInv"", ""Type"": ""db_Alpha"", ""Size"": 1, ""Description"": ""Include Invoice Com in Export"", ""SubType"": ""st_None"", ""TableName"": ""@TRC_PartnerData"",""ValidValuesMD"":[{""Value"":""Y"",""Description"":""Y""},{""Value"":""N"",""Description"":""N""}],""DefaultValue"":""Y""}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
             requestIds.Add(request);
 
             // This flag shows Yes/No as descriptions while the stored values stay Y/N, like the
             // two flags above.
-            request = new ChildBatchRequest(2, @"{""Name"": ""InComExAsn"", ""Type"": ""db_Alpha"", ""Size"": 1, ""Description"": ""Include ASN Com in Export"", ""SubType"": ""st_None"", ""TableName"": ""@TRC_PartnerData"",""ValidValuesMD"":[{""Value"":""Y"",""Description"":""Yes""},{""Value"":""N"",""Description"":""No""}],""DefaultValue"":""Y""}}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
+            request = new ChildBatchRequest(2, @"{""Name"": ""InComExAsn"", ""Type"": ""db_Alpha"", ""Size"": 1, ""Description"": ""Include ASN Com in Export"", ""SubType"": ""st_None"", ""TableName"": ""@TRC_PartnerData"",""ValidValuesMD"":[{""Value"":""Y"",""Description"":""Yes""},{""Value"":""N"",""Description"":""No""}],""DefaultValue"":""Y""}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
             requestIds.Add(request);
 
             string body = GenerateBatchRequestBody(requestIds);
