@@ -31,9 +31,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             List<ChildBatchRequest> batchRequest = new List<ChildBatchRequest>();
             ChildBatchRequest requestItem = new ChildBatchRequest(0, "{\"TableName\": \"PRIVARA_labelConfig\", \"TableDescription\": \"PRIVARA_LABELCONFIG\", \"TableType\": \"bott_NoObject\"}", "/b1s/v1/UserTablesMD", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
-            requestItem = new ChildBatchRequest(1, "{\"Name\": \"UseCloudLabeling\", \"Type\": \"db_Alpha\", \"Size\": 1, \"Description\": \"Print labeling by APM\", \"SubType\": \"st_None\", \"TableName\": \"@PRIVARA_labelConfig\",\"ValidValuesMD\":[{\"Value\":\"Y\",\"Description\":\"Y\"},{\"Value\":\"N\",\"Description\":\"N\"}],\"DefaultValue\":\"Y\"}}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(1, "{\"Name\": \"UseCloudLabeling\", \"Type\": \"db_Alpha\", \"Size\": 1, \"Description\": \"Print labeling by APM\", \"SubType\": \"st_None\", \"TableName\": \"@PRIVARA_labelConfig\",\"ValidValuesMD\":[{\"Value\":\"Y\",\"Description\":\"Y\"},{\"Value\":\"N\",\"Description\":\"N\"}],\"DefaultValue\":\"Y\"}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
-            requestItem = new ChildBatchRequest(2, "{\"Name\": \"PrtSpcLbl\", \"Type\": \"db_Alpha\", \"Size\": 1, \"Description\": \"Print Specific Label\", \"SubType\": \"st_None\", \"TableName\": \"@PRIVARA_labelConfig\",\"ValidValuesMD\":[{\"Value\":\"Y\",\"Description\":\"Y\"},{\"Value\":\"N\",\"Description\":\"N\"}],\"DefaultValue\":\"Y\"}}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(2, "{\"Name\": \"PrtSpcLbl\", \"Type\": \"db_Alpha\", \"Size\": 1, \"Description\": \"Print Specific Label\", \"SubType\": \"st_None\", \"TableName\": \"@PRIVARA_labelConfig\",\"ValidValuesMD\":[{\"Value\":\"Y\",\"Description\":\"Y\"},{\"Value\":\"N\",\"Description\":\"N\"}],\"DefaultValue\":\"Y\"}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
             requestItem = new ChildBatchRequest(3, "{\"Name\": \"SortCol1\", \"Type\": \"db_Alpha\", \"Size\": 30, \"Description\": \"Sort Column 1\", \"SubType\":\"st_None\", \"TableName\": \"@PRIVARA_labelConfig\"}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
@@ -128,7 +128,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             List<ChildBatchRequest> batchRequest = new List<ChildBatchRequest>();
             ChildBatchRequest requestItem = new ChildBatchRequest(0, "{\"Name\": \"LblType\", \"Type\": \"db_Alpha\", \"Size\": 10, \"Description\": \"Label Type\", \"SubType\":\"st_None\", \"TableName\": \"@PRIVARA_labelConfig\"}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
-            requestItem = new ChildBatchRequest(1, "{\"Name\": \"ValRF\", \"Type\": \"db_Alpha\", \"Size\": 1, \"Description\": \"Validate Required Fields\", \"SubType\": \"st_None\", \"TableName\": \"@PRIVARA_labelConfig\",\"ValidValuesMD\":[{\"Value\":\"Y\",\"Description\":\"Y\"},{\"Value\":\"N\",\"Description\":\"N\"}],\"DefaultValue\":\"Y\"}}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(1, "{\"Name\": \"ValRF\", \"Type\": \"db_Alpha\", \"Size\": 1, \"Description\": \"Validate Required Fields\", \"SubType\": \"st_None\", \"TableName\": \"@PRIVARA_labelConfig\",\"ValidValuesMD\":[{\"Value\":\"Y\",\"Description\":\"Y\"},{\"Value\":\"N\",\"Description\":\"N\"}],\"DefaultValue\":\"Y\"}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
 
             string body = GenerateBatchRequestBody(batchRequest);
@@ -154,15 +154,15 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             batchRequest.Add(requestItem);
             // The size of 55 must hold the longest valid value. "Create Delivery & Auto - Pack" is
             // 29 characters. The DefaultValue must be one of the listed values.
-            requestItem = new ChildBatchRequest(3, "{\"Name\": \"autoPack\", \"Type\": \"db_Alpha\", \"Size\": 55, \"Description\": \"Auto Pack\", \"SubType\": \"st_None\", \"TableName\": \"@PRIVARA_ShipmentAuto\",\"ValidValuesMD\":[{\"Value\":\"Create Delivery\",\"Description\":\"Create Delivery\"},{\"Value\":\"Create Delivery & Auto - Pack\",\"Description\":\"Create Delivery & Auto - Pack\"}],\"DefaultValue\":\"Create Delivery\"}}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(3, "{\"Name\": \"autoPack\", \"Type\": \"db_Alpha\", \"Size\": 55, \"Description\": \"Auto Pack\", \"SubType\": \"st_None\", \"TableName\": \"@PRIVARA_ShipmentAuto\",\"ValidValuesMD\":[{\"Value\":\"Create Delivery\",\"Description\":\"Create Delivery\"},{\"Value\":\"Create Delivery & Auto - Pack\",\"Description\":\"Create Delivery & Auto - Pack\"}],\"DefaultValue\":\"Create Delivery\"}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
             // Size 14 covers "Sales Order" (11 characters) and "Delivery" (8 characters).
-            requestItem = new ChildBatchRequest(4, "{\"Name\": \"docType\", \"Type\": \"db_Alpha\", \"Size\": 14, \"Description\": \"Doc Type\", \"SubType\": \"st_None\", \"TableName\": \"@PRIVARA_ShipmentAuto\",\"ValidValuesMD\":[{\"Value\":\"Sales Order\",\"Description\":\"Sales Order\"},{\"Value\":\"Delivery\",\"Description\":\"Delivery\"}],\"DefaultValue\":\"Sales Order\"}}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(4, "{\"Name\": \"docType\", \"Type\": \"db_Alpha\", \"Size\": 14, \"Description\": \"Doc Type\", \"SubType\": \"st_None\", \"TableName\": \"@PRIVARA_ShipmentAuto\",\"ValidValuesMD\":[{\"Value\":\"Sales Order\",\"Description\":\"Sales Order\"},{\"Value\":\"Delivery\",\"Description\":\"Delivery\"}],\"DefaultValue\":\"Sales Order\"}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
             // The stored values are the full phrases, and the descriptions are "1", "2" and "3".
             // The longest value, "Pack the entire delivery", is 24 characters, which is within
             // Size 35.
-            requestItem = new ChildBatchRequest(5, "{\"Name\": \"packMth\", \"Type\": \"db_Alpha\", \"Size\": 35, \"Description\": \"Pack Method\", \"SubType\": \"st_None\", \"TableName\": \"@PRIVARA_ShipmentAuto\",\"ValidValuesMD\":[{\"Value\":\"Pack available items\",\"Description\":\"1\"},{\"Value\":\"Pack the entire delivery\",\"Description\":\"2\"},{\"Value\":\"Ignore\",\"Description\":\"3\"}],\"DefaultValue\":\"Pack available items\"}}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
+            requestItem = new ChildBatchRequest(5, "{\"Name\": \"packMth\", \"Type\": \"db_Alpha\", \"Size\": 35, \"Description\": \"Pack Method\", \"SubType\": \"st_None\", \"TableName\": \"@PRIVARA_ShipmentAuto\",\"ValidValuesMD\":[{\"Value\":\"Pack available items\",\"Description\":\"1\"},{\"Value\":\"Pack the entire delivery\",\"Description\":\"2\"},{\"Value\":\"Ignore\",\"Description\":\"3\"}],\"DefaultValue\":\"Pack available items\"}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
             requestItem = new ChildBatchRequest(6, "{\"Name\": \"errorMsg\", \"Type\": \"db_Alpha\", \"Size\": 254, \"Description\": \"Error Message\", \"SubType\": \"st_None\", \"TableName\": \"@PRIVARA_ShipmentAuto\"}", "/b1s/v1/UserFieldsMD", Guid.NewGuid().ToString(), "POST");
             batchRequest.Add(requestItem);
@@ -288,7 +288,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     {
                         sbBatchRequestBody.AppendLine("Content-Type: multipart/mixed;boundary=changeset_" + lcr.ETag);
                     }
-                    sbBatchRequestBody.AppendLine("--changeset_" + lcr.ETag);
+                    sbBatchRequestBody.AppendLine("--changeset_" + lstChildRequests[1].ETag);
                 }
 
                 sbBatchRequestBody.AppendLine("Content-Type: application/http");
@@ -313,12 +313,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     sbBatchRequestBody.AppendLine("--batch_" + lcr.ETag);
                 else
                 {
-                    sbBatchRequestBody.AppendLine("--changeset_" + lcr.ETag + "--");
-
                     // The batch is closed after the item whose Id equals the last index. With 15
                     // items (Ids 0 to 14), the closing "--batch_…--" follows Id 14.
                     if (lcr.Id == lstChildRequests.Count - 1)
+                    {
+                        sbBatchRequestBody.AppendLine("--changeset_" + lstChildRequests[1].ETag + "--");
                         sbBatchRequestBody.AppendLine("--batch_" + lstChildRequests[0].ETag + "--");
+                    }
                 }
             }
 
