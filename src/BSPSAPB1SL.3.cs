@@ -603,9 +603,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     // onward. Items never updated fall back to their creation date and time.
                     string sDateNow = DateTime.Now.AddDays((_iInterval - 1) * -1).ToString("yyyy-MM-dd");
                     string sDateFrom = DateTime.Now.AddDays(_iInterval * -1).ToString("yyyy-MM-dd");
-                    // The "hh" format gives a 12-hour clock, so this time string has no AM/PM
+                    // The "HH" format gives a 24-hour clock, so this time string needs no AM/PM
                     // part.
-                    string sTimeFrom = DateTime.Now.ToString("hh:mm:ss");
+                    string sTimeFrom = DateTime.Now.ToString("HH:mm:ss");
                     // The filter is built with four OR branches: updated in the full days, updated
                     // on the boundary day after sTimeFrom, and the same two checks on CreateDate
                     // when UpdateDate is null.
