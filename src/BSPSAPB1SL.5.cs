@@ -352,6 +352,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         }
                     }
                 }
+                lstTempItemCodes.Clear();
             }
             else
             {
