@@ -398,10 +398,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             {
                 squalify += "&$filter = U_TRC_ItemMasterUDF eq 'Y'";
                 matchedItems = GetXElementBySL(sUrlAllItemMaster + squalify, "Items")?.Elements()?.ToList();
-                // The join runs only when the first returned item carries the U_TRC_ItemMasterUDF
-                // field. If the server omits that field, no sync-flag filtering is applied and
-                // every row is kept.
-                if (matchedItems.Count() > 0 && matchedItems.FirstOrDefault()?.Element("U_TRC_ItemMasterUDF")?.Value != null)
+                // The join runs when no item is returned or when the first returned item carries
+                // the U_TRC_ItemMasterUDF field. If the server omits that field, no sync-flag
+                // filtering is applied and every row is kept.
+                if (matchedItems.Count() == 0 || matchedItems.FirstOrDefault()?.Element("U_TRC_ItemMasterUDF")?.Value != null)
                 {
                     // This is an inner join on ItemCode. Inventory rows whose item is not in the
                     // flagged item list are dropped, and a repeated ItemCode in matchedItems would
