@@ -178,7 +178,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             {
                 // This filter is part of every page request, so paging counts only the flagged
                 // items.
-                sOptions += "&$filter = U_TRC_ItemMasterUDF eq 'Y'";
+                sOptions += "&$filter=U_TRC_ItemMasterUDF eq 'Y'";
             }
 
             const string kodataPageSize = "OdataPageSize";
@@ -238,6 +238,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                 mSLUpdateD2T = i.Element("CreateDate").Value + " " + i.Element("CreateTime").Value;
                             }
                         }
+                    }
+                    if (string.IsNullOrEmpty(mSLUpdateD2T))
+                    {
+                        return;
                     }
                     DateTime dxtUpdateDate = DateTime.Parse(mSLUpdateD2T);
                     // The interval is in days and is compared as hours. For example, _iInterval =
