@@ -40,6 +40,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 sTargetVersion += ".0";
             }
 
+            // Missing build or revision parts count as 0 on both sides, so "8.832.1" equals 8.832.1.0.
+            sTargetVersion = Normalize(Version.Parse(sTargetVersion)).ToString();
+            version = Normalize(version);
+
             switch (sOption)
             {
                 case ">":
@@ -60,6 +64,15 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             }
 
             return bReturn;
+        }
+
+        private static Version Normalize(Version v)
+        {
+            if (v == null)
+            {
+                return null;
+            }
+            return new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
         }
     }
 }
