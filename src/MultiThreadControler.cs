@@ -181,43 +181,41 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         {
             MultiPackage mp = (MultiPackage)obj;
             _LogMgr.LogMessage(mp.b1Core.ThreadName + " started working!");
-            lock (sessionWriteLock)
+            // The worker loops over the shared queue until it is empty, holding the lock only
+            // for the shared counters, the queue and the final merge.
+            while (mp.xmlnode != null)
             {
-                // Each session receives a new index from the shared counter before every request
-                // it exports.
-                mp.b1Core.Index = iIndex.ToString();
-                Interlocked.Increment(ref iIndex);
-            }
-            mp.b1Core._WarningMessageList = new List<string>();
-            mp.b1Core.ExportTransactionsThread(mp.xmlnode);
-            lock (sessionWriteLock)
-            {
-                Interlocked.Increment(ref iCount);
-                // Taking the next request under sessionWriteLock stops two workers from removing
-                // the same head element of the shared queue.
-                mp.xmlnode = GetFirstRequest(mp.xmlRequestList);
-                _LogMgr.LogMessage(iCount.ToString()+" documents exported!");
-                
-                if (mp.xmlnode != null)
+                lock (sessionWriteLock)
                 {
-                    // The worker handles the next request by calling itself, so each worker runs
-                    // until the queue is empty and the call depth grows with the number of
-                    // requests it takes.
-                    ConcurrentCallBack(obj);
+                    // Each session receives a new index from the shared counter before every request
+                    // it exports.
+                    mp.b1Core.Index = iIndex.ToString();
+                    Interlocked.Increment(ref iIndex);
                 }
-                else
+                mp.b1Core._WarningMessageList = new List<string>();
+                mp.b1Core.ExportTransactionsThread(mp.xmlnode);
+                lock (sessionWriteLock)
                 {
-                    // A session's statuses are merged into the global list only once, when that
-                    // worker finds the queue empty, and its connection is closed at that point.
-                    mp.ResponseStatusListGlobal.AddRange(mp.b1Core._ResponseStatusList);
-                    mp.b1Core.Disconnect();
-                }
-                _LogMgr.LogMessage(mp.b1Core.ThreadName + " stop working!");
-                // Every finished request increments iCount, so only the worker that completes the
-                // last request signals the main thread.
-                if (iCount == iTotal)
-                {
-                    eventReset.Set();
+                    Interlocked.Increment(ref iCount);
+                    // Taking the next request under sessionWriteLock stops two workers from removing
+                    // the same head element of the shared queue.
+                    mp.xmlnode = GetFirstRequest(mp.xmlRequestList);
+                    _LogMgr.LogMessage(iCount.ToString()+" documents exported!");
+
+                    if (mp.xmlnode == null)
+                    {
+                        // A session's statuses are merged into the global list only once, when that
+                        // worker finds the queue empty, and its connection is closed at that point.
+                        mp.ResponseStatusListGlobal.AddRange(mp.b1Core._ResponseStatusList);
+                        mp.b1Core.Disconnect();
+                        _LogMgr.LogMessage(mp.b1Core.ThreadName + " stop working!");
+                    }
+                    // Every finished request increments iCount, so only the worker that completes the
+                    // last request signals the main thread.
+                    if (iCount == iTotal)
+                    {
+                        eventReset.Set();
+                    }
                 }
             }
         }
