@@ -180,7 +180,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     {
                         throw new Exception(string.Format("Error: Cannot find Pick List {0} in SAP.", sPickIdNo));
                     }
-                    else if (oPick_ticket.Element("Status") != null && oPick_ticket.Element("Status").Value != "ps_Picked" && oPick_ticket.Element("Status").Value != "ps_PartiallyDelivered")
+                    else if (oPick_ticket.Element("Status") != null && oPick_ticket.Element("Status").Value != "ps_Picked" && oPick_ticket.Element("Status").Value != "ps_PartiallyPicked" && oPick_ticket.Element("Status").Value != "ps_PartiallyDelivered")
                     {
                         throw new Exception(string.Format("Error: Pick List {0} is not in Picked or Partially picked or Partially Delivered status in SAP.", sPickIdNo));
                     }
@@ -227,6 +227,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 // warehouse that is not returned by the lookup leaves the previous value.
                 bool bBothWhDisableBinLocation = false;
                 bool bOneWhEnableBinLocation = false;
+                XmlNode xmlHeaderOrig = xmlHeader.CloneNode(true);
                 foreach (string sITREntry in lstITREntries)
                 {
                     JObject jITR = new JObject();
@@ -242,6 +243,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         xLineList_ITR = xLineList;
                     }
                     XElement oITR = dic_ITR[sITREntry];
+                    XmlNode xmlHeaderNew = xmlHeaderOrig.CloneNode(true);
+                    xmlHeader.ParentNode.ReplaceChild(xmlHeaderNew, xmlHeader);
+                    xmlHeader = xmlHeaderNew;
                     //Set header level information
                     CopyDocHeader(oITR, xmlHeader);
                     ProcessHeader(xmlHeader, "Warehouse Stock Transfer Receipt Advice", jITR, null, "", false);
