@@ -81,7 +81,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
 
                 if (xBinsInLine != null)
                 {
-                    foreach (XmlNode xLevel2 in xBinsInLine)
+                    foreach (XmlNode xLevel2 in xBinsInLine.ToList())
                     {
                         XmlNode xBinCode2 = xLevel2.SelectSingleNode("BinCode");
                         XmlNode xQty2 = xLevel2.SelectSingleNode("Quantity");
@@ -134,9 +134,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
                         }
                         else
                         {
-                            // RemoveChild detaches the node from xLine, but xBinsInLine still
-                            // holds the reference.
+                            // RemoveChild detaches the node from xLine, and it is also dropped
+                            // from xBinsInLine.
                             xLine.RemoveChild(xLevel2);
+                            xBinsInLine.Remove(xLevel2);
                         }
                     }
                 }
@@ -177,7 +178,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
                     foreach (XmlNode xTotLot in xLotsInTotalLine)
                     {
                         XmlNode xTotLotQty = xTotLot.SelectSingleNode("Quantity");
-                        XmlNode xLot = xLotsInLine.Where(e => e.SelectSingleNode("BatchNumber").InnerText == xTotLot.SelectSingleNode("BatchNumber").InnerText).FirstOrDefault();
+                        XmlNode xLot = isBatch ? xLotsInLine.Where(e => e.SelectSingleNode("BatchNumber")?.InnerText == xTotLot.SelectSingleNode("BatchNumber")?.InnerText).FirstOrDefault() : null;
                         decimal iTotLotQty;
 
                         if (!decimal.TryParse(xTotLotQty.InnerText, out iTotLotQty))
@@ -562,17 +563,20 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
                     int lotQty;
                     lotQty = (int.TryParse(xLot.SelectSingleNode("Quantity").InnerText, out lotQty)) ? lotQty : 0;
 
-                    // For serials, each message lot claims the next request-only serial not yet
+                    // For serials, each message-only lot claims the next request-only serial not yet
                     // claimed, counting one unit.
                     if (!isBatch)
                     {
                         //The Issue Lots or Bin Qty is exceeds Inventory Transfer Request Available Qty	
-                        foreach (var lot in itrLotsOnly)
+                        if (otrLotsOnly.Contains(lotNo))
                         {
-                            if (!transactionLots1.Keys.Contains(lot))
+                            foreach (var lot in itrLotsOnly)
                             {
-                                transactionLots1.Add(lot, 1);
-                                break;
+                                if (!transactionLots1.Keys.Contains(lot))
+                                {
+                                    transactionLots1.Add(lot, 1);
+                                    break;
+                                }
                             }
                         }
 
@@ -679,22 +683,17 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
                                 if (!(remaining > 0))
                                     break;
 
-                                if (transactionLots1.Keys.Contains(lot)) continue;
+                                // A request lot already partly claimed gives only what it has left.
+                                int claimed = transactionLots1.Keys.Contains(lot) ? transactionLots1[lot] : 0;
+                                int take = Math.Min(remaining, dicITRLots[lot] - claimed);
+                                if (take <= 0) continue;
 
-                                if (remaining <= dicITRLots[lot])
-                                {
-                                    transactionLots1.Add(lotNo, remaining);
-                                    remaining = 0;
-                                }
-                                else
-                                {
-                                    remaining = remaining - dicITRLots[lot];
-                                    transactionLots1.Add(lotNo, dicITRLots[lot]);
-                                }
+                                transactionLots1[lot] = claimed + take;
+                                remaining = remaining - take;
 
                             }
 
-                            if (remaining < 0)
+                            if (remaining > 0)
                             {
                                 throw new Exception("The quantity of Batch '" + lotNo + "' has exceeds the quantity in Inventory Transfer Request.");
                             }
@@ -719,7 +718,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
 
                 // Each request lot stays with its quantity minus what was claimed from it, and
                 // lots fully claimed are left out. In the example this leaves A:1 and B:3, so the
-                // new list is C:4, A:1, B:3.
+                // new list is C:4, A:1, B:3. A shared lot that the message takes more of gets the
+                // message quantity.
                 foreach (var lot in dicITRLots.Keys)
                 {
 
@@ -727,7 +727,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
                     {
                         var lotItem = new JObject();
                         SetJObjectValue(lotItem, lotFiled, lot);
-                        SetJObjectValue(lotItem, "Quantity", dicITRLots[lot]);
+                        SetJObjectValue(lotItem, "Quantity", dicITLots.Keys.Contains(lot) && dicITLots[lot] > dicITRLots[lot] ? dicITLots[lot] : dicITRLots[lot]);
                         newITRLots.Add(lotItem);
                     }
                     else
