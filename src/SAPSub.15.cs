@@ -169,9 +169,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             // because they were removed above.
             if (dicITRLotSerials.Keys.Contains(sBaseLine))
             {
-                // The decimal quantity is parsed as an int from its text, so a value such as
-                // "5.000000" fails to parse and the total becomes 0.
-                int iTotalQty = int.TryParse(dQty.ToString(), out int tqty) ? tqty : 0;
+                // The decimal quantity is converted to an int, so a value such as "5.000000"
+                // gives a total of 5.
+                int iTotalQty = (int)dQty;
                 int iCurrentQty = 0;
                 // The first lot decides whether the whole line is treated as batch or serial.
                 var firstLot = dicITRLotSerials[sBaseLine].FirstOrDefault();
@@ -181,7 +181,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 {
                     foreach (var xITRLot in dicITRLotSerials[sBaseLine])
                     {
-                        int iLotQty = int.TryParse(xITRLot.Element("Quantity").Value, out int lqty) ? lqty : 0;
+                        int iLotQty = decimal.TryParse(xITRLot.Element("Quantity").Value, out decimal lqty) ? (int)lqty : 0;
                         var sBatchNumber = xITRLot.Element("BatchNumber").Value;
 
                         int iQ = 0;
