@@ -258,8 +258,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     oDocument.Add("BPAddresses", addressArray);
                 }
 
-                // This must run after _sCustName is set, because the contact Name and the
-                // InternalCode match both come from it.
+                // This must run after _sCustName is set, because the contact Name, and with it the
+                // InternalCode match, defaults to it.
                 ProcessCustomerContactCalc(CustomerNode, oDocument, xIContact);
 
                 if (System.Linq.Enumerable.Count(xPartner.Elements()) == 0)
@@ -465,9 +465,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         }
 
         /// <summary>
-        /// Normalizes the contact name first and then builds the entry. The Name is still
-        /// overwritten with _sCustName, so the rebuilt name only matters for fields other than
-        /// Name. Existing contacts are matched on the untrimmed Name against _sCustName.
+        /// Normalizes the contact name first and then builds the entry. The Name sent is the
+        /// rebuilt contact name. Existing contacts are matched on the untrimmed Name against it.
         /// </summary>
         private void ProcessCustomerContactCalc(XmlNode CustomerNode, JObject oDocument, XElement xCustomerInfo)
         {
@@ -488,12 +487,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     SetJObjectValue(jContact, cNode.Name, cNode.InnerText);
                 }
 
-                SetJObjectValue(jContact, "Name", _sCustName);
+                string sContactName = cContact.SelectSingleNode("Name").InnerText;
+                SetJObjectValue(jContact, "Name", sContactName);
 
                 if (xCustomerInfo != null)
                 {
                     IEnumerable<XElement> _element = from p in xCustomerInfo.Elements()
-                                                     where p.Element("Name").Value.ToString() == _sCustName
+                                                     where p.Element("Name").Value.ToString() == sContactName
                                                      select p;
 
                     if (_element.Count() > 0)
