@@ -286,9 +286,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             {
                 // Every digit in the code is kept, including any digits inside the name prefix, so
                 // "AB1C000000" followed by "00007" yields "100000000007" and its final five digits
-                // drive the increment. A code longer than int's range makes int.Parse throw.
+                // drive the increment. Only those final five digits are parsed.
                 string sCardCodeNum = Regex.Replace(sCardCode, "[^0-9]+", string.Empty);
-                string sNextCode = (int.Parse(sCardCodeNum) + 1).ToString().PadLeft(5, '0');
+                string sNextCode = (int.Parse(sCardCodeNum.Substring(Math.Max(0, sCardCodeNum.Length - 5))) + 1).ToString().PadLeft(5, '0');
                 // Only the last five digits are kept, so after 99999 the counter wraps to 00000;
                 // for example code "ACMECO000000041" becomes "ACMECO000000042".
                 sResult = sLeftCustomerName.Trim().ToUpper() + sNextCode.Substring(sNextCode.Length - 5, 5);
