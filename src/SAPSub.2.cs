@@ -143,7 +143,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     decimal dSAPTotalPrice = 0;
                     if ((sDocumentType == "Invoice" || sDocumentType == "AR Invoice") && bUseBaseOrderPrice)
                     {
-                        string sEDIBaseLine = string.IsNullOrEmpty(xLine["BaseLine"].InnerText) ? "" : xLine["BaseLine"].InnerText;
+                        string sEDIBaseLine = string.IsNullOrEmpty(xLine["BaseLine"]?.InnerText) ? "" : xLine["BaseLine"].InnerText;
 
                         string UnitPrice = string.Empty;
 
@@ -170,12 +170,12 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                             {
                                 //Only query UoM Name List once
                                 uomNameDic = GetUomNameDic();
-                                if (uomNameDic != null)
-                                {
-                                    XmlNode xUomEntry = xLine.OwnerDocument.CreateElement("UoMEntry");
-                                    xUomEntry.InnerText = uomNameDic[sUomName];
-                                    xLine.AppendChild(xUomEntry);
-                                }
+                            }
+                            if (uomNameDic != null)
+                            {
+                                XmlNode xUomEntry = xLine.OwnerDocument.CreateElement("UoMEntry");
+                                xUomEntry.InnerText = uomNameDic[sUomName];
+                                xLine.AppendChild(xUomEntry);
                             }
 
                             dSAPTotalPrice = GetUomPrice(sUomName, sItemCode, xmlHeader["CardCode"].InnerText);
