@@ -163,6 +163,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         }
 
                     }
+                    if (!_useSLForSAPSQL && !_useSemantic)
+                    { _ItemInfoDataTable = GetXElementByXS(_bOverrideSeparator ? String.Format(url, itemCodes.ToString(), codeBars.ToString(), _sCalcSeparator) : String.Format(url, itemCodes.ToString(), codeBars.ToString()), "ItemInfo"); }
                 }
                 else
                 {
@@ -238,12 +240,12 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             if (lSubCatNum.Count != 0 && cardCode != null)
             {
                 String url = string.Empty;
-                // Catalogue numbers are not de-duplicated the way item codes and barcodes are.
+                // Catalogue numbers are de-duplicated only for the per-code SQL queries.
                 String subItemCodes = String.Join((_bOverrideSeparator ? _sCalcSeparator : "_"), lSubCatNum);
                 if (_useSLForSAPSQL)
                 {
                     subItem = new XElement("TRCGETITEMBYBPCAT2");
-                    foreach (String itemCode in lSubCatNum)
+                    foreach (String itemCode in lSubCatNum.Distinct().ToList<String>())
                     {
                         JObject queryPara = new JObject();
                         JProperty jpItemCode = new JProperty("ParamList", "cardCode='" + cardCode + "'&code='" + itemCode + "'");
@@ -331,6 +333,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         {
                             table = _ItemInfoDataTable.Elements().Where(item => item.Element("ItemCode").Value == sItemCode);
                         }
+                    }
+                    else if (line["CodeBars"] == null && line["BarCode"] == null)
+                    {
+                        table = Enumerable.Empty<XElement>();
                     }
                     else
                     {
@@ -500,12 +506,12 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 }
             }
             // This sends the last piece, which is shorter than the limit. When the second list is
-            // empty, its slot is not filled, so the format must already carry the second value
+            // empty and has2Arr is false, its slot is not filled, so the format must already carry the second value
             // (for example cardCode) or leave no slot for it.
             if (longStr.Length > 0 || longStr2.Length > 0)
             {
                 //begin F#9178 CR-Item Brand override
-                if (!String.IsNullOrEmpty(longStr2))
+                if (has2Arr || !String.IsNullOrEmpty(longStr2))
                 {
                     paramFormat = String.Format(paramFormat, "{0}", longStr2);
                 }
