@@ -768,10 +768,6 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                 SetJObjectValue(jPack, "U_TRC_CARTONCT", packField.InnerText);
                             }
                         }
-                        // The pack's own Quantity is passed down, so every Pack is expected to
-                        // have a Quantity child.
-                        ProcessPackDetailSOIP(pack856, jDocumentPackageItem, iPackNumber.ToString(), pt, bIncludeComponents, dicOverItem, pack["Quantity"].InnerText);
-
                         // When a Pack has no Quantity, its carton count is worked out from the
                         // quantity still unassigned and the number of packs left. The
                         // post-decrement passes the current count, then lowers it for the next
@@ -783,6 +779,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                             dPackQty = dPackQty - preQuantity;
                             SetJObjectValue(jPack, "U_TRC_CARTONCT", preQuantity);
                         }
+
+                        // The pack's own Quantity is passed down, or the carton count worked out above
+                        // when the Pack has no Quantity child.
+                        ProcessPackDetailSOIP(pack856, jDocumentPackageItem, iPackNumber.ToString(), pt, bIncludeComponents, dicOverItem, pack["Quantity"]?.InnerText ?? preQuantity.ToString());
 
                         if (hasPallet)
                         {
