@@ -116,7 +116,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     // The source node is rewritten with the leftover amount, so a later call
                     // sharing the same XmlNode sees only what is still unallocated. This mutates
                     // the caller's document.
-                    Ser["Quantity"].InnerText = (rightHere - qtyNeed).ToString();
+                    Ser["Quantity"].InnerText = ((rightHere - qtyNeed) / qtyPerUoM).ToString();
                     lat.Add("Quantity", qtyNeed);
                     qtyNeed = 0.0;
                 }
