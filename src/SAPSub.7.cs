@@ -47,7 +47,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         private void FindBaseAgrmtRowNum(string AgreementNo, List<XmlNode> xmlLinesList)
         {
             string sAgreementNo = (AgreementNo ?? string.Empty).Replace("'", "''");
-            string url = string.Format(@"https://{0}/b1s/v1/BlanketAgreements?$filter =U_TRC_AgreementNo eq '{1}'&$select=BlanketAgreements_ItemsLines,AgreementNo", _sSLServer, sAgreementNo);
+            string url = string.Format(@"https://{0}/b1s/v1/BlanketAgreements?$filter=U_TRC_AgreementNo eq '{1}'&$select=BlanketAgreements_ItemsLines,AgreementNo", _sSLServer, sAgreementNo);
             JObject jdoc = CallSLApiGetJObj(url, null, "GET");
             JToken agreement = jdoc["value"].FirstOrDefault();
             if (agreement != null && agreement["AgreementNo"] != null)
@@ -112,9 +112,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             JArray warehouseLines = new JArray();
             foreach (var father in allFathers)
             {
-                // The first document line with the kit's item code supplies the warehouse. The
+                // The document line with the kit's item code and line number supplies the warehouse. The
                 // JSON line is copied to a JObject before it is read.
-                var soLine = SoLines.Where(t => t["ItemCode"].ToString() == father["ItemCode"].InnerText).Select(l => l.ToObject<JObject>()).First();
+                var soLine = SoLines.Where(t => t["ItemCode"].ToString() == father["ItemCode"].InnerText && t["LineNum"].ToString() == father["LineNum"].InnerText).Select(l => l.ToObject<JObject>()).First();
 
                 var fatherName = soLine["ItemCode"].ToString();
                 var fatherWhsCode = soLine["WarehouseCode"].ToString();
