@@ -105,9 +105,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             }
             if (jArray != null && jArray.Count > 0)
             {
-                string dup = jArray.First()["DUPNUM"].ToString();
-
-                return dup.Equals("0") ? false : true;
+                return jArray.Any(t => !t["DUPNUM"].ToString().Equals("0"));
             }
             else
             {
@@ -770,7 +768,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 }
                 else
                 {
-                    sURL = string.Format(_sSemURL, _sSLServer, "GETDEFAULTSERIESBYUSER", string.Format("(ObjectCode='{0}',UserName='{1}')/Results?$format=json", ObjectCode.ToString(), _sUsername));
+                    sURL = string.Format(_sSemURL, _sSLServer, "GETDEFAULTSERIESBYUSER", string.Format("ObjectCode='{0}',UserName='{1}'", ObjectCode.ToString(), _sUsername));
                     joBP = GetJArrayBySL(sURL, "value");
                 }
 
@@ -798,7 +796,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         sBeginStr = joDefaultSeries["Prefix"].ToString();
                         sEndStr = joDefaultSeries["Suffix"].ToString();
 
-                        if (joDefaultSeries["IsManual"].ToString() != "tNO")
+                        if (joDefaultSeries["IsManual"].ToString() == "tNO")
                         {
                             sNextNumber = sBeginStr + sNextNumber.PadLeft(iNumSize, '0') + sEndStr;
                         }
