@@ -396,7 +396,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
             if (_bAvailableForTrc)
             {
-                squalify += "&$filter = U_TRC_ItemMasterUDF eq 'Y'";
+                squalify += "&$filter=U_TRC_ItemMasterUDF eq 'Y'";
                 matchedItems = GetXElementBySL(sUrlAllItemMaster + squalify, "Items")?.Elements()?.ToList();
                 // The join runs when no item is returned or when the first returned item carries
                 // the U_TRC_ItemMasterUDF field. If the server omits that field, no sync-flag
@@ -438,9 +438,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         sMaxUpdateDate = i.Element("CreateDate").Value + " " + i.Element("CreateTime").Value;
                     }
 
-                    // When an item has neither update nor create date and time, sMaxUpdateDate
-                    // stays empty and DateTime.Parse throws. The whole filter then fails instead
-                    // of skipping that item.
+                    if (string.IsNullOrEmpty(sMaxUpdateDate))
+                    {
+                        return;
+                    }
                     DateTime parsedDate = DateTime.Parse(sMaxUpdateDate);
                     // The interval is counted in days and converted to hours. Example: _iInterval
                     // 3 keeps items changed within the last 72 hours of local time.
@@ -518,7 +519,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             // step. When _iInterval is 0, this query is never sent.
             if (_bAvailableForTrc)
             {
-                squalify += "&$filter = U_TRC_ItemMasterUDF eq 'Y'";
+                squalify += "&$filter=U_TRC_ItemMasterUDF eq 'Y'";
             }
 
             string iPageSize = _oConfigSettings.GetValue(@"OdataPageSize", String.Empty, false);
@@ -573,8 +574,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         sMaxUpdateDate = i.Element("CreateDate").Value + " " + i.Element("CreateTime").Value;
                     }
 
-                    // When neither the update nor the create date and time is present, this parse
-                    // throws on the empty string.
+                    if (string.IsNullOrEmpty(sMaxUpdateDate))
+                    {
+                        return;
+                    }
                     DateTime parsedDate = DateTime.Parse(sMaxUpdateDate);
                     // The day interval becomes hours here. Example: _iInterval 7 gives 168 hours
                     // back from DateTime.Now.
