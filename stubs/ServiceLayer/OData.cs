@@ -47,14 +47,14 @@ static class OData
 
     public static double Num(JsonNode n) => double.TryParse(Str(Val(n)), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
 
-    // Query string: names are trimmed ("$filter =" is sent too); a repeated $filter is joined with "and".
+    // Query string: a repeated $filter is joined with "and".
     public static Dictionary<string, string> Query(string qs)
     {
         var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var part in qs.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
         {
             int i = part.IndexOf('=');
-            string k = Uri.UnescapeDataString(i < 0 ? part : part[..i]).Trim(), v = i < 0 ? "" : Uri.UnescapeDataString(part[(i + 1)..]);
+            string k = Uri.UnescapeDataString(i < 0 ? part : part[..i]), v = i < 0 ? "" : Uri.UnescapeDataString(part[(i + 1)..]);
             d[k] = d.TryGetValue(k, out var o) ? $"({o}) and ({v})" : v;
         }
         return d;
