@@ -494,9 +494,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
                 var lotNo = xLot.SelectSingleNode(lotFiled).InnerText;
                 int lotQty;
 
-                // Quantities are parsed as whole numbers, and anything else counts as zero. For
-                // example, "2.5" contributes 0.
-                lotQty = (int.TryParse(xLot.SelectSingleNode("Quantity").InnerText, out lotQty)) ? lotQty : 0;
+                // Quantities are cut to whole numbers, and anything else counts as zero. For
+                // example, "2.5" contributes 2.
+                lotQty = decimal.TryParse(xLot.SelectSingleNode("Quantity").InnerText, out decimal dLotQty) ? (int)dLotQty : 0;
                 // A lot number repeated in the message has its quantities summed.
                 if (dicITLots.Keys.Contains(lotNo))
                 {
@@ -513,7 +513,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
                 var lotNo = elm.Element(lotFiled).Value;
                 int lotQty;
 
-                lotQty = (int.TryParse(elm.Element("Quantity").Value, out lotQty)) ? lotQty : 0;
+                lotQty = decimal.TryParse(elm.Element("Quantity").Value, out decimal dLotQty) ? (int)dLotQty : 0;
                 if (dicITRLots.Keys.Contains(lotNo))
                 {
                     dicITRLots[lotNo] += lotQty;
@@ -561,7 +561,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
                 {
                     var lotNo = xLot.SelectSingleNode(lotFiled).InnerText;
                     int lotQty;
-                    lotQty = (int.TryParse(xLot.SelectSingleNode("Quantity").InnerText, out lotQty)) ? lotQty : 0;
+                    lotQty = decimal.TryParse(xLot.SelectSingleNode("Quantity").InnerText, out decimal dLotQty) ? (int)dLotQty : 0;
 
                     // For serials, each message-only lot claims the next request-only serial not yet
                     // claimed, counting one unit.
