@@ -56,9 +56,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     // Caps how many entities the service returns per page.
                     request.Headers.Add("Prefer", "odata.maxpagesize=" + _iCurrentDefaultPageSize.ToString());
                     request.Headers.Add("Accept-Encoding", "gzip, deflate, br");
-                    //IR-064275 <START> Added Header requirement for SAPB1 version 9.3.1600.95
+                    // Header required by SAPB1 version 9.3.1600.95
                     request.Headers.Add("OData-Version", "4.0");
-                    //IR-064275 <END> Added Header requirement for SAPB1 version 9.3.1600.95
                     if (!string.IsNullOrEmpty(ParamBody))
                     {
                         // The request stream must be written before GetResponse is called.

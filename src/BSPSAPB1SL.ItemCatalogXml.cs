@@ -56,7 +56,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             return lstBPNumbers;
         }
 
-        // 2013/12/23 Z15DEC #18602 - BSPSAP - Include Special Price in Item Catalog
+        // Include Special Price in Item Catalog
         private void GetItemPricesForBp(List<string> lstItemIds, List<string> lstBPs, ref List<XElement> xSpecialPrice)
         {
             // One POST per item and partner pair, e.g. 50 items and 4 partners make 200 calls.
@@ -174,7 +174,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 }
             }
 
-            xItem.Elements().ToList().ForEach(field =>     // 2015/08/26 Z26AUG #20301
+            xItem.Elements().ToList().ForEach(field =>
             {
                 // Only leaf fields are copied; collections and anything named with "Properties"
                 // are rebuilt or left out further down.
@@ -188,7 +188,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             // null; an unknown group gives an empty ItemsGroupName.
             xItemNode.Element("ItemsGroupCode").AddAfterSelf(new XElement("ItemsGroupName", lstXItemGroups.Where(g => g.Element("Number").Value == xItem.Element("ItemsGroupCode").Value)?.FirstOrDefault()?.Element("GroupName")?.Value));
 
-            if (sPriceListName == "Last Purchase Price")      // 2016/12/19 Z19DEC #23007
+            if (sPriceListName == "Last Purchase Price")
             {
                 // The price comes from the changed-prices list, not the item's own ItemPrices, for
                 // these two special list names; no match gives an empty Price.
@@ -209,7 +209,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 xItemNode.Element("ItemName").AddAfterSelf(new XElement("Price", lstXItemPrices.Where(p => p.Element("PriceList").Value == sPriceListNumber)?.FirstOrDefault()?.Element("Price")?.Value));
                 // Added after Price in code but lands before it, giving PriceList,
                 // PriceListNumber, Price after ItemName.
-                xItemNode.Element("ItemName").AddAfterSelf(new XElement("PriceListNumber", sPriceListNumber));     // 2016/02/16 Z16FEB #22343
+                xItemNode.Element("ItemName").AddAfterSelf(new XElement("PriceListNumber", sPriceListNumber));
                 xItemNode.Element("ItemName").AddAfterSelf(new XElement("PriceList", sPriceListName));
             }
 
@@ -248,7 +248,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 });
             }
 
-            //2016/6/15 Z15JUNE #22835 - BSP- SL  - Item catalog multiple price list
+            // Item catalog multiple price list
             if (_bAdditionalItemAndPricingData)
             {
                 List<XElement> lstXItemPrices = xItem.Elements("ItemPrices")?.ToList();
@@ -315,8 +315,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             LogMethodEnded(_sCLASS_NAME, METHOD_NAME);
         }
 
-        // 2022/04/20 - 22861 - BSP - L3 Error return 'solicitud' too large.
-        // 22866 - BSP - API call throws error expected to be thrown for item only, now all item affected
+        // Error return 'solicitud' too large.
+        // API call throws error expected to be thrown for item only, now all item affected
         private void SplitSpecialPriceQuery(ref List<XElement> xSpecialPrices, List<string> lstItemCodes)
         {
             const string METHOD_NAME = "SplitSpecialPriceQuery()";
@@ -343,7 +343,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     requestBody.Add(paramList);
                     JObject queryResult = ExecuteSQLQuery("TRCGetSpecialPrices", requestBody.ToString());
 
-                    XElement queryResultSQL = GetSQLQueryXElementByJO(queryResult, "SpecialPrices");     // 2015/08/19 Z19AUG #20586
+                    XElement queryResultSQL = GetSQLQueryXElementByJO(queryResult, "SpecialPrices");
                     if (queryResultSQL != null && queryResultSQL.Elements().Count() > 0)
                     {
                         foreach (XElement queryResultElement in queryResultSQL.Elements())

@@ -510,7 +510,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             // (for example cardCode) or leave no slot for it.
             if (longStr.Length > 0 || longStr2.Length > 0)
             {
-                //begin F#9178 CR-Item Brand override
+                //begin Item Brand override
                 if (has2Arr || !String.IsNullOrEmpty(longStr2))
                 {
                     paramFormat = String.Format(paramFormat, "{0}", longStr2);

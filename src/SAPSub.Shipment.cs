@@ -224,7 +224,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 XmlNode xShipment = xmlRequest.SelectSingleNode("descendant::Shipment");
                 XmlNode xOrder = xmlRequest.SelectSingleNode("descendant::Order");
 
-                #region 20190618 bin allocation color sales shipment
+                #region bin allocation color sales shipment
 
                 // A pick ticket number both enables bin allocation below and sets IsFromPickNo for
                 // the line pass.
@@ -232,7 +232,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
                 #endregion
 
-                #region 20190806 using user define asn type
+                #region using user define asn type
 
                 string sASNType = xShipment.SelectSingleNode("U_TRC_ASNT") == null ? string.Empty :
                                             xShipment.SelectSingleNode("U_TRC_ASNT").InnerText;
@@ -273,7 +273,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     // code, which wins over the card code.
                     GetPartnerLevelConfigSettings(CheckNullNode(xmlPartnerNode, "Customer CardCode"), sTransactionType);
 
-                    // 2020/07/23 get partner config setting by whscode [PAD-434]
+                    // get partner config setting by whscode
                     if (_oConfigSettings.GetBoolValue("GetPartnerSettingByWhscode", false))
                     {
                         XmlNode xmlItmWhCodeNode = xmlRequest.SelectSingleNode("descendant-or-self::Shipment//Order//Pack/Item//WarehouseCode");
@@ -284,7 +284,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         }
                     }
 
-                    #region 20190709 Get partner configureation before using configuration
+                    #region Get partner configureation before using configuration
 
                     bool isUPLS = _oConfigSettings.GetBoolValue("UsePartnerLevelSettings", false);
 
@@ -298,41 +298,41 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
                     #endregion
 
-                    #region 20190618 bin allocation color sales shipment
+                    #region bin allocation color sales shipment
 
                     bool isEnableBinAllocation = _oConfigSettings.GetBoolValue("EnableBinAllocation", false);
 
                     #endregion
 
-                    #region 20190911 Copy EnableAdditionalCommission to document
+                    #region Copy EnableAdditionalCommission to document
                     bool isCopyAddCom = _oConfigSettings.GetBoolValue("CopyAddCom", false);
                     #endregion
 
-                    #region 20200109 assign Sales Quotation Father overshipment and overdelivery PAD-367
+                    #region assign Sales Quotation Father overshipment and overdelivery
 
                     bool isProcessOverBySaleFather = _oConfigSettings.GetBoolValue("AssignFatherToAllPack", false);
 
                     #endregion
 
-                    #region 20200207 legacy client Additional reference field PAD-370
+                    #region legacy client Additional reference field
 
                     bool isCopyDefaultUDFFromBaseDocument = _oConfigSettings.GetBoolValue("CopyDefaultUDFFromBaseDocument", false, isUPLS);
 
                     #endregion
 
-                    #region 20200211 BA support non-sort PAD-369
+                    #region BA support non-sort
 
                     bool isProcessBaseSort = _oConfigSettings.GetBoolValue("SortBaseLine", false);
 
                     #endregion
 
-                    #region 20191023 Get SO Additional expenses when Create ASN, update BaseLine
+                    #region Get SO Additional expenses when Create ASN, update BaseLine
                     string docEntry = GetElementValue(xOrder, "DocEntry", string.Empty);
                     string docNum = GetElementValue(xOrder, "DocNum", string.Empty);
 
                     JObject adExpenses = new JObject();
                     ProcessAdditionalExpenses(xOrder, adExpenses, true);
-                    //20191025 get partner by SO for ASN
+                    // get partner by SO for ASN
                     CheckOrderNumber(ref docNum, ref docEntry, isASN ? "PurchaseOrders" : "Orders", adExpenses, false, false, true, isCopyAddCom);
                     xmlPartnerNode.InnerText = _jBaseDoc["value"].First["CardCode"].ToString();
 
@@ -341,7 +341,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     XElement xmlProductTree = GetProductTree();
                     AddSalesFather(xmlRequest, xmlProductTree, isProcessOverBySaleFather, sTransactionType);
 
-                    #region 20190618 bin allocation color sales shipment
+                    #region bin allocation color sales shipment
                     if (isProcessBaseSort)
                     {
                         SortBaseLine(xOrder, lstItemNode, sTransactionType);
@@ -355,7 +355,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
                     MarkKitItem(lstItemNode, isInclubeComponents, docEntry, isUPLS, xmlProductTree);
 
-                    //20191202 Get sales father's attribution
+                    // Get sales father's attribution
                     CopyAttbySaleFather(lstItemNode);
 
                     CheckUnSupportKit(xOrder, false);
@@ -365,7 +365,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     // steps the modified tree.
                     XmlNode xOrderOri = xOrder.Clone();
 
-                    #region 20190806 using user define asn type
+                    #region using user define asn type
 
                     AddOverShipPA(xOrder, docEntry);
 
@@ -378,13 +378,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     List<XmlNode> lstPackNode = xOrder.SelectNodes("descendant::Pack").Cast<XmlNode>().ToList<XmlNode>();
                     FixCommision(xmlRequest);
 
-                    // 20200207 legacy client Additional reference field PAD-370
+                    // legacy client Additional reference field
                     if (isCopyDefaultUDFFromBaseDocument)
                     {
                         ProcessHeaderDefaultUDF(adExpenses, docEntry);
                     }
 
-                    // 20191126 SAP takes absolute value for service.
+                    // SAP takes absolute value for service.
                     ProcessHeader(xOrder, "WAREHOUSE SHIPPING ADVICE", adExpenses, null, "", isCopyAddCom);
 
                     string sAllowOvership = GetElementValue(xShipment, "AllowOvership", string.Empty);
@@ -392,7 +392,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         lstItemNode, xOrder, adExpenses, isUPLS, docEntry, sAllowOvership, xShipment,
                         lstPackNode, xmlProductTree, isInclubeComponents, docNum, IsFromPickNo);
 
-                    #region 20190806 using user define asn type
+                    #region using user define asn type
                     if (!isvalid)
                     {
                         AddASNType(sTransactionType, adExpenses);
@@ -451,7 +451,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         // throws; reset to -1 once the draft has been converted and removed.
                         iDraftDocEntry = iDocEntry;
 
-                        // 20191211 If is Disolution, use rule create ASN to add new line
+                        // If is Disolution, use rule create ASN to add new line
                         lstItemNode = xOrder.SelectNodes(string.Format("//{0}", "Item")).Cast<XmlNode>().ToList();
                         lstLotNode = xOrder.SelectNodes("//Lot").Cast<XmlNode>().ToList();
                         // Packs come from the snapshot taken before the overship changes, not from
@@ -471,7 +471,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                             AdjustAutoComponent(jResponseD, addPack == null ? lstItemNode : addPack.Values.ToList(), oDelivery);
                         }
 
-                        // 20200211 BA support non-sort PAD-369
+                        // BA support non-sort
                         switch (sTransactionType.Split(' ').Last())
                         {
                             case "SOTPI":
@@ -527,7 +527,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                     SendDocumentRequest(sLink, oSaveDraft, "POST", false);
                                 }
 
-                                #region 20200521 Avoid inconsistent when post Incoming Provider GR/SO Delivery[PAD-411]
+                                #region Avoid inconsistent when post Incoming Provider GR/SO Delivery
                                 // The conversion reply gives no new DocEntry, so the newest
                                 // receipt or delivery is queried and row 0 is taken as the
                                 // document just created; this relies on the lock above.
@@ -571,7 +571,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     #endregion
                     string documentName = "Delivery";
 
-                    #region 20191210 Auto Check partial shipments
+                    #region Auto Check partial shipments
                     // Partial shipment checks only run when a real document was posted, never for
                     // a draft that is kept.
                     if (!isCreate945Draft)
@@ -691,7 +691,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     oBaseExpensesArray = new JArray();
                 }
 
-                //2020.05.27[PAD-391] consistent with other markets +>
+                // consistent with other markets +>
                 if (oExistDocumentLine != null && !oExistDocumentLine["LineStatus"].ToString().Equals("bost_Close"))
                 {
                     List<JToken> oriExpensesArray = (oExistDocumentLine["DocumentLineAdditionalExpenses"] as JArray).ToList();
@@ -732,7 +732,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     }
                 }
                 jDocumentLine["DocumentLineAdditionalExpenses"] = oBaseExpensesArray;
-                //2020.05.27[PAD-391] consistent with other markets <+
+                // consistent with other markets <+
             }
 
 
@@ -839,7 +839,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
 
         /// <summary>
-        /// 2020.02.11 BA support non-sort PAD-369
+        /// BA support non-sort
         /// </summary>
         /// <param name="xmlOrderNode"></param>
         /// <param name="lstItemNode"></param>

@@ -13,9 +13,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
        
         #region XML Message Creations and Callout
 
-        #region 40
-        //888: specific changes for 876 use case
-        //960: specific changes for 944 use case
+        #region Merge duplicate lines
+        // specific changes for 876 use case
+        // specific changes for 944 use case
 
         private List<XmlNode> MergeDuplicateLines(XElement itr, List<XmlNode> xLines, bool bBaseOnPT, bool bFromBin, bool bToBin)
         {
@@ -309,10 +309,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
             LogMethodEnded(_sCLASS_NAME, sMETHOD_NAME);
             return processedLines;
         }
-        #endregion // 40
+        #endregion // Merge duplicate lines
 
-        //888: specific changes for 876 use case
-        #region 888
+        // specific changes for 876 use case
+        #region 876 use case
 
         private List<XElement> GetExistingITs(List<string> existingITEntries)
         {
@@ -379,7 +379,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
             LogMethodEnded(_sCLASS_NAME, sMETHOD_NAME);
         }
 
-        //888: specific changes for 876 use case
+        // specific changes for 876 use case
         private void GetBins(string baseEntry, XElement pt, ref Dictionary<string, List<XElement>> dicPTBins)
         {
             string sMETHOD_NAME = "GetBins()";
@@ -750,7 +750,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL {
 
             LogMethodEnded(_sCLASS_NAME, sMETHOD_NAME);
         }
-        #endregion // 888
+        #endregion // 876 use case
         #endregion
     }
 }
