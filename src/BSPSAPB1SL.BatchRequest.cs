@@ -16,7 +16,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
         /// Sends one OData batch call and returns the parsed JSON reply. Error replies with a body
         /// are rethrown as an exception carrying the server's message text.
         /// </summary>
-        public JObject SendBatchRequest(HttpWebRequest request, string ParamBody, string requsetMethod, string sGuid)
+        public JObject SendBatchRequest(HttpWebRequest request, string ParamBody, string requestMethod, string sGuid)
         {
             var sMethodName = nameof(SendBatchRequest) + "()";
             LogMethodStarted(_sCLASS_NAME, sMethodName);
@@ -52,7 +52,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         request.Headers.Add("Cookie", sCookie);
                     }
 
-                    request.Method = requsetMethod;
+                    request.Method = requestMethod;
                     // Caps how many entities the service returns per page.
                     request.Headers.Add("Prefer", "odata.maxpagesize=" + _iCurrentDefaultPageSize.ToString());
                     request.Headers.Add("Accept-Encoding", "gzip, deflate, br");
@@ -79,16 +79,16 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     {
                         // Keeps the routing cookie so later calls reach the same server node as
                         // the session.
-                        int nTeamp = retValue.IndexOf("ROUTEID=");
-                        if (nTeamp > 0)
+                        int nRouteIdIndex = retValue.IndexOf("ROUTEID=");
+                        if (nRouteIdIndex > 0)
                         {
-                            string sTeamp = retValue.Substring(nTeamp);
-                            int nIndex = sTeamp.IndexOf(";");
+                            string sRouteCookie = retValue.Substring(nRouteIdIndex);
+                            int nIndex = sRouteCookie.IndexOf(";");
                             if (nIndex > 0)
                             {
                                 // Stores "ROUTEID=value" without the trailing attributes, ready to
                                 // append to the Cookie header as is.
-                                _sCurrentRouteID = sTeamp.Substring(0, nIndex);
+                                _sCurrentRouteID = sRouteCookie.Substring(0, nIndex);
                             }
                             else
                             {
@@ -130,7 +130,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 // connection.
                 HttpWebResponse response = ex.Response as HttpWebResponse;
                 LogTrace(@"error request url:" + request.RequestUri);
-                LogTrace(@"error request method:" + requsetMethod);
+                LogTrace(@"error request method:" + requestMethod);
                 // Passwords are masked before the body reaches the trace.
                 LogTrace(@"error request body:" + EncryptPwdInStr(ParamBody));
 

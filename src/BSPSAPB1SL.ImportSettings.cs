@@ -197,10 +197,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 {
                     throw new Exception("Please choose a Calculation View Separator in company level setting.");
                 }
-                int fstIndex = (bNeedOverrideSeparator)? cutLeft.LastIndexOf(_sCalcSeparator) : cutLeft.LastIndexOf("_");
+                int iLastSeparatorIndex = (bNeedOverrideSeparator)? cutLeft.LastIndexOf(_sCalcSeparator) : cutLeft.LastIndexOf("_");
 
-                sResult = longStr.Substring(0, fstIndex);
-                var cutRight = longStr.Substring(fstIndex);
+                sResult = longStr.Substring(0, iLastSeparatorIndex);
+                var cutRight = longStr.Substring(iLastSeparatorIndex);
                 longStr = cutRight;
             }
             return sResult;

@@ -374,28 +374,28 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 //for BuyFrom and ShipFrom
                 foreach (var sDocEntry in lstTxnIds)
                 {
-                    var _strBF = string.Empty;
-                    var _strPO = string.Empty;
+                    var sBaseCardCode = string.Empty;
+                    var sBaseRef = string.Empty;
                     // Only the first line of each purchase order is used to resolve BuyFrom and
                     // the PO reference; the result is then stamped onto every line of that order
                     // that has a BaseEntry.
-                    XElement lnhere = xLinesEle.Elements().Where(c => c.Element("DocEntry").Value == sDocEntry).FirstOrDefault();
+                    XElement xDocLine = xLinesEle.Elements().Where(c => c.Element("DocEntry").Value == sDocEntry).FirstOrDefault();
 
-                    if (lnhere != null)
+                    if (xDocLine != null)
                     {
-                        LogTrace(lnhere.ToString());
-                        _strBF = AddTrnspNameForPurchaseOrder(ref xHeadersEle, lnhere, sDocEntry, ref _strPO);
+                        LogTrace(xDocLine.ToString());
+                        sBaseCardCode = AddTrnspNameForPurchaseOrder(ref xHeadersEle, xDocLine, sDocEntry, ref sBaseRef);
                     }
                     var lines = xLinesEle.Elements().Where(c => c.Element("DocEntry").Value == sDocEntry
                         && !string.IsNullOrEmpty(c.Element("BaseEntry")?.Value)
                         );
 
-                    if (string.IsNullOrEmpty(_strBF) == false || string.IsNullOrEmpty(_strPO) == false)
+                    if (string.IsNullOrEmpty(sBaseCardCode) == false || string.IsNullOrEmpty(sBaseRef) == false)
                     {
                         foreach (var line in lines)
                         {
-                            line.Add(new XElement("BaseCardCode", _strBF));
-                            line.Add(new XElement("BaseRef", _strPO));
+                            line.Add(new XElement("BaseCardCode", sBaseCardCode));
+                            line.Add(new XElement("BaseRef", sBaseRef));
                         }
                     }
                 }
@@ -513,9 +513,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 // Every id is expected to match a header that has PriceList and SalesPersonCode
                 // elements; the price-list id and salesperson code are overwritten in place with
                 // their names. A draft header's key carries "-Draft", which is cut off to compare.
-                XElement lnhere = xHeader.Elements().Where(h => RemoveSuffix(h.Element(keyNodeName).Value) == sDocEntry).FirstOrDefault();
-                XElement priceListID = lnhere.Element("PriceList");
-                XElement salesEmployeeCode = lnhere.Element("SalesPersonCode");
+                XElement xDocHeader = xHeader.Elements().Where(h => RemoveSuffix(h.Element(keyNodeName).Value) == sDocEntry).FirstOrDefault();
+                XElement priceListID = xDocHeader.Element("PriceList");
+                XElement salesEmployeeCode = xDocHeader.Element("SalesPersonCode");
 
                 var _strPriceListName = GetPriceListByID(priceListID.Value);
                 var _strEployeeName = GetSalesPersonNameByID(salesEmployeeCode.Value);

@@ -85,13 +85,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 foreach (XElement element in items)
                 {
                     bool includedInItemGroupList = false;
-                    foreach (string ieig in arrayFilteredItemGroups)
+                    foreach (string sItemGroup in arrayFilteredItemGroups)
                     {
                         // Group codes are compared trimmed and upper-cased. The break stops the
                         // loop at the first match, so a row is added only once for the group
                         // filter.
                         includedInItemGroupList |= ((element.Element("ItemGroup").Value.ToString().Trim().ToUpper())
-                                        == (ieig.ToString().Trim().ToUpper()));
+                                        == (sItemGroup.ToString().Trim().ToUpper()));
                         if (includedInItemGroupList)
                         { 
                             itemGroupsOnly.Add(element);
@@ -116,7 +116,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                             : element.Element("Location").Value.ToString().Trim().ToUpper();
                     string sDropShip = element.Element("DropShip").Value.ToString().Trim().ToUpper();
 
-                    foreach (string iewl in arrayFilteredWhsLctns)
+                    foreach (string sWhsLocation in arrayFilteredWhsLctns)
                     {
                         switch (_sSearchMethod)
                         {
@@ -124,14 +124,14 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                             // even if its location matches.
                             case "By Location":
                                 // Location filter should always ignore DropShip locations
-                                if (toBeFrozen || (sLocation == iewl.ToString().Trim().ToUpper()) && (sDropShip != "Y"))
+                                if (toBeFrozen || (sLocation == sWhsLocation.ToString().Trim().ToUpper()) && (sDropShip != "Y"))
                                     whsLctnsOnly.Add(element);
                                 break;
                             // Any unrecognised search method is treated as a search by warehouse.
                             case "By Warehouse":
                             default:
                                 // filter by warehouse
-                                if (toBeFrozen || (sWhsCode == iewl.ToString().Trim().ToUpper()))
+                                if (toBeFrozen || (sWhsCode == sWhsLocation.ToString().Trim().ToUpper()))
                                     whsLctnsOnly.Add(element);
                                 break;
                         }

@@ -346,7 +346,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             if (xmlRequest.SelectNodes("//Transaction[@TransactionType]").Count > 1)
 
             {
-                MultiThreadControler _MTC = new MultiThreadControler(
+                MultiThreadControler controller = new MultiThreadControler(
                     _oConfigSettings.GetValue("exportThreads", "1"), //max threads
                     _ResponseStatusList,
                     _WarningMessageList,
@@ -372,7 +372,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 // Workers append statuses in completion order, which is why the list is sorted by
                 // the index each worker stamped on its status before the response is written.
                 // Each worker is handed a request that holds its own transaction alone, as a single transaction comes.
-                _MTC.RunMultiThreads(xmlRequest.SelectNodes("//Transaction[@TransactionType]").Cast<XmlNode>().Select((transaction, i) =>
+                controller.RunMultiThreads(xmlRequest.SelectNodes("//Transaction[@TransactionType]").Cast<XmlNode>().Select((transaction, i) =>
                 {
                     var request = new XmlDocument();
                     request.LoadXml(xmlRequest.OuterXml);
@@ -401,7 +401,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             {
                 // The single-transaction worker gets fresh lock objects because no other worker
                 // shares them, and Index "0" keeps the later sort valid.
-                SAPSub _S = new SAPSub()
+                SAPSub sub = new SAPSub()
                 {
                     //Read only/precycled/precreated
                     _ResponseStatusList = _ResponseStatusList,
@@ -436,11 +436,11 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 };
 
                 //attach logging evets for worker thread
-                _S.LogExceptionThread += new LogExceptionHandler(LogException);
-                _S.LogMethodEndedThread += new LogMethodEndedHandler(LogMethodEnded);
-                _S.LogMethodStartedThread += new LogMethodStartedHandler(LogMethodStarted);
-                _S.LogTraceThread += new LogTraceHandler(LogTrace);
-                _S.ExportTransactionsThread(xmlRequest);
+                sub.LogExceptionThread += new LogExceptionHandler(LogException);
+                sub.LogMethodEndedThread += new LogMethodEndedHandler(LogMethodEnded);
+                sub.LogMethodStartedThread += new LogMethodStartedHandler(LogMethodStarted);
+                sub.LogTraceThread += new LogTraceHandler(LogTrace);
+                sub.ExportTransactionsThread(xmlRequest);
 
                 //re-assemble
                 _ResponseStatusList = _ResponseStatusList.OrderBy(x => int.Parse(x.Index)).ToList();
@@ -520,7 +520,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         if (!xItem.Element("AddressType").Value.Equals("bo_BillTo"))
                         {
                             var iAdrsCode = xItem.Element("AddressName").Value.Trim();
-                            bool iExMatchResult = false;
+                            bool bExMatchResult = false;
 
                             // The exclusion flag marks an address to drop: with STARTSWITH,
                             // CONTAINS or ENDSWITH an empty search string keeps everything, and
@@ -529,15 +529,15 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                             {
                                 case "STARTSWITH":
                                     if (!string.IsNullOrEmpty(_sExMatchSearchString) && !iAdrsCode.StartsWith(_sExMatchSearchString))
-                                        iExMatchResult = true;
+                                        bExMatchResult = true;
                                     break;
                                 case "CONTAINS":
                                     if (!string.IsNullOrEmpty(_sExMatchSearchString) && !iAdrsCode.Contains(_sExMatchSearchString))
-                                        iExMatchResult = true;
+                                        bExMatchResult = true;
                                     break;
                                 case "ENDSWITH":
                                     if (!string.IsNullOrEmpty(_sExMatchSearchString) && !iAdrsCode.EndsWith(_sExMatchSearchString))
-                                        iExMatchResult = true;
+                                        bExMatchResult = true;
                                     break;
                                 case "RANGE":
                                     // RANGE compares with the current culture's ordering and
@@ -546,11 +546,11 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                     // "B10" kept.
                                     if ((!string.IsNullOrEmpty(_sExMatchRangeFromName.ToString()) && iAdrsCode.CompareTo(_sExMatchRangeFromName) < 0) ||
                                         (!string.IsNullOrEmpty(_sExMatchRangeToName.ToString()) && iAdrsCode.CompareTo(_sExMatchRangeToName) > 0))
-                                        iExMatchResult = true;
+                                        bExMatchResult = true;
                                     break;
                             }
 
-                            if (!iExMatchResult)
+                            if (!bExMatchResult)
                             {
                                 xmlWriter.WriteStartElement("Partner");
                                 // CardCode feeds both the number and the display name because only
@@ -611,7 +611,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             LogMethodStarted(_sCLASS_NAME, strMethodName);
             List<string> itemIdList = new List<string>();
 
-            string iItemType = string.Empty;
+            string sItemType = string.Empty;
             ReadRequestParams(xmlRequest);
             string url = "https://" + _sSLServer + "/b1s/v1/Items?$select=ItemCode,ItemName,ItemType,BarCode,ItemsGroupCode";
 
@@ -622,23 +622,23 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 switch (_sItemType)
                 {
                     case "LABOR":
-                        iItemType = "itLabor";
+                        sItemType = "itLabor";
                         break;
                     case "TRAVEL":
-                        iItemType = "itFixedAssets";
+                        sItemType = "itFixedAssets";
                         break;
                     case "ITEMS":
                     default:
-                        iItemType = "itItems";
+                        sItemType = "itItems";
                         break;
                 }
             } 
             var sql = "&$filter=";
             string anyWhereFilter = "";
 
-            if(!string.IsNullOrEmpty(iItemType))
+            if(!string.IsNullOrEmpty(sItemType))
             {
-                sql += String.Format("ItemType eq '{0}'", iItemType);
+                sql += String.Format("ItemType eq '{0}'", sItemType);
                 // The connector for the match criteria is "and" once a type or group condition
                 // stands in the filter; the item group filter below adds its own "and" separately.
                 anyWhereFilter = "and";

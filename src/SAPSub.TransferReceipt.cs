@@ -115,12 +115,12 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 				XmlNode xmlHeader = xmlRequest.SelectSingleNode("//Header");
 				// This node is the ToWarehouse element. Its text is the destination warehouse that
 				// is required below and passed on for partner-level settings.
-				XmlNode xFromWh = xmlRequest.SelectSingleNode("//Header/ToWarehouse");
+				XmlNode xToWh = xmlRequest.SelectSingleNode("//Header/ToWarehouse");
                 XmlNode xDocNum = xmlRequest.SelectSingleNode("//Header/DocNum");
 
                 //Extract LINE Section
                 List<XmlNode> xLineList = xmlRequest.SelectNodes(string.Format("descendant::{0}", "Line")).Cast<XmlNode>().ToList();
-                string vTOWhseCode = xFromWh != null ? xFromWh.InnerText : string.Empty;
+                string vTOWhseCode = xToWh != null ? xToWh.InnerText : string.Empty;
                 string vDocNum = xDocNum != null ? xDocNum.InnerText : string.Empty;
                 string sPickIdNo = xmlHeader.SelectSingleNode("PickIdNo") != null ? xmlHeader.SelectSingleNode("PickIdNo").InnerText : string.Empty;
                 // A non-empty PickIdNo switches the whole method to pick-list mode. In that mode
@@ -218,7 +218,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     }
                 }
                 //Check config settings to see if we need to use partner level configSettings
-                GetPartnerLevelConfigSettings(xFromWh.InnerText, "Warehouse Stock Transfer Receipt Advice");
+                GetPartnerLevelConfigSettings(xToWh.InnerText, "Warehouse Stock Transfer Receipt Advice");
                 _oConfigSettings.GetBoolValue("UsePartnerLevelSettings", false);
                 bool bUpdateLotNumber = _oConfigSettings.GetBoolValue("OverrideLotsAllocatedOnTransferRequest", false);
                 bool bEnableBinAllocation = _oConfigSettings.GetBoolValue("EnableBinAllocation", false);
