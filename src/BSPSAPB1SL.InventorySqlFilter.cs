@@ -7,7 +7,6 @@ using System.Web;
 using System.Security;
 
 using Obdalia.Int.Platform.BSPPlugin;
-using Jsn = Newtonsoft.Json;
 
 #endregion
 

@@ -6,7 +6,6 @@ using System.Security.Policy;
 using System.Runtime.Remoting;
 using System.Runtime.InteropServices;
 using System.Linq;
-using SCG = System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
