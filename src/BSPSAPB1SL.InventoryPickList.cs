@@ -526,7 +526,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             string sMethodName = "MergeLineText()";
             LogMethodStarted(_sCLASS_NAME, sMethodName);
             //Only handle documents of object type 22.
-            if (txnInfo.ObjectType == 22)
+            if (txnInfo.ObjectType == SAPConst.OBJECT_TYPE_PURCHASEORDER)
             {
                 foreach (string sTxnId in lstTxnIds)
                 {

@@ -401,7 +401,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 				// Only lines whose base type is 17 take part. The entries are deduplicated before
 				// being joined with underscores into IDArr.
 				var lstBaseEntry = xLines.Elements()
-					.Where(line => line.Element("BaseType").Value == 17.ToString())
+					.Where(line => line.Element("BaseType").Value == SAPConst.OBJECT_TYPE_SALESORDER.ToString())
 					.Select(line => line.Element("BaseEntry").Value).ToList().Distinct().ToList();
 
 
@@ -454,7 +454,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 						// left empty. The DocEntry from the source goes through RemoveSuffix
 						// before it is compared.
 						var sQty = xBaseDocs.Elements()
-										.Where(baseLine => line.Element("BaseType").Value == 17.ToString() &&
+										.Where(baseLine => line.Element("BaseType").Value == SAPConst.OBJECT_TYPE_SALESORDER.ToString() &&
 														   line.Element("BaseEntry").Value == RemoveSuffix(baseLine.Element("DocEntry").Value) &&
 														   line.Element("BaseLine").Value == baseLine.Element("LineNum").Value)
 										.Select(baseLine => baseLine.Element("Quantity").Value).FirstOrDefault();

@@ -475,7 +475,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             // method early with false.
             if (!string.IsNullOrEmpty(_sShipType))
             {
-                if (tran["DocObjectCode"].ToString() != 1250000001.ToString() && _sDocumentType.ToUpper() != "WAREHOUSESTOCKTRANSFERSHIPMENTADVICE")
+                if (tran["DocObjectCode"].ToString() != SAPConst.OBJECT_TYPE_INVENTORY_TRANSFER_REQUEST.ToString() && _sDocumentType.ToUpper() != "WAREHOUSESTOCKTRANSFERSHIPMENTADVICE")
                 {
                     if (!FilterByAddressType(tran, tplist))
                     {
@@ -485,7 +485,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             }
 
             // An empty address value means no address filter is applied, so the row passes.
-            if (string.IsNullOrEmpty(_sShipAddrValue) || _sDocumentType.ToUpper() == "WAREHOUSESTOCKTRANSFERSHIPMENTADVICE" || tran["DocObjectCode"].ToString() == 1250000001.ToString())
+            if (string.IsNullOrEmpty(_sShipAddrValue) || _sDocumentType.ToUpper() == "WAREHOUSESTOCKTRANSFERSHIPMENTADVICE" || tran["DocObjectCode"].ToString() == SAPConst.OBJECT_TYPE_INVENTORY_TRANSFER_REQUEST.ToString())
             {
                 flag = true;
             }
