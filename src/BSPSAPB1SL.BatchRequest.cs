@@ -63,8 +63,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         // The request stream must be written before GetResponse is called.
                         using (StreamWriter streamWriter = new StreamWriter(request.GetRequestStream()))
                         {
-                            string json = ParamBody;
-                            streamWriter.Write(json);
+                            streamWriter.Write(ParamBody);
                             streamWriter.Flush();
                         }
                     }

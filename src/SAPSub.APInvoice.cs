@@ -259,17 +259,17 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     SetJObjectValue(oDocument, "DocType", "dDocument_Service");
                     if (xmlRequest.SelectSingleNode("descendant::Line/AccountCode") != null)
                     {
-                        foreach (var glCode in xmlRequest.SelectNodes("descendant::Line/AccountCode"))
+                        foreach (XmlNode glCode in xmlRequest.SelectNodes("descendant::Line/AccountCode"))
                         {
                             // Hyphens are stripped before lookup, and the code is replaced by the
                             // account QueryGLAccount returns. An unknown account stops the whole
                             // invoice.
-                            var sdblCode = QueryGLAccount(((XmlNode)glCode).InnerText.Replace("-", ""));
-                            if (string.IsNullOrEmpty(sdblCode))
+                            var sAccountCode = QueryGLAccount(glCode.InnerText.Replace("-", ""));
+                            if (string.IsNullOrEmpty(sAccountCode))
                             {
                                 throw new Exception("AccountCode doesn't exsit!");
                             }
-                            ((XmlNode)glCode).InnerText = sdblCode;
+                            glCode.InnerText = sAccountCode;
                         }
                     }
                     // Service documents carry only accounts, so item codes and quantities are
@@ -371,7 +371,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     }
 
                     LogTrace("oDocument.Expenses.ExpenseCode:" + (JExpense["ExpenseCode"] != null ? JExpense["ExpenseCode"].ToString() : string.Empty) + ".");
-                    JObject baseFreightLine = ((JToken)jSOExpenses)
+                    JObject baseFreightLine = jSOExpenses
                         .Children()
                         .Where(baseExpen => baseExpen["ExpenseCode"] != null && baseExpen["ExpenseCode"].ToString().Equals(JExpense["ExpenseCode"] != null ? JExpense["ExpenseCode"].ToString() : string.Empty) && baseExpen["Status"] != null && !baseExpen["Status"].ToString().Equals("bost_Close"))
                         .Select(baseExpen => baseExpen as JObject)
@@ -416,7 +416,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             if (jSOExpenses != null)
             {
                 JArray jOriginalFreightLine = new JArray();
-                foreach (JObject baseFreightLine in ((JToken)jSOExpenses).Children())
+                foreach (JObject baseFreightLine in jSOExpenses.Children())
                 {
                     string sExpenseCode = (baseFreightLine["ExpenseCode"]).ToString();
                     if (baseFreightLine["Status"] != null && !(baseFreightLine["Status"].ToString()).Equals("bost_Close") && !expenseCodeList.Contains(sExpenseCode))
