@@ -613,13 +613,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             // dictionary keyed by ItemCode. A repeated code coming back would make Add throw.
             ItemList = ItemList.Distinct().ToList();
             LogTrace("already optimized!");
-            string arr, separator;
+            string sUrlFormat, sItemCodes;
             JArray getCommisstionSettingResultsArr;
             int amount = ItemList.Count();
             LogTrace(amount.ToString());
             // Item codes are joined with the configured separator when the override is on,
             // otherwise with "_". Items A1, B2 and C3 become "A1_B2_C3".
-            separator = string.Join(_bOverrideSeparator ? _sCalcSeparator : "_", ItemList);
+            sItemCodes = string.Join(_bOverrideSeparator ? _sCalcSeparator : "_", ItemList);
 
             if (_useSLForSAPSQL)
             {
@@ -650,24 +650,24 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 {
                     if (!_useSemantic)
                     {
-                        arr = _sXSURL + "GetItemComm2Parm(ItmArr='{0}',Separator='{1}')/Results?$format=json";
-                        getCommisstionSettingResultsArr = GetJArrayByXS(string.Format(arr, EscapeCharacter(separator), _sCalcSeparator));
+                        sUrlFormat = _sXSURL + "GetItemComm2Parm(ItmArr='{0}',Separator='{1}')/Results?$format=json";
+                        getCommisstionSettingResultsArr = GetJArrayByXS(string.Format(sUrlFormat, EscapeCharacter(sItemCodes), _sCalcSeparator));
                     }
                     else
                     {
-                        getCommisstionSettingResultsArr = PartitionGetJArrayBySL(EscapeCharacter(separator, true), "GetItemComm2", "ItmArr='{0}',Separator='{1}'");
+                        getCommisstionSettingResultsArr = PartitionGetJArrayBySL(EscapeCharacter(sItemCodes, true), "GetItemComm2", "ItmArr='{0}',Separator='{1}'");
                     }
                 }
                 else
                 {
                     if (!_useSemantic)
                     {
-                        arr = _sXSURL + "GetItemCommParm(ItmArr='{0}')/Results?$format=json";
-                        getCommisstionSettingResultsArr = GetJArrayByXS(string.Format(arr, EscapeCharacter(separator)));
+                        sUrlFormat = _sXSURL + "GetItemCommParm(ItmArr='{0}')/Results?$format=json";
+                        getCommisstionSettingResultsArr = GetJArrayByXS(string.Format(sUrlFormat, EscapeCharacter(sItemCodes)));
                     }
                     else
                     {
-                        getCommisstionSettingResultsArr = PartitionGetJArrayBySL(EscapeCharacter(separator, true), "GetItemComm", "ItmArr='{0}'");
+                        getCommisstionSettingResultsArr = PartitionGetJArrayBySL(EscapeCharacter(sItemCodes, true), "GetItemComm", "ItmArr='{0}'");
                     }
                 }
             }

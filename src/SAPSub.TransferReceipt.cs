@@ -559,8 +559,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             LogMethodStarted(_sCLASS_NAME, sMethodName);
 
             string strSQLPriceList = @"https://" + _sSLServer + @"/b1s/v1/PriceLists?$filter=PriceListName eq '" + name?.Replace("'", "''") + "'&$select=PriceListNo,PriceListName";
-            XElement oPriceListEle = GetXElementBySL(strSQLPriceList, "PriceList");
-            string result = oPriceListEle.Element("value")?.Element("PriceListNo")?.Value;
+            XElement xPriceList = GetXElementBySL(strSQLPriceList, "PriceList");
+            string result = xPriceList.Element("value")?.Element("PriceListNo")?.Value;
 
             LogMethodEnded(_sCLASS_NAME, sMethodName);
             return result;
@@ -574,8 +574,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             LogMethodStarted(_sCLASS_NAME, sMethodName);
 
             string strSQLSalesEmployee = @"https://" + _sSLServer + @"/b1s/v1/SalesPersons?$filter=SalesEmployeeName eq '" + name?.Replace("'", "''") + "'&$select=SalesEmployeeCode,SalesEmployeeName";
-            XElement oPriceListEle = GetXElementBySL(strSQLSalesEmployee, "SalesEmployee");
-            string result = oPriceListEle.Element("value")?.Element("SalesEmployeeCode")?.Value;
+            XElement xSalesEmployee = GetXElementBySL(strSQLSalesEmployee, "SalesEmployee");
+            string result = xSalesEmployee.Element("value")?.Element("SalesEmployeeCode")?.Value;
 
             LogMethodEnded(_sCLASS_NAME, sMethodName);
             return result;
