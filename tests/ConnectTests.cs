@@ -68,6 +68,17 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         }
 
         [Fact]
+        public void ConnectWithAQuoteInThePasswordLogsIn()
+        {
+            using (var standIn = new StandIn(@"{ ""CompanyDB"": ""SBODEMO"", ""Users"": { ""manager"": ""12\""34"" } }"))
+            {
+                var plugin = new BSPSAPB1SL();
+                plugin.Connect(ConnectRequest("localhost:" + standIn.Port, "12\"34"));
+                plugin.Disconnect();
+            }
+        }
+
+        [Fact]
         public void ConnectWithAWrongPasswordFailsWithTheServiceLayerMessage()
         {
             using (var standIn = new StandIn(Data))
