@@ -10,7 +10,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
     public class ExportInvoiceTransferTests : IDisposable
     {
         // Order 501 (lot LOT-9 allocated to its B100 line, serial SN-2 to its S100 line, a freight line), invoice INV-1 of store S10, PO 601 with
-        // 6 of 10 received by GRPO 651, transfer request 701 (3 of its A100 line transferred already), pick list 3.
+        // 6 of 10 received by GRPO 651, transfer request 701 (3 of its A100 line transferred already), pick list 3,
+        // request 702 from warehouse 03 (its B100 line allocated B-1:2 and B-2:1), pick list 4 partially picked.
         private const string Data = @"{ ""CompanyDB"": ""SBODEMO"", ""Users"": { ""manager"": ""1234"" },
   ""Entities"": {
     ""BusinessPartners"": [ { ""CardCode"": ""C100"", ""CardType"": ""cCustomer"", ""PriceListNum"": 1 }, { ""CardCode"": ""V100"", ""CardType"": ""cSupplier"", ""PriceListNum"": 1 } ],
@@ -26,9 +27,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
     ""PurchaseDeliveryNotes"": [ { ""DocNum"": 651, ""CardCode"": ""V100"", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 6, ""BaseType"": 22, ""BaseEntry"": 1, ""BaseLine"": 0 } ] } ],
     ""InventoryTransferRequests"": [ { ""DocNum"": 701, ""FromWarehouse"": ""01"", ""ToWarehouse"": ""02"", ""StockTransferLines"": [
         { ""ItemCode"": ""A100"", ""Quantity"": 4 }, { ""ItemCode"": ""B100"", ""Quantity"": 3, ""BatchNumbers"": [ { ""BatchNumber"": ""B-1"", ""Quantity"": 3 } ] },
-        { ""ItemCode"": ""S100"", ""Quantity"": 1, ""SerialNumbers"": [ { ""InternalSerialNumber"": ""SN-1"", ""Quantity"": 1 } ] } ] } ],
+        { ""ItemCode"": ""S100"", ""Quantity"": 1, ""SerialNumbers"": [ { ""InternalSerialNumber"": ""SN-1"", ""Quantity"": 1 } ] } ] },
+      { ""DocNum"": 702, ""FromWarehouse"": ""03"", ""ToWarehouse"": ""02"", ""StockTransferLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 2 },
+        { ""ItemCode"": ""B100"", ""Quantity"": 4, ""BatchNumbers"": [ { ""BatchNumber"": ""B-1"", ""Quantity"": 2 }, { ""BatchNumber"": ""B-2"", ""Quantity"": 1 } ] } ] } ],
     ""StockTransfers"": [ { ""StockTransferLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 3, ""BaseType"": ""InventoryTransferRequest"", ""BaseEntry"": 1, ""BaseLine"": 0 } ] } ],
-    ""PickLists"": [ { ""Absoluteentry"": 3, ""Status"": ""ps_Picked"", ""PickListsLines"": [ { ""OrderEntry"": 1, ""OrderRowID"": 1, ""PickStatus"": ""ps_Picked"", ""PickedQuantity"": 3 } ] } ] },
+    ""PickLists"": [ { ""Absoluteentry"": 3, ""Status"": ""ps_Picked"", ""PickListsLines"": [ { ""OrderEntry"": 1, ""OrderRowID"": 1, ""PickStatus"": ""ps_Picked"", ""PickedQuantity"": 3 } ] },
+      { ""Absoluteentry"": 4, ""Status"": ""ps_PartiallyPicked"", ""PickListsLines"": [ { ""OrderEntry"": 1, ""OrderRowID"": 0, ""PickStatus"": ""ps_Picked"", ""PickedQuantity"": 1 },
+        { ""OrderEntry"": 2, ""OrderRowID"": 0, ""PickStatus"": ""ps_PartiallyPicked"", ""PickedQuantity"": 1 } ] } ] },
   ""Tables"": {
     ""OACT"": [ { ""AcctCode"": ""_SYS00000000120"", ""ActId"": 400010 } ],
     ""OITL"": [ { ""LogEntry"": 7, ""DocEntry"": 1, ""DocLine"": 1, ""DocType"": 17, ""ApplyType"": 17, ""ItemCode"": ""B100"" }, { ""LogEntry"": 8, ""DocEntry"": 1, ""DocLine"": 2, ""DocType"": 17, ""ApplyType"": 17, ""ItemCode"": ""S100"" } ],
@@ -165,6 +170,15 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         }
 
         [Fact]
+        public void TransferReceiptOnAPartiallyPickedListPostsEachRequestFromItsOwnWarehouse()
+        {
+            Connect("02", Transfer);
+            Assert.Equal("Info: Status OK", Export(Transfer, "<PickIdNo>4</PickIdNo><ToWarehouse>02</ToWarehouse>",
+                Line("A100", 1, "<BaseEntry>1</BaseEntry><BaseLine>0</BaseLine>") + Line("A100", 1, "<BaseEntry>2</BaseEntry><BaseLine>0</BaseLine>")).Last());
+            Assert.Equal(new[] { "01", "03" }, _sl.Values("StockTransfers").Skip(1).Select(t => (string)t["FromWarehouse"]));
+        }
+
+        [Fact]
         public void OverrideLotsAllocatedOnTransferRequestRewritesTheRequestsBatches()
         {
             Connect(new[] { "OverrideLotsAllocatedOnTransferRequest", "true" }, "02", Transfer);
@@ -172,6 +186,18 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
                 Line("B100", 1, "<BaseLine>1</BaseLine><Lot><BatchNumber>B-7</BatchNumber><Quantity>1</Quantity></Lot>")).Last());
             Assert.Equal(new[] { "B-7:1", "B-1:2" }, _sl.Send("InventoryTransferRequests(1)")["StockTransferLines"][1]["BatchNumbers"].Select(b => $"{b["BatchNumber"]}:{b["Quantity"]}"));
             Assert.Equal("B-7", (string)_sl.Send("StockTransfers(2)")["StockTransferLines"][0]["BatchNumbers"][0]["BatchNumber"]);
+        }
+
+        [Theory]
+        [InlineData(3, "Info: Status OK")]
+        [InlineData(4, "Error: The quantity of Batch 'B-1' has exceeds the quantity in Inventory Transfer Request.")]
+        public void OverrideLotsTakesTheExcessOfASharedBatchFromTheRequestOnlyBatches(int qty, string status)
+        {
+            Connect(new[] { "OverrideLotsAllocatedOnTransferRequest", "true" }, "02", Transfer);
+            Assert.Equal(status, Export(Transfer, "<DocNum>702</DocNum><ToWarehouse>02</ToWarehouse>",
+                Line("B100", qty, $"<BaseLine>1</BaseLine><Lot><BatchNumber>B-1</BatchNumber><Quantity>{qty}</Quantity></Lot>")).Last());
+            Assert.Equal(qty == 3 ? "B-1:3" : "B-1:2|B-2:1", string.Join("|", _sl.Send("InventoryTransferRequests(2)")["StockTransferLines"][1]["BatchNumbers"].Select(b => $"{b["BatchNumber"]}:{b["Quantity"]}")));
+            Assert.Equal(qty == 3 ? 2 : 1, _sl.Values("StockTransfers").Count);
         }
 
         [Theory]
