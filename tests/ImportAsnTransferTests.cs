@@ -25,7 +25,11 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         { ""ItemCode"": ""B100"", ""Quantity"": 2, ""WarehouseCode"": ""01"", ""Weight1"": 2, ""Volume"": 1, ""BaseType"": 17, ""BaseEntry"": 1, ""BaseLine"": 1 } ],
       ""DocumentPackages"": [
         { ""Number"": 1, ""U_TRC_PalletID"": ""P1"", ""DocumentPackageItems"": [ { ""PackageNumber"": 1, ""ItemCode"": ""A100"", ""Quantity"": 3 } ] },
-        { ""Number"": 2, ""U_TRC_PalletID"": ""P2"", ""DocumentPackageItems"": [ { ""PackageNumber"": 2, ""ItemCode"": ""B100"", ""Quantity"": 2 } ] } ] } ],
+        { ""Number"": 2, ""U_TRC_PalletID"": ""P2"", ""DocumentPackageItems"": [ { ""PackageNumber"": 2, ""ItemCode"": ""B100"", ""Quantity"": 2 } ] } ] },
+      { ""CardCode"": ""C100"", ""DocDate"": ""2026-12-05"", ""ShipToCode"": ""SHIP"", ""PayToCode"": ""BILL"", ""AddressExtension"": { },
+        ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 3, ""WarehouseCode"": ""01"", ""Weight1"": 3, ""Volume"": 1, ""BaseType"": 17, ""BaseEntry"": 1, ""BaseLine"": 0 },
+          { ""ItemCode"": ""B100"", ""Quantity"": 2, ""WarehouseCode"": ""01"", ""Weight1"": 2, ""Volume"": 1, ""BaseType"": 17, ""BaseEntry"": 1, ""BaseLine"": 1 } ],
+        ""DocumentPackages"": [ { ""Number"": 1, ""DocumentPackageItems"": [ { ""PackageNumber"": 1, ""ItemCode"": ""A100"", ""Quantity"": 3 }, { ""PackageNumber"": 1, ""ItemCode"": ""B100"", ""Quantity"": 2 } ] } ] } ],
     ""InventoryTransferRequests"": [ { ""DocDate"": ""2026-12-07"", ""CardCode"": ""C100"", ""PriceList"": 1, ""SalesPersonCode"": 3,
       ""StockTransferLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 8 }, { ""ItemCode"": ""B100"", ""Quantity"": 2 } ] },
       { ""DocDate"": ""2026-12-08"", ""CardCode"": ""C100"", ""PriceList"": 1, ""SalesPersonCode"": 3, ""StockTransferLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 4 } ] } ],
@@ -132,6 +136,14 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             var overTwo = response.SelectSingleNode("//Transaction[@TransactionKey='2-TR-PT']//Header/..");
             Assert.Equal(new[] { "4", "8" }, Values(overTwo, "Lines/Line/Quantity"));
             Assert.Equal(new[] { "1", "3" }, Values(overTwo, "Lines/Line/BinAllocation/Quantity"));
+        }
+
+        [Fact]
+        public void ItemsSharingAPackageKeepTheirOwnPackQuantityInTheSoipLayout()
+        {
+            var order = Import(new[] { "Delivery", "2-ASN" }, "ASNTypeOnImport", "SOIP")
+                .SelectSingleNode("//Transaction[@TransactionKey='2-ASN']/AdvanceShipNoticeSOIP/Shipment/Order");
+            Assert.Equal(new[] { "3", "2" }, Values(order, "Item/Pack/Quantity"));
         }
 
         [Theory]

@@ -102,6 +102,17 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         }
 
         [Fact]
+        public void InventoryReportBySyncFlagGivesNoRowWhenNoItemIsFlagged()
+        {
+            var sl = new ServiceLayerClient(_standIn.Port);
+            foreach (var item in new[] { "A100", "F100" }) sl.Send("Items('" + item + "')", "PATCH", "{ \"U_TRC_ItemMasterUDF\": \"N\" }");
+            _plugin.Connect(ConnectTests.ConnectRequest("localhost:" + _standIn.Port));
+            var response = Import("InventoryType", "Inventory Report", "PriceSource", "Last Purchase Price", "FilterBySQLForInventoryReport", "false", "AvailableForTrc", "true");
+            Assert.Equal("Inventory Report", response.SelectSingleNode("ResponseStatus/Status/@TransactionType").Value);
+            Assert.Empty(Rows(response, "ItemCode"));
+        }
+
+        [Fact]
         public void SpecialPricingForAPartnerThatSapDoesNotHoldIsRefused()
         {
             _plugin.Connect(ConnectTests.ConnectRequest("localhost:" + _standIn.Port));

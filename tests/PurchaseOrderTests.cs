@@ -155,6 +155,16 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             }
         }
 
+        [Fact]
+        public void WithoutASeriesTheCodeFromANameWithADigitFollowsItsHighestCode()
+        {
+            using (var standIn = new StandIn(Data.Replace(@"""BusinessPartners"": [", @"""BusinessPartners"": [ { ""CardCode"": ""7SEAS0000000001"", ""CardName"": ""7Seas"", ""CardType"": ""cCustomer"" },")))
+            {
+                var response = Export(Plugin(standIn, "CUSTOMERSERIES", ""), Order("<Customer><CardName>7 Seas</CardName><CardType>cCustomer</CardType></Customer>"));
+                Assert.Contains("Warning Sales Order 1 1: Customer Creation Warning: '7SEAS0000000002' has been created in SAP Business One.", Statuses(response));
+            }
+        }
+
         [Theory]
         [InlineData("<ItemCode>I100</ItemCode>", "<ItemCode>NOPE</ItemCode>", "Error Parsing Purchase Order PO-1 Export XML... \nPurchase Order Item Line 1: Item # 'NOPE' does not exist in SAP. \n")]
         [InlineData("<U_TRC_ASNT>Standard</U_TRC_ASNT>", "", "Invalid ASN Type: ''")]
