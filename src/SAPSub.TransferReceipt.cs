@@ -115,12 +115,12 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 				XmlNode xmlHeader = xmlRequest.SelectSingleNode("//Header");
 				// This node is the ToWarehouse element. Its text is the destination warehouse that
 				// is required below and passed on for partner-level settings.
-				XmlNode xFromWh = xmlRequest.SelectSingleNode("//Header/ToWarehouse");
+				XmlNode xToWh = xmlRequest.SelectSingleNode("//Header/ToWarehouse");
                 XmlNode xDocNum = xmlRequest.SelectSingleNode("//Header/DocNum");
 
                 //Extract LINE Section
                 List<XmlNode> xLineList = xmlRequest.SelectNodes(string.Format("descendant::{0}", "Line")).Cast<XmlNode>().ToList();
-                string vTOWhseCode = xFromWh != null ? xFromWh.InnerText : string.Empty;
+                string vTOWhseCode = xToWh != null ? xToWh.InnerText : string.Empty;
                 string vDocNum = xDocNum != null ? xDocNum.InnerText : string.Empty;
                 string sPickIdNo = xmlHeader.SelectSingleNode("PickIdNo") != null ? xmlHeader.SelectSingleNode("PickIdNo").InnerText : string.Empty;
                 // A non-empty PickIdNo switches the whole method to pick-list mode. In that mode
@@ -180,7 +180,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     {
                         throw new Exception(string.Format("Error: Cannot find Pick List {0} in SAP.", sPickIdNo));
                     }
-                    else if (oPick_ticket.Element("Status") != null && oPick_ticket.Element("Status").Value != "ps_Picked" && oPick_ticket.Element("Status").Value != "ps_PartiallyDelivered")
+                    else if (oPick_ticket.Element("Status") != null && oPick_ticket.Element("Status").Value != "ps_Picked" && oPick_ticket.Element("Status").Value != "ps_PartiallyPicked" && oPick_ticket.Element("Status").Value != "ps_PartiallyDelivered")
                     {
                         throw new Exception(string.Format("Error: Pick List {0} is not in Picked or Partially picked or Partially Delivered status in SAP.", sPickIdNo));
                     }
@@ -218,7 +218,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     }
                 }
                 //Check config settings to see if we need to use partner level configSettings
-                GetPartnerLevelConfigSettings(xFromWh.InnerText, "Warehouse Stock Transfer Receipt Advice");
+                GetPartnerLevelConfigSettings(xToWh.InnerText, "Warehouse Stock Transfer Receipt Advice");
                 _oConfigSettings.GetBoolValue("UsePartnerLevelSettings", false);
                 bool bUpdateLotNumber = _oConfigSettings.GetBoolValue("OverrideLotsAllocatedOnTransferRequest", false);
                 bool bEnableBinAllocation = _oConfigSettings.GetBoolValue("EnableBinAllocation", false);
@@ -227,6 +227,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 // warehouse that is not returned by the lookup leaves the previous value.
                 bool bBothWhDisableBinLocation = false;
                 bool bOneWhEnableBinLocation = false;
+                XmlNode xmlHeaderOrig = xmlHeader.CloneNode(true);
                 foreach (string sITREntry in lstITREntries)
                 {
                     JObject jITR = new JObject();
@@ -242,6 +243,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         xLineList_ITR = xLineList;
                     }
                     XElement oITR = dic_ITR[sITREntry];
+                    XmlNode xmlHeaderNew = xmlHeaderOrig.CloneNode(true);
+                    xmlHeader.ParentNode.ReplaceChild(xmlHeaderNew, xmlHeader);
+                    xmlHeader = xmlHeaderNew;
                     //Set header level information
                     CopyDocHeader(oITR, xmlHeader);
                     ProcessHeader(xmlHeader, "Warehouse Stock Transfer Receipt Advice", jITR, null, "", false);
@@ -555,8 +559,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             LogMethodStarted(_sCLASS_NAME, sMethodName);
 
             string strSQLPriceList = @"https://" + _sSLServer + @"/b1s/v1/PriceLists?$filter=PriceListName eq '" + name?.Replace("'", "''") + "'&$select=PriceListNo,PriceListName";
-            XElement oPriceListEle = GetXElementBySL(strSQLPriceList, "PriceList");
-            string result = oPriceListEle.Element("value")?.Element("PriceListNo")?.Value;
+            XElement xPriceList = GetXElementBySL(strSQLPriceList, "PriceList");
+            string result = xPriceList.Element("value")?.Element("PriceListNo")?.Value;
 
             LogMethodEnded(_sCLASS_NAME, sMethodName);
             return result;
@@ -570,8 +574,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             LogMethodStarted(_sCLASS_NAME, sMethodName);
 
             string strSQLSalesEmployee = @"https://" + _sSLServer + @"/b1s/v1/SalesPersons?$filter=SalesEmployeeName eq '" + name?.Replace("'", "''") + "'&$select=SalesEmployeeCode,SalesEmployeeName";
-            XElement oPriceListEle = GetXElementBySL(strSQLSalesEmployee, "SalesEmployee");
-            string result = oPriceListEle.Element("value")?.Element("SalesEmployeeCode")?.Value;
+            XElement xSalesEmployee = GetXElementBySL(strSQLSalesEmployee, "SalesEmployee");
+            string result = xSalesEmployee.Element("value")?.Element("SalesEmployeeCode")?.Value;
 
             LogMethodEnded(_sCLASS_NAME, sMethodName);
             return result;
