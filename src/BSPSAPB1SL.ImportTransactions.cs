@@ -439,9 +439,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 xLinesEle.Elements().Where(l => !l.Element("PickListIdNumber").Value.Equals(sPickTicket)).ToList().ForEach(x => x.Remove());
             }
 
-            // Customer numbers are escaped before de-duplication, so the distinct list holds
-            // escaped values for the address query.
-            var distCustomers = lstHeadrs.Select(hdr => EscapeCharacter(hdr.CustomerNo)).ToList().Distinct().ToList();
+            // Customer numbers are de-duplicated as they are; the address query escapes them.
+            var distCustomers = lstHeadrs.Select(hdr => hdr.CustomerNo).ToList().Distinct().ToList();
 
 
             // Address, price-list and freight steps are skipped for stock transfers.
