@@ -43,12 +43,12 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     string cItemCode = lstAllItems.Element("ItemCode").Value;
                     string cLineNum = lstAllItems.Element("LineNum").Value;
                     string cQty = lstAllItems.Element("Quantity").Value;
-                    string DocEntry = lstAllItems.Element("DocEntry").Value;
+                    string DocEntry = lstAllItems.Element("DocEntry").Value.Replace("-Draft", "");
                     // Direct children sit exactly one level below their father. For example, a
                     // father at kitDeepLevel 1 has children at level 2.
                     string childrenDeeplevel = (Int32.Parse(lstAllItems.Attribute("kitDeepLevel").Value) + 1).ToString();
                     // Children are matched by direct father code, by the next tree level and by
-                    // the same document. The document match drops "-Draft" on the child side only.
+                    // the same document. The document match drops "-Draft" on both sides.
                     List<XElement> lstChildrenForFather = xDocumentLine.Elements().Where(l => l.Attribute("fatherDirect").Value.Equals(cItemCode)
                                                                                                                 && l.Attribute("kitDeepLevel").Value.Equals(childrenDeeplevel)
                                                                                                                 && l.Element("DocEntry").Value.Replace("-Draft", "").Equals(DocEntry)
@@ -317,8 +317,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             // Component fields override same-named father fields, and fields the father lacks are
             // added. Quantity and OpenQty are scaled first. For example, a component Quantity of 4
             // on a father Quantity of 2 becomes 8. This Quantity replaces the value written just
-            // above.
-            componentItem.Elements().ToList().ForEach(x =>
+            // above. A copy of the component is scaled, so the cached BOM row keeps its quantity.
+            new XElement(componentItem).Elements().ToList().ForEach(x =>
             {
                 if (x.Name.LocalName.Equals("Quantity"))
                 {
