@@ -625,7 +625,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         sItemType = "itLabor";
                         break;
                     case "TRAVEL":
-                        sItemType = "itFixedAssets";
+                        sItemType = "itTravel";
                         break;
                     case "ITEMS":
                     default:

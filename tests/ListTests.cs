@@ -23,7 +23,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
       { ""ItemCode"": ""A200"", ""ItemName"": ""Angle bracket"", ""ItemType"": ""itItems"", ""BarCode"": ""0001002"", ""ItemsGroupCode"": 102 },
       { ""ItemCode"": ""B100"", ""ItemName"": ""Bearing"", ""ItemType"": ""itItems"", ""BarCode"": ""0002001"", ""ItemsGroupCode"": 101 },
       { ""ItemCode"": ""L100"", ""ItemName"": ""Assembly labour"", ""ItemType"": ""itLabor"", ""BarCode"": """", ""ItemsGroupCode"": 103 },
-      { ""ItemCode"": ""T100"", ""ItemName"": ""Travel"", ""ItemType"": ""itFixedAssets"", ""BarCode"": """", ""ItemsGroupCode"": 103 } ] },
+      { ""ItemCode"": ""T100"", ""ItemName"": ""Travel"", ""ItemType"": ""itTravel"", ""BarCode"": """", ""ItemsGroupCode"": 103 } ] },
   ""Tables"": {
     ""OITB"": [ { ""ItmsGrpCod"": 101, ""ItmsGrpNam"": ""Hardware"" }, { ""ItmsGrpCod"": 102, ""ItmsGrpNam"": ""Brackets"" }, { ""ItmsGrpCod"": 103, ""ItmsGrpNam"": ""Services"" } ] } }";
 
@@ -80,7 +80,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
 
             response = _plugin.GetItemList(Host.Request("Search", "ItemType", "Travel", "ItemGrpTypeNam", "",
                 "MatchName.Criteria", "Starts With", "MatchName.Value", ""));
-            Assert.Equal(new[] { "itFixedAssets" }, Values(response, "//ITEM/ITEM_TYPE"));
+            Assert.Equal(new[] { "itTravel" }, Values(response, "//ITEM/ITEM_TYPE"));
         }
 
         [Fact]
