@@ -788,7 +788,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
 
             if(eleDrop == null)
             {
-                XElement eleAddress = xAddressCode.Elements()
+                XElement eleAddress = xAddressCode?.Elements()
                 .Where((adr) => adr.Element("AdresType").Value == sAdresType && adr.Element("CardCode").Value == sCardCode && adr.Element("Address") != null && adr.Element("Address").Value == sCodeValue)
                 .SingleOrDefault();
 
