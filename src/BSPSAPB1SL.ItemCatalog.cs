@@ -158,7 +158,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                                         _sSLServer);
                     if (_sSearchMethod == "By Location")
                     {
-                        sSLQueryURL += "&$filter=(DropShip ne 'tYES')";
+                        sSLQueryURL += " and (DropShip ne 'tYES')";
                     }
                     xWarehouseDataList = GetXElementBySL(sSLQueryURL, "Warehouses");
                 }
