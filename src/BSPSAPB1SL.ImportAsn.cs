@@ -532,13 +532,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     {
                         string sCmpItemCode = component.Element("ItemCode").Value;
                         // The component need equals the BOM quantity per father times the father
-                        // quantity, for example 2 × 3 = 6. It is drawn from the pack entries in
-                        // order until they are used up.
+                        // quantity, for example 2 × 3 = 6. It is drawn from this component's pack
+                        // entries in order until it is met.
                         decimal dCompQty = decimal.Parse(component.Element("Quantity").Value) * decimal.Parse(fitem.Quantity);
 
-                        foreach (ComponentPackDetial cmpPackDetail in lstCompPackDetail)
+                        foreach (ComponentPackDetial cmpPackDetail in lstCompPackDetail.Where(p => p.componentCode == sCmpItemCode))
                         {
-                            if (cmpPackDetail.dcomponentQty == 0)
+                            if (cmpPackDetail.dcomponentQty == 0 || dCompQty == 0)
                             {
                                 continue;
                             }
@@ -552,9 +552,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                 dCompQty -= cmpPackDetail.dcomponentQty;
                                 cmpPackDetail.dcomponentQty = 0;
                             }
-                            // Every non-empty pack entry visited is recorded, even after dCompQty
-                            // has reached zero, so the father is cloned into each of those
-                            // packages.
+                            // Every pack entry drawn on is recorded, so the father is cloned into
+                            // each of those packages.
                             lstPackNum.Add(cmpPackDetail.packNum);
                         }
                     }
