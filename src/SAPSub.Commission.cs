@@ -117,6 +117,22 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
             }
         }
 
+        private decimal TryParseXmlToDecimal(XmlNode currentItem, string tagName)
+        {
+            // As TryParseXmlToInt, for quantities that may have decimals.
+            var currentQQ = currentItem.SelectNodes(tagName).Item(0).InnerXml;
+            decimal resultDecimal;
+            if (string.IsNullOrEmpty(currentQQ))
+            {
+                return 0;
+            }
+            if (decimal.TryParse(currentQQ, out resultDecimal))
+            {
+                return resultDecimal;
+            }
+            throw new Exception(string.Format("Invalid value {0}", tagName));
+        }
+
         private XmlNode CreateXmlAttributeNode(XmlNode xmlParentNode, string sName, string sValue)
         {
             XmlNode xmlNode = xmlParentNode.OwnerDocument.CreateNode(XmlNodeType.Attribute, sName, xmlParentNode.OwnerDocument.BaseURI);

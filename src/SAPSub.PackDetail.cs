@@ -338,11 +338,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     XmlNode cItem = xmlItem.Clone();
 
 
-                    // The quantities are summed as integers, so fractional quantities on merged
-                    // lines are reduced by TryParseXmlToInt before they are added.
-                    int iItemQty = TryParseXmlToInt(exsitedItem, "Quantity");
-                    int iCItemQty = TryParseXmlToInt(cItem, "Quantity");
-                    exsitedItem.SelectNodes("Quantity").Item(0).InnerXml = (iItemQty + iCItemQty).ToString();
+                    decimal dItemQty = TryParseXmlToDecimal(exsitedItem, "Quantity");
+                    decimal dCItemQty = TryParseXmlToDecimal(cItem, "Quantity");
+                    exsitedItem.SelectNodes("Quantity").Item(0).InnerXml = (dItemQty + dCItemQty).ToString();
 
                     // When the item has Tare children, only those are copied and its Pack children
                     // are skipped. Pack children are copied only when no Tare exists.
@@ -430,9 +428,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         XmlNode exsitedItem = mergedBatchXmlArr[ukey].Clone();
                         XmlNode batchItem = batchNo.Clone();
 
-                        int iItemQty = TryParseXmlToInt(exsitedItem, "Quantity");
-                        int iBatchItemQty = TryParseXmlToInt(batchItem, "Quantity");
-                        exsitedItem.SelectNodes("Quantity").Item(0).InnerXml = (iItemQty + iBatchItemQty).ToString();
+                        decimal dItemQty = TryParseXmlToDecimal(exsitedItem, "Quantity");
+                        decimal dBatchItemQty = TryParseXmlToDecimal(batchItem, "Quantity");
+                        exsitedItem.SelectNodes("Quantity").Item(0).InnerXml = (dItemQty + dBatchItemQty).ToString();
                         mergedBatchXmlArr[ukey] = exsitedItem;
                     }
                 }
@@ -477,10 +475,9 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         foreach (var assignTranDoc in templateRows)
                         {
                             double dItemQuantity = (double)assignTranDoc["Quantity"];
-                            // Take limits the lots to the line's quantity, so at most that many
-                            // serials or lots are used per line. A non-integer quantity fails in
-                            // int.Parse.
-                            foreach (var lot in assignedTranDocs.Where(serLineDoc => (string)serLineDoc["ItemCode"] == (string)assignTranDoc["ItemCode"]).Select(lot => (JObject)lot).Take(int.Parse(assignTranDoc["Quantity"].ToString())).ToList())
+                            // Take limits the lots to the line's quantity, rounded up, so at most
+                            // that many serials or lots are used per line.
+                            foreach (var lot in assignedTranDocs.Where(serLineDoc => (string)serLineDoc["ItemCode"] == (string)assignTranDoc["ItemCode"]).Select(lot => (JObject)lot).Take((int)Math.Ceiling(dItemQuantity)).ToList())
                             {
 
                                 if (lot["ManageBy"].ToString().Equals("SerialNumber"))
@@ -538,13 +535,13 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         {
                             // A lot matches only when its integer quantity equals the line
                             // quantity in sales units, and only for the same item.
-                            XmlNode[] lotNodes = lotXmlArr.Where(lot => TryParseXmlToInt(lot, "Quantity") == dItemQuantity && lot.SelectSingleNode("ancestor::Item").SelectSingleNode("ItemCode").InnerText == itemCode).ToArray();
+                            XmlNode[] lotNodes = lotXmlArr.Where(lot => TryParseXmlToInt(lot, "Quantity") == dItemQuantity && (lot.SelectSingleNode("ancestor::Item") ?? lot.SelectSingleNode("ancestor::Line")).SelectSingleNode("ItemCode").InnerText == itemCode).ToArray();
                             SetLotSerNumber(lineItem, lotNodes, dItemQuantity, lotXmlArr, "LotSer", serialGroupId);
 
                             // Batch lot handle lot process, there will be issue if one lot merge from multiple batch number 
                             if (lotNodes.Length == 0)
                             {
-                                XmlNode[] batchXmlArrtolot = batchXmlArr.Where(batchItem => batchItem.SelectSingleNode("ancestor::Item").SelectSingleNode("ItemCode").InnerText == itemCode).ToArray();
+                                XmlNode[] batchXmlArrtolot = batchXmlArr.Where(batchItem => (batchItem.SelectSingleNode("ancestor::Item") ?? batchItem.SelectSingleNode("ancestor::Line")).SelectSingleNode("ItemCode").InnerText == itemCode).ToArray();
 
                                 List<XmlNode> changedBatchNodes = new List<XmlNode>();
                                 var itemPerUoM = GetItemPerUoM(lineItem, sDocumentType);
@@ -554,7 +551,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                 foreach (var batchNode in batchXmlArrtolot)
                                 {
                                     XmlNode existedBatch = changedBatchNodes
-                                        .Where(eNode => eNode.SelectSingleNode("ancestor::Item").SelectSingleNode("ItemCode").InnerText == itemCode
+                                        .Where(eNode => (eNode.SelectSingleNode("ancestor::Item") ?? eNode.SelectSingleNode("ancestor::Line")).SelectSingleNode("ItemCode").InnerText == itemCode
                                         && ((eNode.SelectSingleNode("LotNumber") != null && eNode.SelectSingleNode("LotNumber").InnerText == batchNode.SelectSingleNode("LotNumber").InnerText)
                                         || (eNode.SelectSingleNode("BatchNumber") != null && eNode.SelectSingleNode("BatchNumber").InnerText == batchNode.SelectSingleNode("BatchNumber").InnerText)))
                                         .Select(eNode => eNode).FirstOrDefault();
@@ -562,10 +559,12 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                                     {
                                         // A batch node that does not parse is counted as 0. The
                                         // sum is written into the first node, and that changes the
-                                        // caller's XML.
+                                        // caller's XML. The summed node leaves the list, so a later
+                                        // line does not count it again.
                                         double existedQty = double.TryParse(existedBatch["Quantity"].InnerText, out existedQty) ? existedQty : 0;
                                         double batchNodeQty = double.TryParse(batchNode["Quantity"].InnerText, out batchNodeQty) ? batchNodeQty : 0;
                                         existedBatch["Quantity"].InnerText = (existedQty + batchNodeQty).ToString();
+                                        batchXmlArr.Remove(batchNode);
                                     }
                                     else
                                     {
