@@ -127,6 +127,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 b1SAPSub.ResponseWriteLoc = ResponseWriteLock;
                 b1SAPSub._useSemantic = _useSemantic;
                 b1SAPSub._useSLForSAPSQL = _useSLForSAPSQL;
+                b1SAPSub._doubleEscapeQuoteForSem = _doubleEscapeQuoteForSem;
                 b1SAPSub._sSemURL = _sSemURL;
                 b1SAPSub.LogStr = LogStr;
                 b1SAPSub._IntegrationCloudLogging = _IntegrationCloudLogging;
