@@ -216,10 +216,10 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     string sWarehouseCode = String.Empty;
                     foreach (var xDraftLine in xTxnHeader.Elements("DocumentLines"))
                     {
-                        // Decimal.Parse uses the current culture, and an empty Weight1 or Volume
-                        // value throws.
-                        totalWeight += Decimal.Parse(xDraftLine.Element("Weight1").Value.ToString());
-                        totalVolume += Decimal.Parse(xDraftLine.Element("Volume").Value.ToString());
+                        // The service writes numbers with a dot, whatever the host locale. An
+                        // empty Weight1 or Volume value throws.
+                        totalWeight += Decimal.Parse(xDraftLine.Element("Weight1").Value.ToString(), System.Globalization.CultureInfo.InvariantCulture);
+                        totalVolume += Decimal.Parse(xDraftLine.Element("Volume").Value.ToString(), System.Globalization.CultureInfo.InvariantCulture);
                         sWarehouseCode = xDraftLine.Element("WarehouseCode").Value.ToString();
                     }
 

@@ -476,9 +476,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 decimal sum = new decimal();
                 foreach (var price in priceLists)
                 {
-                    // Convert.ToDecimal uses the current culture, so the decimal separator depends
-                    // on the host locale.
-                    sum += Convert.ToDecimal(price.Value);
+                    // The service writes amounts with a dot, whatever the host locale.
+                    sum += Convert.ToDecimal(price.Value, System.Globalization.CultureInfo.InvariantCulture);
                 }
 
                 element.Add(new XElement("TotalExpns", sum));
