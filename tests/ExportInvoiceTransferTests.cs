@@ -139,6 +139,17 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         }
 
         [Fact]
+        public void APInvoiceLinesOfABatchItemShareTheBatchesOfTheirLotsWithoutCountingOneTwice()
+        {
+            Connect("V100", "Invoice");
+            Assert.Equal(new[] { "Info: Status OK" }, Export("Invoice", "<CardCode>V100</CardCode><DocType>Item</DocType>",
+                Line("B100", 2, "<UnitPrice>5</UnitPrice><Lot type='batch'><BatchNumber>B-1</BatchNumber><Quantity>2</Quantity></Lot>")
+                + Line("B100", 3, "<UnitPrice>5</UnitPrice><Lot type='batch'><BatchNumber>B-1</BatchNumber><Quantity>1</Quantity></Lot><Lot type='batch'><BatchNumber>B-2</BatchNumber><Quantity>2</Quantity></Lot>")));
+            Assert.Equal(new[] { "B-1:2", "B-1:1,B-2:2" }, _sl.Values("PurchaseInvoices").Single()["DocumentLines"]
+                .Select(l => string.Join(",", l["BatchNumbers"].Select(b => $"{b["BatchNumber"]}:{b["Quantity"]}"))));
+        }
+
+        [Fact]
         public void TransferReceiptOnTheRequestCarriesBatchesSerialsAndBinsAndLeavesTheRequestOpen()
         {
             Connect("02", Transfer);

@@ -68,7 +68,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
                 .Select(s => s.GetAttribute("StatusSeverity") + ": " + s.GetAttribute("StatusMessage")).ToArray();
         }
 
-        private static string Item(string code, int qty, int baseLine, string more = "")
+        private static string Item(string code, decimal qty, int baseLine, string more = "")
         {
             return $"<Item><ItemCode>{code}</ItemCode><Quantity>{qty}</Quantity><BaseLine>{baseLine}</BaseLine>{more}</Item>";
         }
@@ -159,6 +159,23 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             Assert.Equal("LOT-9 3", string.Join(",", receipt["DocumentLines"][1]["BatchNumbers"].Select(b => $"{b["BatchNumber"]} {b["Quantity"]}")));
             Assert.Equal(new JArray(0.0, 1.0), Open("PurchaseOrders", 1));
             Assert.Empty(_sl.Values("DeliveryNotes"));
+        }
+
+        /// <summary>The lines of a document as "ItemCode Quantity Batch:Quantity,...", joined by "|".</summary>
+        private static string BatchLines(JObject document)
+        {
+            return string.Join("|", document["DocumentLines"].Select(l => $"{l["ItemCode"]} {(double)l["Quantity"]} "
+                + string.Join(",", l["BatchNumbers"].Select(b => $"{b["BatchNumber"]}:{(double)b["Quantity"]}"))));
+        }
+
+        [Fact]
+        public void FractionalQuantitiesKeepTheirDecimalsWhenLinesAndBatchesAreMergedAndLotsAssigned()
+        {
+            string lot = @"<Lot type=""batch""><BatchNumber>LOT-9</BatchNumber><Quantity>1.5</Quantity></Lot>";
+            Assert.Equal("Info: Status OK", Ship("Advance Ship Notice SOI", 1, "V100", Item("B100", 1.5m, 1, lot) + Item("B100", 1.5m, 1, lot)).First());
+            Assert.Equal("B100 3 LOT-9:3", BatchLines((JObject)_sl.Values("PurchaseDeliveryNotes").Single()));
+            Assert.Equal("Info: Status OK", Ship("Warehouse Shipping Advice SOI", 1, "C100", Item("B100", 2.5m, 1)).First());
+            Assert.Equal("B100 2.5 LOT-7:2,LOT-8:0.5", BatchLines((JObject)_sl.Values("DeliveryNotes").Single()));
         }
 
         [Theory]
