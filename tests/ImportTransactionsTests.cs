@@ -17,16 +17,21 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         ""BPAddresses"": [ { ""AddressName"": ""SHIP"", ""AddressType"": ""bo_ShipTo"", ""State"": ""NJ"" } ] },
       { ""CardCode"": ""C200"", ""CardName"": ""Bay"", ""CardType"": ""cCustomer"" },
       { ""CardCode"": ""V100"", ""CardName"": ""Parts"", ""CardType"": ""cSupplier"", ""ShipToDefault"": ""SHIP"", ""BilltoDefault"": ""BILL"" } ],
-    ""Items"": [ { ""ItemCode"": ""A100"", ""ItemWarehouseInfoCollection"": [ { ""WarehouseCode"": ""01"" } ] }, { ""ItemCode"": ""B100"" }, { ""ItemCode"": ""S100"" }, { ""ItemCode"": ""K100"", ""ItemPrices"": [ { ""PriceList"": 2, ""Price"": 25 } ] } ],
+    ""Items"": [ { ""ItemCode"": ""A100"", ""ItemWarehouseInfoCollection"": [ { ""WarehouseCode"": ""01"" } ] }, { ""ItemCode"": ""B100"" }, { ""ItemCode"": ""S100"" }, { ""ItemCode"": ""P100"" }, { ""ItemCode"": ""K100"", ""ItemPrices"": [ { ""PriceList"": 2, ""Price"": 25 } ] } ],
     ""PriceLists"": [ { ""PriceListNo"": 2, ""PriceListName"": ""Retail"" } ],
-    ""ProductTrees"": [ { ""TreeCode"": ""K100"", ""TreeType"": ""iSalesTree"", ""Quantity"": 1, ""ProductTreeLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 2, ""Warehouse"": ""01"" } ] } ],
+    ""ProductTrees"": [ { ""TreeCode"": ""K100"", ""TreeType"": ""iSalesTree"", ""Quantity"": 1, ""ProductTreeLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 2, ""Warehouse"": ""01"" } ] },
+      { ""TreeCode"": ""P100"", ""TreeType"": ""iProductionTree"", ""Quantity"": 1, ""ProductTreeLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 3, ""Warehouse"": ""01"" } ] } ],
     ""PaymentTermsTypes"": [ { ""GroupNumber"": 1, ""PaymentTermsGroupName"": ""Net 30"" } ],
     ""ShippingTypes"": [ { ""Code"": 1, ""Name"": ""Ground"", ""U_TRC_Carrier"": ""UPS"" } ],
     ""Invoices"": [ { ""CardCode"": ""C100"", ""PaymentGroupCode"": 1, ""TransportationCode"": 1, ""SalesPersonCode"": 4, " + Addr + @",
         ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 2, ""Price"": 10, " + Lines + @" },
           " + Kit + @",
           { ""ItemCode"": ""A100"", ""Quantity"": 2, ""Price"": 0, ""TreeType"": ""iIngredient"", " + Lines + @" } ] },
-      { ""CardCode"": ""C200"", " + Addr + @", ""DocumentLines"": [ " + Kit + @" ] }, { ""CardCode"": ""C100"", " + Addr + @", ""DocumentLines"": [ " + Kit + @" ] } ],
+      { ""CardCode"": ""C200"", " + Addr + @", ""DocumentLines"": [ " + Kit + @" ] }, { ""CardCode"": ""C100"", " + Addr + @", ""DocumentLines"": [ " + Kit + @" ] },
+      { ""CardCode"": ""C200"", " + Addr + @", ""DocumentLines"": [ { ""ItemCode"": ""P100"", ""Quantity"": 1, ""RemainingOpenInventoryQuantity"": 1, " + Lines + @" },
+          { ""ItemCode"": ""P100"", ""Quantity"": 2, ""RemainingOpenInventoryQuantity"": 2, " + Lines + @" }, { ""ItemCode"": ""P100"", ""Quantity"": 1, ""RemainingOpenInventoryQuantity"": 1, " + Lines + @" } ] },
+      { ""CardCode"": ""C200"", " + Addr + @", ""DocumentAdditionalExpenses"": [ { ""ExpenseCode"": 1, ""LineTotalSys"": 12.5 } ],
+        ""DocumentLines"": [ { ""ItemCode"": ""B100"", ""Quantity"": 1, ""Price"": 20, ""WarehouseCode"": ""01"", ""Weight1"": 1.5, ""Volume"": 0.25 } ] } ],
     ""CreditNotes"": [ { ""CardCode"": ""C100"", " + Addr + @", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 1, ""Price"": 10, " + Lines + @" } ] } ],
     ""Orders"": [ { ""CardCode"": ""C100"", ""U_TRC_3PL"": ""3PLA"", ""U_WhsPartner"": ""WP1"", " + Addr + @",
         ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 5, ""Price"": 10, " + Lines + @" }, { ""ItemCode"": ""B100"", ""Quantity"": 3, ""Price"": 20, " + Lines + @" },
@@ -118,6 +123,35 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             Assert.Equal(new[] { "10", "25" }, Values(lines, "Line/Price"));
             Assert.Equal(new[] { "4", "4" }, Values(lines, "Line/SlpCode"));
             Assert.Equal(new[] { "A100" }, Values(Txn(response, "1-CM"), "CreditMemo/CreditMemo/Lines/Line/ItemCode"));
+        }
+
+        [Fact]
+        public void IncludedComponentsOfAProductionTreeTakeEachFatherLinesQuantity()
+        {
+            var including = Connect("IncludeComponents", "true");
+            var response = Import(including, "Invoice", "4-INV");
+            including.Disconnect();
+            var lines = Txn(response, "4-INV").SelectSingleNode("Invoice/Invoice/Lines");
+            Assert.Equal(new[] { "P100", "A100", "P100", "A100", "P100", "A100" }, Values(lines, "Line/ItemCode"));
+            Assert.Equal(new[] { "1", "3", "2", "6", "1", "3" }, Values(lines, "Line/Quantity"));
+        }
+
+        [Fact]
+        public void FreightWeightAndVolumeKeepTheirDecimalsUnderACommaDecimalCulture()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
+            try
+            {
+                var header = Txn(Import(_plugin, "Invoice", "5-INV"), "5-INV").SelectSingleNode("Invoice/Invoice/Header");
+                Assert.Equal("12.5", header.SelectSingleNode("TotalExpns").InnerText);
+                Assert.Equal("1.5", header.SelectSingleNode("Weight").InnerText);
+                Assert.Equal("0.25", header.SelectSingleNode("Volume").InnerText);
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
