@@ -566,7 +566,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                     var sTrnspCode = t.Value;
                     LogTrace(String.Format("Customer Card Code(CardCode) from Header Level: {0}", sTrnspCode), null);
                     // The card code is quoted in the filter, so it is compared as a string.
-                    String sUrl = string.Format("https://{0}/b1s/v1/BusinessPartners?$filter=CardCode eq '{1}'", _sSLServer, sTrnspCode);
+                    String sUrl = string.Format("https://{0}/b1s/v1/BusinessPartners?$filter=CardCode eq '{1}'", _sSLServer, EscapeCharacter(sTrnspCode));
                     JObject oResponse = CallSLApiGetJObj(sUrl, null, "GET");
                     // A null response or an empty value array skips this card code. Any other card
                     // codes are still processed.
