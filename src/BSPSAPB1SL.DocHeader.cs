@@ -332,8 +332,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                 var sTreeTypeFathers = xBOM.Elements().Where(xBOMFatherEle => xBOMFatherEle.Element("TreeType").Value.Equals("S")).Select(xBOMFatherEle => xBOMFatherEle.Element("Code").Value).ToArray();
                 var sTreeTypeCustomerBOMFathers = xBOM.Elements().Where(xBOMFatherEle => xBOMFatherEle.Element("TreeType").Value.Equals("T")).Select(xBOMFatherEle => xBOMFatherEle.Element("Code").Value).ToArray();
 
-                var lstDocEntryIncludeComponent = lstObjTxnHeader.Where(objTxnHeader => objTxnHeader.IncludeComponents).Select(objTxnHeader => objTxnHeader.DocEntry).ToList();
-                var lstDocEntryOnlyComponent = lstObjTxnHeader.Where(objTxnHeader => objTxnHeader.sComponentOptions != null && objTxnHeader.sComponentOptions == "Include Only Component").Select(objTxnHeader => objTxnHeader.DocEntry).ToList();
+                var lstDocEntryIncludeComponent = lstObjTxnHeader.Where(objTxnHeader => objTxnHeader.IncludeComponents).Select(objTxnHeader => objTxnHeader.DocEntry.Replace("-Draft", "")).ToList();
+                var lstDocEntryOnlyComponent = lstObjTxnHeader.Where(objTxnHeader => objTxnHeader.sComponentOptions != null && objTxnHeader.sComponentOptions == "Include Only Component").Select(objTxnHeader => objTxnHeader.DocEntry.Replace("-Draft", "")).ToList();
                 var dicDocEntrySkipBOMPriceCalculation = new Dictionary<string, bool>();
                 // Dictionary.Add throws if two headers share a DocEntry.
                 lstObjTxnHeader.ForEach(e => dicDocEntrySkipBOMPriceCalculation.Add(e.DocEntry, e.bSkipCalcBOMPrice));
@@ -410,7 +410,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL
                         // Tax and total rollups are skipped for documents that include components,
                         // and only parents whose item code is a BOM father of type S or T get
                         // them.
-                        if (bCalcBomTdtx && !lstDocEntryIncludeComponent.Contains(sDocEntry))
+                        if (bCalcBomTdtx && !lstDocEntryIncludeComponent.Contains(sDocEntry.Replace("-Draft", "")))
                         {
                             //We only include Child items if they are a father.
                             if (sTreeTypeFathers.Contains(sItemCode) || sTreeTypeCustomerBOMFathers.Contains(sItemCode))
