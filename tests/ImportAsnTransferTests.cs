@@ -14,7 +14,11 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
     ""BusinessPartners"": [ { ""CardCode"": ""C100"", ""CardName"": ""Acme"", ""CardType"": ""cCustomer"", ""ShipToDefault"": ""SHIP"", ""BilltoDefault"": ""BILL"",
       ""BPAddresses"": [ { ""AddressName"": ""SHIP"", ""AddressType"": ""bo_ShipTo"", ""Street"": ""5 Dock Rd"", ""StreetNo"": """", ""State"": ""NJ"" },
                          { ""AddressName"": ""BILL"", ""AddressType"": ""bo_BillTo"", ""Street"": ""1 Main St"", ""StreetNo"": """", ""State"": ""MA"" } ] } ],
-    ""Items"": [ { ""ItemCode"": ""A100"" }, { ""ItemCode"": ""B100"" } ],
+    ""Items"": [ { ""ItemCode"": ""A100"", ""ItemWarehouseInfoCollection"": [ { ""WarehouseCode"": ""01"" } ] }, { ""ItemCode"": ""B100"", ""ItemWarehouseInfoCollection"": [ { ""WarehouseCode"": ""01"" } ] },
+      { ""ItemCode"": ""K100"" }, { ""ItemCode"": ""K200"" } ],
+    ""ProductTrees"": [ { ""TreeCode"": ""K100"", ""TreeType"": ""iSalesTree"", ""Quantity"": 1, ""ProductTreeLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 1, ""Warehouse"": ""01"" },
+        { ""ItemCode"": ""B100"", ""Quantity"": 1, ""Warehouse"": ""01"" } ] },
+      { ""TreeCode"": ""K200"", ""TreeType"": ""iSalesTree"", ""Quantity"": 1, ""ProductTreeLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 1, ""Warehouse"": ""01"" } ] } ],
     ""PriceLists"": [ { ""PriceListNo"": 1, ""PriceListName"": ""Retail"" } ],
     ""SalesPersons"": [ { ""SalesEmployeeCode"": 3, ""SalesEmployeeName"": ""Dana Ortiz"" } ],
     ""Orders"": [ { ""CardCode"": ""C100"", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 3 }, { ""ItemCode"": ""B100"", ""Quantity"": 2 } ] } ],
@@ -29,7 +33,15 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
       { ""CardCode"": ""C100"", ""DocDate"": ""2026-12-05"", ""ShipToCode"": ""SHIP"", ""PayToCode"": ""BILL"", ""AddressExtension"": { },
         ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 3, ""WarehouseCode"": ""01"", ""Weight1"": 3, ""Volume"": 1, ""BaseType"": 17, ""BaseEntry"": 1, ""BaseLine"": 0 },
           { ""ItemCode"": ""B100"", ""Quantity"": 2, ""WarehouseCode"": ""01"", ""Weight1"": 2, ""Volume"": 1, ""BaseType"": 17, ""BaseEntry"": 1, ""BaseLine"": 1 } ],
-        ""DocumentPackages"": [ { ""Number"": 1, ""DocumentPackageItems"": [ { ""PackageNumber"": 1, ""ItemCode"": ""A100"", ""Quantity"": 3 }, { ""PackageNumber"": 1, ""ItemCode"": ""B100"", ""Quantity"": 2 } ] } ] } ],
+        ""DocumentPackages"": [ { ""Number"": 1, ""DocumentPackageItems"": [ { ""PackageNumber"": 1, ""ItemCode"": ""A100"", ""Quantity"": 3 }, { ""PackageNumber"": 1, ""ItemCode"": ""B100"", ""Quantity"": 2 } ] } ] },
+      { ""CardCode"": ""C100"", ""DocDate"": ""2026-12-06"", ""ShipToCode"": ""SHIP"", ""PayToCode"": ""BILL"", ""AddressExtension"": { },
+        ""DocumentLines"": [ { ""ItemCode"": ""K100"", ""Quantity"": 1, ""TreeType"": ""iSalesTree"", ""WarehouseCode"": ""01"", ""Weight1"": 0, ""Volume"": 0, ""BaseType"": -1 },
+          { ""ItemCode"": ""A100"", ""Quantity"": 1, ""TreeType"": ""iIngredient"", ""WarehouseCode"": ""01"", ""Weight1"": 1, ""Volume"": 1, ""BaseType"": -1 },
+          { ""ItemCode"": ""B100"", ""Quantity"": 1, ""TreeType"": ""iIngredient"", ""WarehouseCode"": ""01"", ""Weight1"": 1, ""Volume"": 1, ""BaseType"": -1 },
+          { ""ItemCode"": ""K200"", ""Quantity"": 1, ""TreeType"": ""iSalesTree"", ""WarehouseCode"": ""01"", ""Weight1"": 0, ""Volume"": 0, ""BaseType"": -1 },
+          { ""ItemCode"": ""A100"", ""Quantity"": 1, ""TreeType"": ""iIngredient"", ""WarehouseCode"": ""01"", ""Weight1"": 1, ""Volume"": 1, ""BaseType"": -1 } ],
+        ""DocumentPackages"": [ { ""Number"": 1, ""DocumentPackageItems"": [ { ""PackageNumber"": 1, ""ItemCode"": ""A100"", ""Quantity"": 1 }, { ""PackageNumber"": 1, ""ItemCode"": ""B100"", ""Quantity"": 1 } ] },
+          { ""Number"": 2, ""DocumentPackageItems"": [ { ""PackageNumber"": 2, ""ItemCode"": ""A100"", ""Quantity"": 1 } ] } ] } ],
     ""InventoryTransferRequests"": [ { ""DocDate"": ""2026-12-07"", ""CardCode"": ""C100"", ""PriceList"": 1, ""SalesPersonCode"": 3,
       ""StockTransferLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 8 }, { ""ItemCode"": ""B100"", ""Quantity"": 2 } ] },
       { ""DocDate"": ""2026-12-08"", ""CardCode"": ""C100"", ""PriceList"": 1, ""SalesPersonCode"": 3, ""StockTransferLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 4 } ] } ],
@@ -144,6 +156,16 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             var order = Import(new[] { "Delivery", "2-ASN" }, "ASNTypeOnImport", "SOIP")
                 .SelectSingleNode("//Transaction[@TransactionKey='2-ASN']/AdvanceShipNoticeSOIP/Shipment/Order");
             Assert.Equal(new[] { "3", "2" }, Values(order, "Item/Pack/Quantity"));
+        }
+
+        [Fact]
+        public void KitFathersGoIntoThePackagesOfTheirOwnComponents()
+        {
+            // K100 (A100 + B100) is packed in package 1, K200 (A100) in package 2.
+            var response = Import(new[] { "Delivery", "3-ASN" }, "ASNTypeOnImport", "SOPI", "AddBOMPackagestoFatherforSalesKit", "true");
+            var order = response.SelectSingleNode("//Transaction[@TransactionKey='3-ASN']/AdvanceShipNoticeSOPI/Shipment/Order");
+            Assert.Equal(new[] { "K100" }, Values(order, "Pack[PackageNum='1']/Item/ItemCode"));
+            Assert.Equal(new[] { "K200" }, Values(order, "Pack[PackageNum='2']/Item/ItemCode"));
         }
 
         [Theory]

@@ -113,6 +113,15 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         }
 
         [Fact]
+        public void CatalogByLocationWithoutConfiguredLocationsGivesTheItems()
+        {
+            _plugin.Connect(ConnectTests.ConnectRequest("localhost:" + _standIn.Port));
+            var response = Import("InventoryType", "Catalog", "PriceSource", "Last Purchase Price", "SearchMethod", "By Location");
+            Assert.Equal("Catalog", response.SelectSingleNode("ResponseStatus/Status/@TransactionType").Value);
+            Assert.Equal(new[] { "A100", "B100", "F100", "G100" }, Rows(response, "ItemCode"));
+        }
+
+        [Fact]
         public void SpecialPricingForAPartnerThatSapDoesNotHoldIsRefused()
         {
             _plugin.Connect(ConnectTests.ConnectRequest("localhost:" + _standIn.Port));

@@ -47,7 +47,7 @@ static class OData
 
     public static double Num(JsonNode n) => double.TryParse(Str(Val(n)), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
 
-    // Query string: a repeated $filter is joined with "and".
+    // Query string: an option given twice (two $filter) is refused, as OData allows each option once.
     public static Dictionary<string, string> Query(string qs)
     {
         var d = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -55,7 +55,8 @@ static class OData
         {
             int i = part.IndexOf('=');
             string k = Uri.UnescapeDataString(i < 0 ? part : part[..i]), v = i < 0 ? "" : Uri.UnescapeDataString(part[(i + 1)..]);
-            d[k] = d.TryGetValue(k, out var o) ? $"({o}) and ({v})" : v;
+            if (d.ContainsKey(k)) throw new FormatException($"Query option '{k}' is given more than once");
+            d[k] = v;
         }
         return d;
     }
