@@ -9,6 +9,7 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
     {
         private const string Lines = @"""WarehouseCode"": ""01"", ""Weight1"": 0, ""Volume"": 0";
         private const string Kit = @"{ ""ItemCode"": ""K100"", ""Quantity"": 1, ""Price"": 0, ""TreeType"": ""iSalesTree"", " + Lines + " }";
+        private const string Ingredient = @"{ ""ItemCode"": ""A100"", ""Quantity"": 2, ""Price"": 0, ""TreeType"": ""iIngredient"", " + Lines + " }";
         private const string Addr = @"""DocDate"": ""2026-12-01"", ""ShipToCode"": ""SHIP"", ""PayToCode"": ""BILL"", ""AddressExtension"": { ""ShipToStreet"": ""7 Pier St"", ""BillToStreet"": ""1 Main St"" }";
         private const string Data = @"{ ""CompanyDB"": ""SBODEMO"", ""Users"": { ""manager"": ""1234"" }, ""AdminInfo"": { ""CompanyName"": ""Demo Inc"" },
   ""Entities"": {
@@ -16,6 +17,8 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
       { ""CardCode"": ""C100"", ""CardName"": ""Acme"", ""CardType"": ""cCustomer"", ""ShipToDefault"": ""SHIP"", ""BilltoDefault"": ""BILL"", ""ShippingType"": 1,
         ""BPAddresses"": [ { ""AddressName"": ""SHIP"", ""AddressType"": ""bo_ShipTo"", ""State"": ""NJ"" } ] },
       { ""CardCode"": ""C200"", ""CardName"": ""Bay"", ""CardType"": ""cCustomer"" },
+      { ""CardCode"": ""O'NEIL"", ""CardName"": ""O'Neil"", ""CardType"": ""cCustomer"", ""ShipToDefault"": ""SHIP"", ""BilltoDefault"": ""BILL"",
+        ""BPAddresses"": [ { ""AddressName"": ""SHIP"", ""AddressType"": ""bo_ShipTo"", ""State"": ""NY"" } ] },
       { ""CardCode"": ""V100"", ""CardName"": ""Parts"", ""CardType"": ""cSupplier"", ""ShipToDefault"": ""SHIP"", ""BilltoDefault"": ""BILL"" } ],
     ""Items"": [ { ""ItemCode"": ""A100"", ""ItemWarehouseInfoCollection"": [ { ""WarehouseCode"": ""01"" } ] }, { ""ItemCode"": ""B100"" }, { ""ItemCode"": ""S100"" }, { ""ItemCode"": ""P100"" }, { ""ItemCode"": ""K100"", ""ItemPrices"": [ { ""PriceList"": 2, ""Price"": 25 } ] } ],
     ""PriceLists"": [ { ""PriceListNo"": 2, ""PriceListName"": ""Retail"" } ],
@@ -26,25 +29,29 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
     ""Invoices"": [ { ""CardCode"": ""C100"", ""PaymentGroupCode"": 1, ""TransportationCode"": 1, ""SalesPersonCode"": 4, " + Addr + @",
         ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 2, ""Price"": 10, " + Lines + @" },
           " + Kit + @",
-          { ""ItemCode"": ""A100"", ""Quantity"": 2, ""Price"": 0, ""TreeType"": ""iIngredient"", " + Lines + @" } ] },
+          " + Ingredient + @" ] },
       { ""CardCode"": ""C200"", " + Addr + @", ""DocumentLines"": [ " + Kit + @" ] }, { ""CardCode"": ""C100"", " + Addr + @", ""DocumentLines"": [ " + Kit + @" ] },
       { ""CardCode"": ""C200"", " + Addr + @", ""DocumentLines"": [ { ""ItemCode"": ""P100"", ""Quantity"": 1, ""RemainingOpenInventoryQuantity"": 1, " + Lines + @" },
           { ""ItemCode"": ""P100"", ""Quantity"": 2, ""RemainingOpenInventoryQuantity"": 2, " + Lines + @" }, { ""ItemCode"": ""P100"", ""Quantity"": 1, ""RemainingOpenInventoryQuantity"": 1, " + Lines + @" } ] },
       { ""CardCode"": ""C200"", " + Addr + @", ""DocumentAdditionalExpenses"": [ { ""ExpenseCode"": 1, ""LineTotalSys"": 12.5 } ],
-        ""DocumentLines"": [ { ""ItemCode"": ""B100"", ""Quantity"": 1, ""Price"": 20, ""WarehouseCode"": ""01"", ""Weight1"": 1.5, ""Volume"": 0.25 } ] } ],
+        ""DocumentLines"": [ { ""ItemCode"": ""B100"", ""Quantity"": 1, ""Price"": 20, ""WarehouseCode"": ""01"", ""Weight1"": 1.5, ""Volume"": 0.25 } ] },
+      { ""CardCode"": ""O'NEIL"", " + Addr + @", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 1, ""Price"": 10, " + Lines + @" } ] } ],
     ""CreditNotes"": [ { ""CardCode"": ""C100"", " + Addr + @", ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 1, ""Price"": 10, " + Lines + @" } ] } ],
     ""Orders"": [ { ""CardCode"": ""C100"", ""U_TRC_3PL"": ""3PLA"", ""U_WhsPartner"": ""WP1"", " + Addr + @",
         ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 5, ""Price"": 10, " + Lines + @" }, { ""ItemCode"": ""B100"", ""Quantity"": 3, ""Price"": 20, " + Lines + @" },
           { ""ItemCode"": ""S100"", ""Quantity"": 1, ""Price"": 90, " + Lines + @" } ] },
       { ""CardCode"": ""C100"", ""U_TRC_3PL"": ""3PLA"", ""U_WhsPartner"": ""WP2"", " + Addr + @",
-        ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 1, ""Price"": 10, " + Lines + @" }, { ""ItemCode"": ""B100"", ""Quantity"": 1, ""Price"": 20, " + Lines + @" } ] } ],
+        ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 1, ""Price"": 10, " + Lines + @" }, { ""ItemCode"": ""B100"", ""Quantity"": 1, ""Price"": 20, " + Lines + @" } ] },
+      { ""CardCode"": ""C200"", " + Addr + @", ""DocumentLines"": [ " + Kit + @", " + Ingredient + @" ] } ],
     ""PurchaseOrders"": [ { ""CardCode"": ""V100"", " + Addr + @", ""DocumentSpecialLines"": [ { ""AfterLineNumber"": 0, ""LineText"": ""Rush"" } ],
         ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 2, ""Price"": 6, ""BaseType"": 17, ""BaseEntry"": 1, ""BaseLine"": 0, " + Lines + @" } ] },
       { ""CardCode"": ""V100"", " + Addr + @",
         ""DocumentLines"": [ { ""ItemCode"": ""B100"", ""Quantity"": 4, ""Price"": 12, ""BaseType"": -1, ""BaseEntry"": null, " + Lines + @" } ] } ],
     ""Drafts"": [ { ""DocObjectCode"": ""oInvoices"", ""CardCode"": ""C100"", ""SalesPersonCode"": 4, " + Addr + @",
         ""DocumentLines"": [ { ""ItemCode"": ""A100"", ""Quantity"": 3, ""Price"": 10, ""TaxOnly"": ""tNO"", " + Lines + @" } ] },
-      { ""DocObjectCode"": ""oOrders"", ""CardCode"": ""C100"", " + Addr + @", ""DocumentLines"": [ { ""ItemCode"": ""B100"", ""Quantity"": 2, ""Price"": 20, " + Lines + @" } ] } ],
+      { ""DocObjectCode"": ""oOrders"", ""CardCode"": ""C100"", " + Addr + @", ""DocumentLines"": [ { ""ItemCode"": ""B100"", ""Quantity"": 2, ""Price"": 20, " + Lines + @" } ] },
+      { ""DocObjectCode"": ""oInvoices"", ""CardCode"": ""C200"", " + Addr + @", ""DocumentLines"": [ { ""ItemCode"": ""P100"", ""Quantity"": 2, ""RemainingOpenInventoryQuantity"": 2, " + Lines + @" } ] },
+      { ""DocObjectCode"": ""oOrders"", ""CardCode"": ""C200"", " + Addr + @", ""DocumentLines"": [ " + Kit + @", " + Ingredient + @" ] } ],
     ""PickLists"": [ { ""PickDate"": ""2026-12-09"", ""Status"": ""ps_Released"", ""PickListsLines"": [
         { ""OrderEntry"": 1, ""OrderRowID"": 0, ""ReleasedQuantity"": 4, ""PickStatus"": ""ps_Released"" },
         { ""OrderEntry"": 1, ""OrderRowID"": 1, ""ReleasedQuantity"": 3, ""PickStatus"": ""ps_Released"" },
@@ -137,6 +144,14 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
         }
 
         [Fact]
+        public void ACustomerWhoseCodeHoldsAQuoteComesBackWithItsShipFromAddress()
+        {
+            var header = Txn(Import(_plugin, "Invoice", "6-INV"), "6-INV").SelectSingleNode("Invoice/Invoice/Header");
+            Assert.Equal("O'NEIL", header.SelectSingleNode("CardCode").InnerText);
+            Assert.Equal("NY", header.SelectSingleNode("ShipFromAddress/State1").InnerText);
+        }
+
+        [Fact]
         public void FreightWeightAndVolumeKeepTheirDecimalsUnderACommaDecimalCulture()
         {
             var culture = System.Globalization.CultureInfo.CurrentCulture;
@@ -205,6 +220,26 @@ namespace Obdalia.Int.Platform.BSPSAPB1SL.Tests
             Assert.Equal(new[] { "1-Draft-INV", "2-Draft-POA" }, Values(response, "ResponseStatus/Status/@TransactionKey"));
             Assert.Equal("N", Txn(response, "1-Draft-INV").SelectSingleNode("Invoice/Invoice/Lines/Line/TaxOnly[2]").InnerText);
             Assert.Equal(new[] { "B100" }, Values(Txn(response, "2-Draft-POA"), "PurchaseOrderAcknowledgement/PurchaseOrderAcknowledgement/Lines/Line/ItemCode"));
+        }
+
+        [Fact]
+        public void DraftsGetTheirComponentsAsTheirDocumentsDo()
+        {
+            var including = Connect("IncludeComponents", "true");
+            var invoice = Txn(Import(including, "Invoice", "3-Draft-INV"), "3-Draft-INV").SelectSingleNode("Invoice/Invoice/Lines");
+            including.Disconnect();
+            Assert.Equal(new[] { "P100", "A100" }, Values(invoice, "Line/ItemCode"));
+            Assert.Equal(new[] { "2", "6" }, Values(invoice, "Line/Quantity"));
+
+            var onlyComponents = Connect("IncludeComponents", "true", "ComponentOptions", "Include Only Component");
+            var response = Import(onlyComponents, "Warehouse Shipping Order", "3-WSO", "Warehouse Shipping Order", "4-Draft-WSO");
+            onlyComponents.Disconnect();
+            foreach (var key in new[] { "3-WSO", "4-Draft-WSO" })
+            {
+                var lines = Txn(response, key).SelectSingleNode("WarehouseShippingOrder/WarehouseShippingOrder/Order/Lines");
+                Assert.Equal(new[] { "A100" }, Values(lines, "Line/ItemCode"));
+                Assert.Equal(new[] { "K100" }, Values(lines, "Line/U_S_Father"));
+            }
         }
 
         [Fact]
